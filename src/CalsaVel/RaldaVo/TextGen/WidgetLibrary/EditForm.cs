@@ -164,7 +164,9 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         private void textBox_LostFocus(object sender, System.EventArgs e)
         {
             text = TextBox.Text;
-            Close();
+            // Closing disposes the box, which loses the focus once more; that must not close again.
+            if (!Disposing && !IsDisposed)
+                Close();
         }
 
         void EditForm_Resize(object sender, EventArgs e)

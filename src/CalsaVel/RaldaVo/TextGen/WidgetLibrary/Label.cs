@@ -258,7 +258,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
 		private void check_Changed(Editor editor, Editor.ChangeDetails change)
 		{
-			Widgets.Check check = (Widgets.Check)editor;
+			Check check = (Check)editor;
 			// Without a bound context the toggle is neither written back nor reported.
 			if (checkDataContext != null)
 			{
@@ -275,10 +275,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			CanvasNode deletecontainer = (CanvasNode)Skin.FindChildById("deletecontainer");
 			if (deletecontainer != null)
 			{
-				Widgets.Check check = (Widgets.Check)deletecontainer.FindChildById("label_delete");
+				Check check = (Check)deletecontainer.FindChildById("label_delete");
 				if (check == null)
 				{
-					check = (Widgets.Check)StyleSheet.CreateWidget(deletecontainer, -1, typeof(Widgets.Check), null, string.Empty, typeof(bool), true, "label_delete", new Editor.ChangeHandler(delete_Pressed));
+					check = (Check)StyleSheet.CreateWidget(deletecontainer, -1, typeof(Check), null, string.Empty, typeof(bool), true, "label_delete", new Editor.ChangeHandler(delete_Pressed));
 					check.TooltipText = Resources.Tooltips.DeleteItem;
 				}
 			}
@@ -289,10 +289,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			CanvasNode savecontainer = (CanvasNode)Skin.FindChildById("savecontainer");
 			if (savecontainer != null)
 			{
-				Widgets.Check check = (Widgets.Check)savecontainer.FindChildById("label_save");
+				Check check = (Check)savecontainer.FindChildById("label_save");
 				if (check == null)
 				{
-					check = (Widgets.Check)StyleSheet.CreateWidget(savecontainer, -1, typeof(Widgets.Check), null, string.Empty, typeof(bool), true, "label_save", new Editor.ChangeHandler(save_Pressed));
+					check = (Check)StyleSheet.CreateWidget(savecontainer, -1, typeof(Check), null, string.Empty, typeof(bool), true, "label_save", new Editor.ChangeHandler(save_Pressed));
 					check.TooltipText = Resources.Tooltips.SaveToCollection;
 				}
 			}
@@ -300,10 +300,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			CanvasNode favoritescontainer = (CanvasNode)Skin.FindChildById("favoritescontainer");
 			if (favoritescontainer != null)
 			{
-				Widgets.Check check = (Widgets.Check)favoritescontainer.FindChildById("label_favorites");
+				Check check = (Check)favoritescontainer.FindChildById("label_favorites");
 				if (check == null)
 				{
-					check = (Widgets.Check)StyleSheet.CreateWidget(favoritescontainer, -1, typeof(Widgets.Check), null, string.Empty, typeof(bool), true, "label_favorites", new Editor.ChangeHandler(favorites_Pressed));
+					check = (Check)StyleSheet.CreateWidget(favoritescontainer, -1, typeof(Check), null, string.Empty, typeof(bool), true, "label_favorites", new Editor.ChangeHandler(favorites_Pressed));
 					check.TooltipText = Resources.Tooltips.Collections;
 				}
 			}
@@ -337,10 +337,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				CanvasNode checkcontainer = (CanvasNode)Skin.FindChildById("checkcontainer");
 				if (checkcontainer != null)
 				{
-					Widgets.Check check = (Widgets.Check)checkcontainer.FindChildById("label_check");
+					Check check = (Check)checkcontainer.FindChildById("label_check");
 					if (check == null)
 					{
-						check = new CalsaVel.RaldaVo.TextGen.CoreUI.Widgets.Check(StyleSheet, null);
+						check = new Check(StyleSheet, null);
 						check.Id = "label_check";
 						check.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
 						check.Visible = true;

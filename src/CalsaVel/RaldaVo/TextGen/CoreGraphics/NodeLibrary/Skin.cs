@@ -1,0 +1,262 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Xml;
+
+using CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout;
+
+namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
+{
+    /// <summary>
+    /// The root of a skin: a node tree read from one of the embedded skin files (Skins/*.xml).
+    /// Elements: skin and node (containers), rect, text, path. An attribute written "name.tag" (or
+    /// "name.tag1.tag2") applies only while all those activation tags are on, over the plain value.
+    /// </summary>
+    public class Skin : CanvasNode
+    {
+        private class TaggedAttribute
+        {
+            public CanvasNode Node;
+            public string Name;
+            public string Value;
+            public string[] Tags;
+        }
+
+        private readonly List<TaggedAttribute> tagged = new List<TaggedAttribute>();
+        private readonly Dictionary<CanvasNode, Dictionary<string, string>> plain = new Dictionary<CanvasNode, Dictionary<string, string>>();
+
+        internal static Stream OpenResource(string file)
+        {
+            return typeof(Skin).Assembly.GetManifestResourceStream("Skins." + file);
+        }
+
+        /// <summary>
+        /// Reads the element with id rootId (the document element when rootId is null) of a skin file.
+        /// </summary>
+        public static Skin Load(string file, string rootId)
+        {
+            XmlDocument doc = new XmlDocument();
+            using (Stream stream = OpenResource(file))
+            {
+                if (stream == null)
+                {
+                    throw new FileNotFoundException("No skin named " + file, file);
+                }
+                doc.Load(stream);
+            }
+            XmlElement root = doc.DocumentElement;
+            if (!string.IsNullOrEmpty(rootId) && root.GetAttribute("id") != rootId)
+            {
+                root = (XmlElement)root.SelectSingleNode("//*[@id='" + rootId + "']");
+                if (root == null)
+                {
+                    throw new InvalidDataException("Skin " + file + " has no element " + rootId);
+                }
+            }
+            Skin skin = new Skin();
+            skin.Build(skin, root);
+            skin.ApplyTags(new HashSet<string>());
+            return skin;
+        }
+
+        private void Build(CanvasNode node, XmlElement element)
+        {
+            foreach (XmlAttribute attribute in element.Attributes)
+            {
+                string[] parts = attribute.Name.Split('.');
+                if (parts.Length > 1)
+                {
+                    TaggedAttribute t = new TaggedAttribute();
+                    t.Node = node;
+                    t.Name = parts[0];
+                    t.Value = attribute.Value;
+                    t.Tags = new string[parts.Length - 1];
+                    Array.Copy(parts, 1, t.Tags, 0, t.Tags.Length);
+                    tagged.Add(t);
+                }
+                else
+                {
+                    if (!plain.ContainsKey(node))
+                    {
+                        plain[node] = new Dictionary<string, string>();
+                    }
+                    plain[node][attribute.Name] = attribute.Value;
+                    Apply(node, attribute.Name, attribute.Value);
+                }
+            }
+            foreach (XmlNode child in element.ChildNodes)
+            {
+                XmlElement e = child as XmlElement;
+                if (e != null)
+                {
+                    CanvasNode created = Create(e.Name);
+                    node.Add(created);
+                    Build(created, e);
+                }
+            }
+        }
+
+        private static CanvasNode Create(string name)
+        {
+            switch (name)
+            {
+                case "node":
+                    return new CanvasNode();
+                case "rect":
+                    return new RectangleNode();
+                case "text":
+                    return new TextNode();
+                case "path":
+                    return new PathNode();
+            }
+            throw new InvalidDataException("Unknown skin element " + name);
+        }
+
+        /// <summary>
+        /// Applies each tagged attribute whose tags are all active, over the plain values.
+        /// </summary>
+        public void ApplyTags(ICollection<string> active)
+        {
+            foreach (TaggedAttribute t in tagged)
+            {
+                Dictionary<string, string> values;
+                string value;
+                if (plain.TryGetValue(t.Node, out values) && values.TryGetValue(t.Name, out value))
+                {
+                    Apply(t.Node, t.Name, value);
+                }
+            }
+            foreach (TaggedAttribute t in tagged)
+            {
+                if (Array.TrueForAll(t.Tags, active.Contains))
+                {
+                    Apply(t.Node, t.Name, t.Value);
+                }
+            }
+            Invalidate();
+        }
+
+        public int CountTagMatches(string tag)
+        {
+            return tagged.FindAll(t => Array.IndexOf(t.Tags, tag) >= 0).Count;
+        }
+
+        private static void Apply(CanvasNode node, string name, string value)
+        {
+            LayoutRectangle cr = node.Box.ContentRectangle;
+            TextNode text = node as TextNode;
+            switch (name)
+            {
+                case "id":
+                    node.Id = value;
+                    break;
+                case "left":
+                    cr.Left = ParseValue(value);
+                    break;
+                case "top":
+                    cr.Top = ParseValue(value);
+                    break;
+                case "right":
+                    cr.Right = ParseValue(value);
+                    break;
+                case "bottom":
+                    cr.Bottom = ParseValue(value);
+                    break;
+                case "width":
+                    cr.Width = ParseValue(value);
+                    break;
+                case "height":
+                    cr.Height = ParseValue(value);
+                    break;
+                case "inlined":
+                    node.Box.Inlined = bool.Parse(value);
+                    break;
+                case "visible":
+                    node.Visible = bool.Parse(value);
+                    break;
+                case "hittarget":
+                    node.HitTarget = bool.Parse(value);
+                    break;
+                case "opacity":
+                    node.Opacity = double.Parse(value, CultureInfo.InvariantCulture);
+                    break;
+                case "fill":
+                    StyleOf(node).Fill = ParseColor(value);
+                    break;
+                case "stroke":
+                    StyleOf(node).Stroke = ParseColor(value);
+                    break;
+                case "strokewidth":
+                    StyleOf(node).StrokeWidth = float.Parse(value, CultureInfo.InvariantCulture);
+                    break;
+                case "radius":
+                    ((RectangleNode)node).XRadius = ((RectangleNode)node).YRadius = float.Parse(value, CultureInfo.InvariantCulture);
+                    break;
+                case "text":
+                    text.Text = value;
+                    break;
+                case "size":
+                    text.Font = new Font(text.Font.FontFamily, float.Parse(value, CultureInfo.InvariantCulture), text.Font.Style, GraphicsUnit.Pixel);
+                    break;
+                case "bold":
+                    text.Font = new Font(text.Font, bool.Parse(value) ? FontStyle.Bold : FontStyle.Regular);
+                    break;
+                case "align":
+                    text.HorizontalAlignment = (StringAlignment)Enum.Parse(typeof(StringAlignment), value, true);
+                    break;
+                case "valign":
+                    text.VerticalAlignment = (StringAlignment)Enum.Parse(typeof(StringAlignment), value, true);
+                    break;
+                default:
+                    throw new InvalidDataException("Unknown skin attribute " + name);
+            }
+        }
+
+        private static ShapeNodeStyle StyleOf(CanvasNode node)
+        {
+            if (node.Style == null)
+            {
+                node.Style = new ShapeNodeStyle();
+            }
+            return node.Style;
+        }
+
+        private static XmlColor ParseColor(string value)
+        {
+            XmlColor color = new XmlColor();
+            color.DisplayString = value;
+            return color;
+        }
+
+        /// <summary>
+        /// "12" or "12px" is in pixels, "1.5em" in ems, "50%" in percent and "0.5r" a ratio of the parent.
+        /// </summary>
+        private static LayoutValue ParseValue(string value)
+        {
+            LayoutValue.UnitType type = LayoutValue.UnitType.Pixels;
+            string number = value.Trim();
+            if (number.EndsWith("em"))
+            {
+                type = LayoutValue.UnitType.Em;
+                number = number.Substring(0, number.Length - 2);
+            }
+            else if (number.EndsWith("%"))
+            {
+                type = LayoutValue.UnitType.Percent;
+                number = number.Substring(0, number.Length - 1);
+            }
+            else if (number.EndsWith("r"))
+            {
+                type = LayoutValue.UnitType.Ratio;
+                number = number.Substring(0, number.Length - 1);
+            }
+            else if (number.EndsWith("px"))
+            {
+                number = number.Substring(0, number.Length - 2);
+            }
+            return new LayoutValue(double.Parse(number, CultureInfo.InvariantCulture), type);
+        }
+    }
+}

@@ -1,0 +1,4 @@
+// Named by a using in the widget library; nothing in it is called yet.
+namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Render
+{
+}

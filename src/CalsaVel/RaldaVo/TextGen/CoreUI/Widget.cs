@@ -1,0 +1,489 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+
+using CalsaVel.RaldaVo.TextGen.CoreGraphics;
+using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary;
+
+namespace CalsaVel.RaldaVo.TextGen.CoreUI
+{
+    /// <summary>
+    /// A node that takes input: it wears a skin, raises mouse, keyboard and focus events routed to it
+    /// by its <see cref="CoreUI.WidgetHost"/>, and switches skin parts through activation tags.
+    /// </summary>
+    public class Widget : CanvasNode
+    {
+        public delegate void MouseEnterHandler(Node hit);
+        public delegate void MouseLeaveHandler();
+        public delegate void MouseDownHandler(Node hit, MouseState ms);
+        public delegate void MouseDownExHandler(Node hit, Widget previousFocus, MouseState ms);
+        public delegate void MouseUpHandler();
+        public delegate void ClickHandler(Node hit, bool right);
+        public delegate void DoubleClickHandler(Node hit, MouseState ms);
+        public delegate void KeyHandler(KeyEventArgs e);
+        public delegate void KeyPressHandler(KeyPressEventArgs e);
+        public delegate void FocusHandler(Node node, bool gained);
+        public delegate Node SubHittestHandler(Node subnode, bool dragDropTest);
+        public delegate void BeginDragHandler(Node hit);
+        public delegate void DragHandler(Point ptDelta, MouseState ms);
+        public delegate void EndDragHandler(bool cancel);
+        public delegate void ReadProtectionChangeHandler(bool readprotect);
+        public delegate void LeaveModalHandler(Widget widget);
+
+        public event MouseEnterHandler MouseEnter;
+        public event MouseLeaveHandler MouseLeave;
+        public event MouseDownHandler MouseDown;
+        public event MouseDownExHandler MouseDownEx;
+        public event MouseUpHandler MouseUp;
+        public event ClickHandler Click;
+        public event DoubleClickHandler DoubleClick;
+        public event KeyHandler KeyDown;
+        public event KeyHandler KeyUp;
+        public event KeyPressHandler KeyPress;
+        public event FocusHandler FocusChanged;
+        public event SubHittestHandler Subhittest;
+        public event BeginDragHandler BeginDrag;
+        public event DragHandler Drag;
+        public event EndDragHandler EndDrag;
+        public event ReadProtectionChangeHandler ReadProtectionChanged;
+        public event LeaveModalHandler LeaveModal;
+
+        /// <summary>
+        /// Pointer position in the receiving widget's local space, with the buttons held.
+        /// </summary>
+        public class MouseState
+        {
+            public MouseState(float x, float y, bool left, bool right)
+            {
+                XFloat = x;
+                YFloat = y;
+                LeftButton = left;
+                RightButton = right;
+            }
+
+            public float XFloat { get; private set; }
+
+            public float YFloat { get; private set; }
+
+            public int X
+            {
+                get { return (int)Math.Round(XFloat); }
+            }
+
+            public int Y
+            {
+                get { return (int)Math.Round(YFloat); }
+            }
+
+            public bool LeftButton { get; private set; }
+
+            public bool RightButton { get; private set; }
+        }
+
+        /// <summary>
+        /// What kind of change an editor reports, and whether it makes an undo step.
+        /// </summary>
+        public class ChangeDetails
+        {
+            public enum CategoryEnum
+            {
+                None, Active, AppData, Begin_Motion, BindingProperty, ChangeContinue, ChangeEnd, Changed,
+                ChannelLayoutChanged, ContentDomain, Direct, DisplayOnly, DragBegan, DragCanceled, DragChanged,
+                EditingBegin, EditingCancel, EditingComplete, End, End_Motion_Cancel, End_Motion_Complete, Final,
+                ListChange, ManipulatorArrowMove, ManipulatorBeginDrag, ManipulatorCancelDrag, ManipulatorEndDrag,
+                ManipulatorInitialMove, ManipulatorReset, Metadata, Modification, Motion, Moved, NumericEntry, OnAir,
+                Prepare, Selected, Structure, TabbedText, Tag, TextChanged, TransformState, TransformStateBegin,
+                TransformStateCancel, TransformStateEnd, ValueChangeCanceled, ValueChangeCompleted,
+                ValueChangeStarted, ValueChanged, WidgetLayout, WidgetPath,
+            }
+
+            /// <summary>
+            /// The details of a change that says nothing more of itself.
+            /// </summary>
+            public static readonly ChangeDetails Undefined = new ChangeDetails(CategoryEnum.None);
+
+            public ChangeDetails(CategoryEnum category)
+                : this(category, true)
+            {
+            }
+
+            public ChangeDetails(CategoryEnum category, bool undoHint)
+            {
+                Category = category;
+                UndoHint = undoHint;
+            }
+
+            public CategoryEnum Category { get; private set; }
+
+            public bool UndoHint { get; set; }
+
+            public bool PeerModifier { get; set; }
+
+            public bool MoreExpected { get; set; }
+        }
+
+        private Skin skin;
+        private readonly HashSet<string> activeTags = new HashSet<string>();
+        private StyleSheet styleSheet;
+        private object dataContext;
+        private string binding = string.Empty;
+        private bool readProtect;
+        private bool dragSource;
+
+        public Widget()
+        {
+            WantsDoubleClick = true;
+        }
+
+        internal Widget(StyleSheet styleSheet)
+            : this()
+        {
+            this.styleSheet = styleSheet;
+        }
+
+        public Skin Skin
+        {
+            get { return skin; }
+        }
+
+        /// <summary>
+        /// The widget's own stylesheet, or else the one of the nearest widget above it or of its host.
+        /// </summary>
+        public StyleSheet StyleSheet
+        {
+            get
+            {
+                if (styleSheet != null)
+                {
+                    return styleSheet;
+                }
+                Widget parentWidget = GetParentOfType(typeof(Widget)) as Widget;
+                if (parentWidget != null)
+                {
+                    return parentWidget.StyleSheet;
+                }
+                WidgetHost host = WidgetHost;
+                return host != null ? host.StyleSheet : null;
+            }
+        }
+
+        public WidgetHost WidgetHost
+        {
+            get { return Host as WidgetHost; }
+        }
+
+        public object DataContext
+        {
+            get { return dataContext; }
+            set
+            {
+                bool typechange = (dataContext == null) != (value == null) || (value != null && value.GetType() != dataContext.GetType());
+                dataContext = value;
+                Editor editor = this as Editor;
+                if (editor != null)
+                {
+                    editor.OnDataContextChange(typechange);
+                }
+                Invalidate();
+            }
+        }
+
+        public string Binding
+        {
+            get { return binding; }
+            set { binding = value ?? string.Empty; }
+        }
+
+        public bool TabStop { get; set; }
+
+        public bool WantsDoubleClick { get; set; }
+
+        public virtual string TooltipText { get; set; }
+
+        public virtual bool DragSource
+        {
+            get { return dragSource; }
+            set { dragSource = value; }
+        }
+
+        public virtual Size DragSlop
+        {
+            get { return SystemInformation.DragSize; }
+        }
+
+        public bool ReadProtect
+        {
+            get { return readProtect; }
+            set
+            {
+                if (readProtect != value)
+                {
+                    readProtect = value;
+                    if (ReadProtectionChanged != null)
+                    {
+                        ReadProtectionChanged(value);
+                    }
+                    Invalidate();
+                }
+            }
+        }
+
+        public Rectangle ClientRectangle
+        {
+            get { return Rectangle.Round(RectangleF); }
+        }
+
+        /// <summary>
+        /// Replaces the skin with the element rootId of the skin file. The owner tells where the file
+        /// lies; every skin is one of the embedded skin files, so it serves only the caller's clarity.
+        /// </summary>
+        public void LoadSkin(object owner, string file, string rootId)
+        {
+            if (skin != null)
+            {
+                Remove(skin);
+            }
+            skin = Skin.Load(file, rootId);
+            Insert(0, skin);
+            skin.ApplyTags(activeTags);
+        }
+
+        /// <summary>
+        /// Switches activation tags (several may be given, separated by '.') on or off.
+        /// </summary>
+        public void ToggleActivationTags(string tags, bool on)
+        {
+            foreach (string tag in tags.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (on)
+                {
+                    activeTags.Add(tag);
+                }
+                else
+                {
+                    activeTags.Remove(tag);
+                }
+            }
+            if (skin != null)
+            {
+                skin.ApplyTags(activeTags);
+            }
+        }
+
+        /// <summary>
+        /// How many skin settings react to the tag; 0 when the skin ignores it.
+        /// </summary>
+        public int CountTagMatches(string tag)
+        {
+            return skin != null ? skin.CountTagMatches(tag) : 0;
+        }
+
+        public Node Find(string childId)
+        {
+            return FindChildById(childId, true);
+        }
+
+        public override void Render(GraphicsState gs)
+        {
+            if (Visible)
+            {
+                OnInnerDraw(gs, false, false, 0, 0);
+            }
+        }
+
+        /// <summary>
+        /// Draws the skin and the children.
+        /// </summary>
+        public virtual void OnInnerDraw(GraphicsState gs, bool skipTopMostChildren, bool isometric, int ixlevel, float separation)
+        {
+            base.Render(gs);
+        }
+
+        /// <summary>
+        /// Draws a dotted rectangle just inside the widget to show it has the focus.
+        /// </summary>
+        protected virtual void DrawFocus(GraphicsState gs)
+        {
+            RectangleF r = WorldRectangle;
+            using (Pen pen = new Pen(Color.FromArgb(160, Color.Black)))
+            {
+                pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dot;
+                gs.Graphics.DrawRectangle(pen, r.Left, r.Top, Math.Max(0, r.Width - 1), Math.Max(0, r.Height - 1));
+            }
+        }
+
+        internal void DrawFocusRing(GraphicsState gs)
+        {
+            DrawFocus(gs);
+        }
+
+        /// <summary>
+        /// The node the pointer hits in this widget, or null when the widget takes no hit there.
+        /// </summary>
+        internal Node HitTest(PointF world, bool dragDropTest)
+        {
+            Node subnode = DeepestSkinNode(skin, world) ?? this;
+            if (Subhittest != null)
+            {
+                return Subhittest(subnode, dragDropTest);
+            }
+            return subnode;
+        }
+
+        private static Node DeepestSkinNode(Node node, PointF world)
+        {
+            if (node == null || !node.Visible)
+            {
+                return null;
+            }
+            for (int i = node.Children.Count - 1; i >= 0; i--)
+            {
+                if (!(node.Children[i] is Widget))
+                {
+                    Node hit = DeepestSkinNode(node.Children[i], world);
+                    if (hit != null)
+                    {
+                        return hit;
+                    }
+                }
+            }
+            CanvasNode canvas = node as CanvasNode;
+            if (canvas != null && canvas.HitTarget && !(canvas is Skin) && canvas.WorldRectangle.Contains(world))
+            {
+                return canvas;
+            }
+            return null;
+        }
+
+        internal MouseState LocalState(PointF world, MouseButtons buttons)
+        {
+            PointF origin = WorldOrigin;
+            return new MouseState(world.X - origin.X, world.Y - origin.Y, (buttons & MouseButtons.Left) != 0, (buttons & MouseButtons.Right) != 0);
+        }
+
+        internal void RaiseMouseEnter(Node hit)
+        {
+            if (MouseEnter != null)
+            {
+                MouseEnter(hit);
+            }
+        }
+
+        internal void RaiseMouseLeave()
+        {
+            if (MouseLeave != null)
+            {
+                MouseLeave();
+            }
+        }
+
+        internal void RaiseMouseDown(Node hit, Widget previousFocus, MouseState ms)
+        {
+            if (MouseDownEx != null)
+            {
+                MouseDownEx(hit, previousFocus, ms);
+            }
+            if (MouseDown != null)
+            {
+                MouseDown(hit, ms);
+            }
+        }
+
+        internal void RaiseMouseUp()
+        {
+            if (MouseUp != null)
+            {
+                MouseUp();
+            }
+        }
+
+        internal void RaiseClick(Node hit, bool right)
+        {
+            if (Click != null)
+            {
+                Click(hit, right);
+            }
+        }
+
+        /// <summary>
+        /// Whether a second click in quick succession is taken as a double-click.
+        /// </summary>
+        internal bool TakesDoubleClick
+        {
+            get { return WantsDoubleClick && DoubleClick != null; }
+        }
+
+        internal void RaiseDoubleClick(Node hit, MouseState ms)
+        {
+            if (DoubleClick != null)
+            {
+                DoubleClick(hit, ms);
+            }
+        }
+
+        internal void RaiseKeyDown(KeyEventArgs e)
+        {
+            if (KeyDown != null)
+            {
+                KeyDown(e);
+            }
+        }
+
+        internal void RaiseKeyUp(KeyEventArgs e)
+        {
+            if (KeyUp != null)
+            {
+                KeyUp(e);
+            }
+        }
+
+        internal void RaiseKeyPress(KeyPressEventArgs e)
+        {
+            if (KeyPress != null)
+            {
+                KeyPress(e);
+            }
+        }
+
+        internal void RaiseFocusChanged(bool gained)
+        {
+            if (FocusChanged != null)
+            {
+                FocusChanged(this, gained);
+            }
+        }
+
+        internal void RaiseBeginDrag(Node hit)
+        {
+            if (BeginDrag != null)
+            {
+                BeginDrag(hit);
+            }
+        }
+
+        internal void RaiseDrag(Point delta, MouseState ms)
+        {
+            if (Drag != null)
+            {
+                Drag(delta, ms);
+            }
+        }
+
+        internal void RaiseEndDrag(bool cancel)
+        {
+            if (EndDrag != null)
+            {
+                EndDrag(cancel);
+            }
+        }
+
+        internal void RaiseLeaveModal()
+        {
+            if (LeaveModal != null)
+            {
+                LeaveModal(this);
+            }
+        }
+    }
+}
