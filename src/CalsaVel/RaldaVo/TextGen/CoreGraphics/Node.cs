@@ -25,6 +25,24 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
     /// </summary>
     public class Node
     {
+        /// <summary>
+        /// Spaces for Convert from a point of this node towards another: SW maps this node's point
+        /// into the other's space, NW the other's point into this node's.
+        /// </summary>
+        public static class POLE
+        {
+            public const uint SW = (uint)CoordinateSpace.Local;
+            public const uint NW = (uint)(CoordinateSpace.Local | CoordinateSpace.Inverse);
+        }
+
+        /// <summary>
+        /// Local maps a point of the other node's space into this node's.
+        /// </summary>
+        public static class SpaceID
+        {
+            public const uint Local = (uint)(CoordinateSpace.Local | CoordinateSpace.Inverse);
+        }
+
         public delegate void DrawHandler(GraphicsState gs);
         public delegate void HostChangedHandler();
 
@@ -234,6 +252,11 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
         public RectangleF Convert(RectangleF rect, uint space)
         {
             return new RectangleF(Convert(rect.Location, space, null), rect.Size);
+        }
+
+        public PointF Convert(PointF point, uint space)
+        {
+            return Convert(point, space, null);
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using CalsaVel.RaldaVo.TextGen.CoreGraphics;
+using CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary;
 
 namespace CalsaVel.RaldaVo.TextGen.CoreUI
@@ -30,6 +31,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         public delegate void EndDragHandler(bool cancel);
         public delegate void ReadProtectionChangeHandler(bool readprotect);
         public delegate void LeaveModalHandler(Widget widget);
+        public delegate bool HittestHandler(float x, float y);
+        public delegate void PlacementChangeHandler(Rectangle rect);
 
         public event MouseEnterHandler MouseEnter;
         public event MouseLeaveHandler MouseLeave;
@@ -48,6 +51,12 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         public event EndDragHandler EndDrag;
         public event ReadProtectionChangeHandler ReadProtectionChanged;
         public event LeaveModalHandler LeaveModal;
+
+        /// <summary>
+        /// Decides, from a point in local space, whether the widget takes the hit there.
+        /// </summary>
+        public event HittestHandler Hittest;
+        public event PlacementChangeHandler PlacementChanged;
 
         /// <summary>
         /// Pointer position in the receiving widget's local space, with the buttons held.
@@ -74,6 +83,11 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             public int Y
             {
                 get { return (int)Math.Round(YFloat); }
+            }
+
+            internal PointF Location
+            {
+                get { return new PointF(XFloat, YFloat); }
             }
 
             public bool LeftButton { get; private set; }
@@ -130,6 +144,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         private string binding = string.Empty;
         private bool readProtect;
         private bool dragSource;
+        private Rectangle placement;
 
         public Widget()
         {
@@ -235,6 +250,69 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         }
 
         /// <summary>
+        /// The widget's rectangle in its parent. Setting it places the widget there in pixels.
+        /// </summary>
+        public Rectangle Placement
+        {
+            get { return placement; }
+            set
+            {
+                LayoutRectangle r = new LayoutRectangle();
+                r.Left = new LayoutValue(value.Left);
+                r.Top = new LayoutValue(value.Top);
+                r.Width = new LayoutValue(value.Width);
+                r.Height = new LayoutValue(value.Height);
+                Box.ContentRectangle = r;
+                Invalidate();
+            }
+        }
+
+        /// <summary>
+        /// Lays the widget out, and raises PlacementChanged when its rectangle in the parent moved.
+        /// </summary>
+        public override void PerformLayout(RectangleF parent, double emSize, ref float flowTop, ref float lastRight)
+        {
+            base.PerformLayout(parent, emSize, ref flowTop, ref lastRight);
+            Rectangle now = Rectangle.Round(new RectangleF(WorldOrigin.X - parent.X, WorldOrigin.Y - parent.Y, RectangleF.Width, RectangleF.Height));
+            if (now != placement)
+            {
+                placement = now;
+                if (PlacementChanged != null)
+                {
+                    PlacementChanged(now);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gives the widget a size in pixels and lays it out at once. An infinite height is taken
+        /// from what the widget holds.
+        /// </summary>
+        public void Resize(float width, float height)
+        {
+            LayoutRectangle cr = Box.ContentRectangle;
+            cr.Width = new LayoutValue(width);
+            cr.Right = null;
+            cr.Bottom = null;
+            if (float.IsInfinity(height))
+            {
+                cr.Height = new LayoutValue(1e6);
+                ApplyLayoutChange();
+                height = ContentBottom() - WorldOrigin.Y;
+            }
+            cr.Height = new LayoutValue(height);
+            ApplyLayoutChange();
+        }
+
+        /// <summary>
+        /// Handles the wheel over the widget, ptf in local space; false passes it to the widget above.
+        /// </summary>
+        public virtual bool OnMouseWheel(CanvasNode hit, int delta, PointF ptf)
+        {
+            return false;
+        }
+
+        /// <summary>
         /// Replaces the skin with the element rootId of the skin file. The owner tells where the file
         /// lies; every skin is one of the embedded skin files, so it serves only the caller's clarity.
         /// </summary>
@@ -305,7 +383,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         /// </summary>
         protected virtual void DrawFocus(GraphicsState gs)
         {
-            RectangleF r = WorldRectangle;
+            RectangleF r = RectangleF;
             using (Pen pen = new Pen(Color.FromArgb(160, Color.Black)))
             {
                 pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dot;
@@ -315,7 +393,9 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 
         internal void DrawFocusRing(GraphicsState gs)
         {
+            PointF saved = gs.MoveOrigin(WorldOrigin);
             DrawFocus(gs);
+            gs.MoveOrigin(saved);
         }
 
         /// <summary>
@@ -323,6 +403,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         /// </summary>
         internal Node HitTest(PointF world, bool dragDropTest)
         {
+            if (Hittest != null && !Hittest(world.X - WorldOrigin.X, world.Y - WorldOrigin.Y))
+            {
+                return null;
+            }
             Node subnode = DeepestSkinNode(skin, world) ?? this;
             if (Subhittest != null)
             {

@@ -169,8 +169,31 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         /// </summary>
         public void LayoutWidgets()
         {
-            float flow = 0;
-            root.PerformLayout(new RectangleF(0, 0, ClientSize.Width, ClientSize.Height), styleSheet.EmSize, ref flow);
+            float flow = 0, right = 0;
+            root.PerformLayout(new RectangleF(0, 0, ClientSize.Width, ClientSize.Height), styleSheet.EmSize, ref flow, ref right);
+        }
+
+        public Control Control
+        {
+            get { return this; }
+        }
+
+        /// <summary>
+        /// Moves the point drag deltas are measured from by delta, so the next deltas are counted
+        /// from where the pointer is now.
+        /// </summary>
+        public void UpdateDragAnchor(Point delta)
+        {
+            pressPoint.Offset(delta);
+        }
+
+        /// <summary>
+        /// Puts the pointer at a point in world space and measures drag deltas from there.
+        /// </summary>
+        public void ResetMouseAnchor(Point point)
+        {
+            pressPoint = point;
+            Cursor.Position = PointToScreen(point);
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -276,6 +299,20 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                     widget.RaiseMouseEnter(hit);
                 }
                 toolTip.SetToolTip(this, widget != null ? widget.TooltipText : null);
+            }
+        }
+
+        protected override void OnMouseWheel(MouseEventArgs e)
+        {
+            base.OnMouseWheel(e);
+            Node hit;
+            for (Node node = HitAt(e.Location, out hit); node != null; node = node.Parent)
+            {
+                Widget widget = node as Widget;
+                if (widget != null && widget.OnMouseWheel(hit as CanvasNode, e.Delta, widget.LocalState(e.Location, e.Button).Location))
+                {
+                    break;
+                }
             }
         }
 

@@ -7,7 +7,7 @@ using CalsaVel.RaldaVo.TextGen.CoreGraphics;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout;
 using CalsaVel.RaldaVo.TextGen.CoreUI;
-using CalsaVel.RaldaVo.TextGen.CoreUI.Editor;
+using static CalsaVel.RaldaVo.TextGen.CoreUI.Editor;
 using CalsaVel.RaldaVo.TextGen.CorePrimitives;
 
 namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary

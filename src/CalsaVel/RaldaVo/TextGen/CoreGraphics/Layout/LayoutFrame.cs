@@ -1,21 +1,21 @@
 namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
 {
     /// <summary>
-    /// Four insets, one per edge.
+    /// Four insets, given top, right, bottom, left.
     /// </summary>
     public class LayoutFrame
     {
-        public LayoutFrame(double left, double top, double right, double bottom)
-            : this(left, top, right, bottom, LayoutValue.UnitType.Pixels)
+        public LayoutFrame(double top, double right, double bottom, double left)
+            : this(top, right, bottom, left, LayoutValue.UnitType.Pixels)
         {
         }
 
-        public LayoutFrame(double left, double top, double right, double bottom, LayoutValue.UnitType type)
+        public LayoutFrame(double top, double right, double bottom, double left, LayoutValue.UnitType type)
         {
-            Left = new LayoutValue(left, type);
             Top = new LayoutValue(top, type);
             Right = new LayoutValue(right, type);
             Bottom = new LayoutValue(bottom, type);
+            Left = new LayoutValue(left, type);
         }
 
         public LayoutValue Left { get; set; }

@@ -1,15 +1,20 @@
 namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
 {
     /// <summary>
-    /// Where a node sits in its parent: any of the edges and sizes may be null (unset). An axis
-    /// with neither an edge nor a size fills the parent; one edge alone stretches to the far side.
+    /// Where a node sits in its parent. Left and Top place the near edges, Right and Bottom the far
+    /// edges, all measured from the parent's top-left corner; Width and Height give sizes. Any of them
+    /// may be null. An axis with nothing set fills the parent; a vertical axis with only a height
+    /// flows the node below the siblings flowed before it.
     /// </summary>
     public class LayoutRectangle
     {
         public enum Preset
         {
             FillParent,
+            StretchAll = FillParent,
+            Full = FillParent,
             TOP_LEFT,
+            CanvasZero = TOP_LEFT,
         }
 
         public LayoutRectangle()
@@ -22,9 +27,25 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
             Top = new LayoutValue(0);
             if (preset == Preset.FillParent)
             {
-                Right = new LayoutValue(0);
-                Bottom = new LayoutValue(0);
+                Right = new LayoutValue(1, LayoutValue.UnitType.Ratio);
+                Bottom = new LayoutValue(1, LayoutValue.UnitType.Ratio);
             }
+        }
+
+        public LayoutRectangle(LayoutValue top, LayoutValue right, LayoutValue bottom, LayoutValue left)
+        {
+            Top = top;
+            Right = right;
+            Bottom = bottom;
+            Left = left;
+        }
+
+        public LayoutRectangle(float left, float top, float width, float height)
+        {
+            Left = new LayoutValue(left);
+            Top = new LayoutValue(top);
+            Width = new LayoutValue(width);
+            Height = new LayoutValue(height);
         }
 
         public LayoutValue Left { get; set; }
@@ -52,33 +73,33 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
         }
 
         /// <summary>
-        /// Resolves one axis: near edge, far edge and size within a parent extent.
+        /// Resolves one axis within a parent extent; flows is set when only a size is given.
         /// </summary>
-        internal static void Resolve(LayoutValue near, LayoutValue far, LayoutValue size, double extent, double emSize, out double start, out double length)
+        internal static void Resolve(LayoutValue near, LayoutValue far, LayoutValue size, double extent, double emSize, out double start, out double length, out bool flows)
         {
-            double n = near != null ? near.GetValue(LayoutValue.UnitType.Pixels, emSize, extent) : 0;
-            double f = far != null ? far.GetValue(LayoutValue.UnitType.Pixels, emSize, extent) : 0;
-            if (size != null)
+            double n = Pixels(near, emSize, extent), f = Pixels(far, emSize, extent), s = Pixels(size, emSize, extent);
+            flows = false;
+            if (near != null)
             {
-                length = size.GetValue(LayoutValue.UnitType.Pixels, emSize, extent);
-                if (near == null && far != null)
-                {
-                    start = extent - f - length;
-                }
-                else if (near == null)
-                {
-                    start = (extent - length) / 2;
-                }
-                else
-                {
-                    start = n;
-                }
+                start = n;
+                length = far != null ? f - n : size != null ? s : extent - n;
+            }
+            else if (far != null)
+            {
+                length = size != null ? s : f;
+                start = f - length;
             }
             else
             {
-                start = n;
-                length = extent - n - f;
+                start = 0;
+                length = size != null ? s : extent;
+                flows = size != null;
             }
+        }
+
+        internal static double Pixels(LayoutValue value, double emSize, double reference)
+        {
+            return value != null ? value.GetValue(LayoutValue.UnitType.Pixels, emSize, reference) : 0;
         }
 
         private static LayoutValue Copy(LayoutValue value)

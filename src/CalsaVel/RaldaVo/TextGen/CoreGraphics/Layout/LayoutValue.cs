@@ -8,7 +8,9 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
     public class LayoutValue
     {
         /// <summary>
-        /// Callers spell the units several ways; each spelling is an alias of one value.
+        /// Callers spell the units several ways; each spelling is an alias of one value. Relative
+        /// lengths are fractions of the parent's extent (1 is all of it); the em, point and world
+        /// units are all the stylesheet's em.
         /// </summary>
         public enum UnitType
         {
@@ -19,11 +21,13 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
             Ems = Em,
             EMS = Em,
             EmLengths = Em,
-            Percent = 2,
-            PERCENT = Percent,
-            Ratio = 3,
+            Point = Em,
+            World = Em,
+            Ratio = 2,
             RATIO = Ratio,
             Fraction = Ratio,
+            Percent = Ratio,
+            PERCENT = Ratio,
         }
 
         public LayoutValue()
@@ -66,8 +70,6 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
             {
                 case UnitType.Em:
                     return emSize == 0 ? 0 : pixels / emSize;
-                case UnitType.Percent:
-                    return reference == 0 ? 0 : pixels * 100 / reference;
                 case UnitType.Ratio:
                     return reference == 0 ? 0 : pixels / reference;
                 default:
@@ -86,8 +88,6 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
             {
                 case UnitType.Em:
                     return value * emSize;
-                case UnitType.Percent:
-                    return value * reference / 100;
                 case UnitType.Ratio:
                     return value * reference;
                 default:

@@ -13,6 +13,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         private LayoutBox box = new LayoutBox();
         private PointF worldOrigin;
         private double opacity = 1;
+        private bool sized;
 
         public event Node.DrawHandler PreDraw;
         public event Node.DrawHandler Draw;
@@ -73,39 +74,51 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         {
             if (replace)
             {
-                foreach (Node child in Children.ToArray())
-                {
-                    Remove(child);
-                }
+                RemoveAll();
             }
             svg.ImportInto(this);
         }
 
         /// <summary>
-        /// Places this node in the parent's world rectangle, then its children in its own.
-        /// Inlined children flow one below the other; flowTop is where the next one goes.
+        /// Places this node in the parent's world rectangle, then its children in its own. Margins lie
+        /// outside the node. A node with only a height goes below the ones flowed before it (flowTop);
+        /// an inlined node goes right of its previous sibling (lastRight).
         /// </summary>
-        public void PerformLayout(RectangleF parent, double emSize, ref float flowTop)
+        public virtual void PerformLayout(RectangleF parent, double emSize, ref float flowTop, ref float lastRight)
         {
+            EmSize = emSize;
             LayoutRectangle cr = box.ContentRectangle;
             double x, y, w, h;
-            LayoutRectangle.Resolve(cr.Left, cr.Right, cr.Width, parent.Width, emSize, out x, out w);
-            LayoutRectangle.Resolve(cr.Top, cr.Bottom, cr.Height, parent.Height, emSize, out y, out h);
-            if (box.Inlined)
+            bool hflows, vflows;
+            LayoutRectangle.Resolve(cr.Left, cr.Right, cr.Width, parent.Width, emSize, out x, out w, out hflows);
+            LayoutRectangle.Resolve(cr.Top, cr.Bottom, cr.Height, parent.Height, emSize, out y, out h, out vflows);
+            LayoutFrame m = box.Margin;
+            double mt = 0, mr = 0, mb = 0, ml = 0;
+            if (m != null)
             {
-                y += flowTop - parent.Top;
-                flowTop = (float)(parent.Top + y + h);
+                mt = LayoutRectangle.Pixels(m.Top, emSize, parent.Height);
+                mr = LayoutRectangle.Pixels(m.Right, emSize, parent.Width);
+                mb = LayoutRectangle.Pixels(m.Bottom, emSize, parent.Height);
+                ml = LayoutRectangle.Pixels(m.Left, emSize, parent.Width);
             }
-            if (box.Margin != null)
+            if (cr.Width == null)
             {
-                double l = Pixels(box.Margin.Left, emSize, parent.Width), t = Pixels(box.Margin.Top, emSize, parent.Height);
-                x += l;
-                y += t;
-                w -= l + Pixels(box.Margin.Right, emSize, parent.Width);
-                h -= t + Pixels(box.Margin.Bottom, emSize, parent.Height);
+                w -= ml + mr;
             }
+            if (cr.Height == null)
+            {
+                h -= mt + mb;
+            }
+            x = (box.Inlined ? lastRight - parent.Left : x) + ml;
+            y = (vflows && !box.Inlined ? flowTop - parent.Top : y) + mt;
             w = Limit(w, box.Min != null ? box.Min.Width : null, box.Max != null ? box.Max.Width : null, emSize, parent.Width);
             h = Limit(h, box.Min != null ? box.Min.Height : null, box.Max != null ? box.Max.Height : null, emSize, parent.Height);
+            if (vflows && !box.Inlined)
+            {
+                flowTop = (float)(parent.Top + y + h + mb);
+            }
+            lastRight = (float)(parent.Left + x + w + mr);
+            sized = cr.Height != null && (cr.Top == null || cr.Bottom == null);
             worldOrigin = new PointF((float)(parent.Left + x), (float)(parent.Top + y));
             RectangleF = new RectangleF(0, 0, (float)Math.Max(0, w), (float)Math.Max(0, h));
             LayoutChildren(this, WorldRectangle, emSize);
@@ -113,13 +126,13 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
 
         private static void LayoutChildren(Node node, RectangleF rect, double emSize)
         {
-            float flow = rect.Top;
+            float flow = rect.Top, right = rect.Left;
             foreach (Node child in node.Children.ToArray())
             {
                 CanvasNode canvas = child as CanvasNode;
                 if (canvas != null)
                 {
-                    canvas.PerformLayout(rect, emSize, ref flow);
+                    canvas.PerformLayout(rect, emSize, ref flow, ref right);
                 }
                 else
                 {
@@ -128,20 +141,90 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             }
         }
 
-        private static double Pixels(LayoutValue value, double emSize, double reference)
+        /// <summary>
+        /// The lowest bottom edge, in world space, of the nodes below this one whose height does not
+        /// come from their parent; the top of this node when there is none.
+        /// </summary>
+        public float ContentBottom()
         {
-            return value != null ? value.GetValue(LayoutValue.UnitType.Pixels, emSize, reference) : 0;
+            float bottom = WorldOrigin.Y;
+            foreach (Node node in Children)
+            {
+                CanvasNode canvas = node as CanvasNode;
+                if (canvas != null && canvas.Visible)
+                {
+                    float own = canvas.sized ? canvas.WorldRectangle.Bottom : canvas.WorldOrigin.Y;
+                    if (canvas.box.Margin != null && canvas.sized)
+                    {
+                        own += (float)LayoutRectangle.Pixels(canvas.box.Margin.Bottom, canvas.EmSize, 0);
+                    }
+                    bottom = Math.Max(bottom, Math.Max(own, canvas.ContentBottom()));
+                }
+            }
+            return bottom;
+        }
+
+        /// <summary>
+        /// Lays this node out again in its parent's current rectangle, or at the origin for a root.
+        /// </summary>
+        public void ApplyLayoutChange()
+        {
+            CanvasNode parent = Parent as CanvasNode;
+            RectangleF rect = parent != null ? parent.WorldRectangle : new RectangleF(0, 0, RectangleF.Width, RectangleF.Height);
+            float flow = rect.Top, right = rect.Left;
+            PerformLayout(rect, EmSize, ref flow, ref right);
+            Invalidate();
+        }
+
+        /// <summary>
+        /// Pixels in one em for the node's layout; the host sets it on the nodes it lays out.
+        /// </summary>
+        internal double EmSize { get; private set; }
+
+        public void RemoveAll()
+        {
+            foreach (Node child in Children.ToArray())
+            {
+                Remove(child);
+            }
+        }
+
+        /// <summary>
+        /// Removes the children whose ids start with prefix.
+        /// </summary>
+        public void RemoveChildSequence(string prefix)
+        {
+            foreach (Node child in Children.ToArray())
+            {
+                if (child.Id.StartsWith(prefix))
+                {
+                    Remove(child);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Redraws the node, at once when immediate is set.
+        /// </summary>
+        public void Update(bool immediate)
+        {
+            Invalidate();
+            System.Windows.Forms.Control control = Host as System.Windows.Forms.Control;
+            if (immediate && control != null)
+            {
+                control.Update();
+            }
         }
 
         private static double Limit(double length, LayoutValue min, LayoutValue max, double emSize, double reference)
         {
             if (max != null)
             {
-                length = Math.Min(length, Pixels(max, emSize, reference));
+                length = Math.Min(length, LayoutRectangle.Pixels(max, emSize, reference));
             }
             if (min != null)
             {
-                length = Math.Max(length, Pixels(min, emSize, reference));
+                length = Math.Max(length, LayoutRectangle.Pixels(min, emSize, reference));
             }
             return length;
         }
@@ -152,6 +235,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             {
                 return;
             }
+            PointF saved = gs.MoveOrigin(worldOrigin);
             if (PreDraw != null)
             {
                 PreDraw(gs);
@@ -162,14 +246,17 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                 Draw(gs);
             }
             base.Render(gs);
+            gs.MoveOrigin(worldOrigin);
             if (PostDraw != null)
             {
                 PostDraw(gs);
             }
+            gs.MoveOrigin(saved);
         }
 
         /// <summary>
-        /// Draws the node's own shape, before its children; a plain canvas node draws nothing.
+        /// Draws the node's own shape in its local space, before its children; a plain canvas node
+        /// draws nothing.
         /// </summary>
         public virtual void OnDraw(GraphicsState gs)
         {

@@ -35,8 +35,6 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                     matrix.Scale(rect.Width / ViewBox.Width, rect.Height / ViewBox.Height, MatrixOrder.Append);
                     matrix.Translate(-ViewBox.Left * rect.Width / ViewBox.Width, -ViewBox.Top * rect.Height / ViewBox.Height, MatrixOrder.Append);
                 }
-                PointF origin = WorldOrigin;
-                matrix.Translate(origin.X, origin.Y, MatrixOrder.Append);
                 path.Transform(matrix);
                 using (Brush brush = Style.CreateFillBrush(this))
                 {

@@ -36,7 +36,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             {
                 return;
             }
-            using (GraphicsPath path = GetPath(true))
+            using (GraphicsPath path = GetPath(false))
             {
                 using (Brush brush = Style.CreateFillBrush(this))
                 {

@@ -231,21 +231,24 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         }
 
         /// <summary>
-        /// "12" or "12px" is in pixels, "1.5em" in ems, "50%" in percent and "0.5r" a ratio of the parent.
+        /// "12" or "12px" is in pixels, "1.5em" in ems and "0.5r" a fraction of the parent; an offset
+        /// may follow, as in "1r-3" or "1r-1.5em".
         /// </summary>
         private static LayoutValue ParseValue(string value)
         {
+            int split = Math.Max(value.LastIndexOf('-'), value.LastIndexOf('+'));
+            if (split > 0)
+            {
+                LayoutValue main = ParseValue(value.Substring(0, split));
+                LayoutValue offset = ParseValue(value.Substring(split));
+                return new LayoutValue(main.Value, main.Type, offset.Value, offset.Type);
+            }
             LayoutValue.UnitType type = LayoutValue.UnitType.Pixels;
             string number = value.Trim();
             if (number.EndsWith("em"))
             {
                 type = LayoutValue.UnitType.Em;
                 number = number.Substring(0, number.Length - 2);
-            }
-            else if (number.EndsWith("%"))
-            {
-                type = LayoutValue.UnitType.Percent;
-                number = number.Substring(0, number.Length - 1);
             }
             else if (number.EndsWith("r"))
             {

@@ -29,6 +29,21 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
 
         public Font Font { get; set; }
 
+        /// <summary>
+        /// Sets the font from "Family, 10px" (or "Family, 10" in points).
+        /// </summary>
+        public string FontDescriptor
+        {
+            set
+            {
+                string[] parts = value.Split(',');
+                string size = parts[1].Trim();
+                GraphicsUnit unit = size.EndsWith("px") ? GraphicsUnit.Pixel : GraphicsUnit.Point;
+                Font = new Font(parts[0].Trim(), float.Parse(size.Replace("px", string.Empty), System.Globalization.CultureInfo.InvariantCulture), Font.Style, unit);
+                Invalidate();
+            }
+        }
+
         public StringAlignment HorizontalAlignment { get; set; }
 
         public StringAlignment VerticalAlignment { get; set; }
@@ -51,7 +66,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             using (Brush brush = Style.CreateFillBrush(this))
             using (StringFormat format = GetFormat())
             {
-                gs.Graphics.DrawString(text, Font, brush, WorldRectangle, format);
+                gs.Graphics.DrawString(text, Font, brush, RectangleF, format);
             }
         }
     }

@@ -1,0 +1,10 @@
+namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Drawing2D
+{
+    public enum ColorChannel
+    {
+        ALPHA,
+        RED,
+        GREEN,
+        BLUE,
+    }
+}
