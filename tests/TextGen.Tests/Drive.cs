@@ -17,6 +17,29 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
     {
         public readonly WidgetHostForm Form;
 
+        /// <summary>
+        /// Drives another host, such as a popup's; disposing it leaves that host alone.
+        /// </summary>
+        public sealed class Other
+        {
+            private readonly WidgetHost host;
+
+            public Other(WidgetHost host)
+            {
+                this.host = host;
+            }
+
+            public void Click(CanvasNode node, float x, float y)
+            {
+                Point p = Point.Round(node.Convert(new PointF(x, y), 1u, null));
+                MouseEventArgs args = new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0);
+                Call(host, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, 0));
+                Call(host, "OnMouseDown", args);
+                Call(host, "OnMouseUp", args);
+                Application.DoEvents();
+            }
+        }
+
         public Drive()
         {
             Form = new WidgetHostForm(new StyleSheet());
@@ -54,6 +77,36 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Call(Host, "OnMouseDown", args);
             Call(Host, "OnMouseUp", args);
             Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Presses at a point of the node, moves by (dx, dy) in steps and releases; Escape before the
+        /// release cancels the drag.
+        /// </summary>
+        public void Drag(CanvasNode node, float x, float y, int dx, int dy, bool cancel = false)
+        {
+            Host.LayoutWidgets();
+            Point p = Point.Round(node.Convert(new PointF(x, y), 1u, null));
+            Call(Host, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, 0));
+            Call(Host, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
+            for (int i = 1; i <= 4; i++)
+            {
+                Call(Host, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, p.X + dx * i / 4, p.Y + dy * i / 4, 0));
+            }
+            if (cancel)
+            {
+                Key(Keys.Escape);
+            }
+            Call(Host, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, p.X + dx, p.Y + dy, 0));
+            Application.DoEvents();
+        }
+
+        public void Wheel(CanvasNode node, float x, float y, int delta)
+        {
+            Host.LayoutWidgets();
+            Point p = Point.Round(node.Convert(new PointF(x, y), 1u, null));
+            Call(Host, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, 0));
+            Call(Host, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, delta));
         }
 
         public void Key(Keys key)

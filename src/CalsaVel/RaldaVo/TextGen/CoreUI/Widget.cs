@@ -290,6 +290,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         /// </summary>
         public void Resize(float width, float height)
         {
+            if (EmSize == 0 && StyleSheet != null)
+            {
+                EmSize = StyleSheet.EmSize;
+            }
             LayoutRectangle cr = Box.ContentRectangle;
             cr.Width = new LayoutValue(width);
             cr.Right = null;

@@ -27,6 +27,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         private Widget focus;
         private Widget modal;
         private Widget hover;
+        private Node hoverNode;
         private Widget pressed;
         private Node pressedHit;
         private Point pressPoint;
@@ -285,20 +286,33 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 }
                 return;
             }
+            UpdateHover(e.Location);
+        }
+
+        /// <summary>
+        /// Tells the widgets that the pointer left one node and entered another, also when both are
+        /// parts of one widget.
+        /// </summary>
+        private void UpdateHover(Point location)
+        {
             Node hit;
-            Widget widget = HitAt(e.Location, out hit);
-            if (widget != hover)
+            Widget widget = HitAt(location, out hit);
+            if (widget != hover || hit != hoverNode)
             {
                 if (hover != null)
                 {
                     hover.RaiseMouseLeave();
                 }
+                if (widget != hover)
+                {
+                    toolTip.SetToolTip(this, widget != null ? widget.TooltipText : null);
+                }
                 hover = widget;
+                hoverNode = hit;
                 if (widget != null)
                 {
                     widget.RaiseMouseEnter(hit);
                 }
-                toolTip.SetToolTip(this, widget != null ? widget.TooltipText : null);
             }
         }
 
@@ -323,6 +337,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             {
                 hover.RaiseMouseLeave();
                 hover = null;
+                hoverNode = null;
             }
         }
 
@@ -331,6 +346,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             base.OnMouseDown(e);
             Popup.MouseEvent(PointToScreen(e.Location), true);
             base.Focus();
+            UpdateHover(e.Location);
             Node hit;
             Widget widget = HitAt(e.Location, out hit);
             if (widget == null || pressed != null)

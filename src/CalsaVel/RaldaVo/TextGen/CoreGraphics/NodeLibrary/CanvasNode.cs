@@ -179,7 +179,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         /// <summary>
         /// Pixels in one em for the node's layout; the host sets it on the nodes it lays out.
         /// </summary>
-        internal double EmSize { get; private set; }
+        internal double EmSize { get; set; }
 
         public void RemoveAll()
         {

@@ -11,7 +11,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
 {
     /// <summary>
     /// The root of a skin: a node tree read from one of the embedded skin files (Skins/*.xml).
-    /// Elements: skin and node (containers), rect, text, path. An attribute written "name.tag" (or
+    /// Elements: skin and node (containers), rect, text, path, image. An attribute written "name.tag" (or
     /// "name.tag1.tag2") applies only while all those activation tags are on, over the plain value.
     /// </summary>
     public class Skin : CanvasNode
@@ -25,6 +25,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         }
 
         private readonly List<TaggedAttribute> tagged = new List<TaggedAttribute>();
+        private readonly Dictionary<KeyValuePair<CanvasNode, string>, string> applied = new Dictionary<KeyValuePair<CanvasNode, string>, string>();
         private readonly Dictionary<CanvasNode, Dictionary<string, string>> plain = new Dictionary<CanvasNode, Dictionary<string, string>>();
 
         internal static Stream OpenResource(string file)
@@ -83,6 +84,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                         plain[node] = new Dictionary<string, string>();
                     }
                     plain[node][attribute.Name] = attribute.Value;
+                    applied[new KeyValuePair<CanvasNode, string>(node, attribute.Name)] = attribute.Value;
                     Apply(node, attribute.Name, attribute.Value);
                 }
             }
@@ -110,29 +112,46 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                     return new TextNode();
                 case "path":
                     return new PathNode();
+                case "image":
+                    return new ImageNode();
             }
             throw new InvalidDataException("Unknown skin element " + name);
         }
 
         /// <summary>
-        /// Applies each tagged attribute whose tags are all active, over the plain values.
+        /// Gives each attribute that has tagged values the last of them whose tags are all active, or
+        /// else its plain value. Only a value that differs from the one the tags gave before is
+        /// applied, so what code sets on a node stays until the tags change that attribute.
         /// </summary>
         public void ApplyTags(ICollection<string> active)
         {
+            Dictionary<KeyValuePair<CanvasNode, string>, string> wanted = new Dictionary<KeyValuePair<CanvasNode, string>, string>();
             foreach (TaggedAttribute t in tagged)
             {
-                Dictionary<string, string> values;
-                string value;
-                if (plain.TryGetValue(t.Node, out values) && values.TryGetValue(t.Name, out value))
+                KeyValuePair<CanvasNode, string> key = new KeyValuePair<CanvasNode, string>(t.Node, t.Name);
+                if (!wanted.ContainsKey(key))
                 {
-                    Apply(t.Node, t.Name, value);
+                    Dictionary<string, string> values;
+                    string value = null;
+                    if (plain.TryGetValue(t.Node, out values))
+                    {
+                        values.TryGetValue(t.Name, out value);
+                    }
+                    wanted[key] = value;
                 }
-            }
-            foreach (TaggedAttribute t in tagged)
-            {
                 if (Array.TrueForAll(t.Tags, active.Contains))
                 {
-                    Apply(t.Node, t.Name, t.Value);
+                    wanted[key] = t.Value;
+                }
+            }
+            foreach (KeyValuePair<KeyValuePair<CanvasNode, string>, string> w in wanted)
+            {
+                string last;
+                applied.TryGetValue(w.Key, out last);
+                if (w.Value != null && w.Value != last)
+                {
+                    Apply(w.Key.Key, w.Key.Value, w.Value);
+                    applied[w.Key] = w.Value;
                 }
             }
             Invalidate();
