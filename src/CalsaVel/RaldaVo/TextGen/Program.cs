@@ -1,7 +1,9 @@
 using System;
 using System.Windows.Forms;
 
+using CalsaVel.RaldaVo.TextGen.CoreGraphics.FilterLibrary;
 using CalsaVel.RaldaVo.TextGen.CoreUI;
+using CalsaVel.RaldaVo.TextGen.WidgetLibrary;
 
 namespace CalsaVel.RaldaVo.TextGen
 {
@@ -15,6 +17,10 @@ namespace CalsaVel.RaldaVo.TextGen
             WidgetHostForm form = new WidgetHostForm(styleSheet);
             form.Text = "TextGen";
             form.ClientSize = new System.Drawing.Size(1024, 700);
+            TitlerEditor editor = new TitlerEditor(styleSheet, null);
+            editor.Box.ContentRectangle = new CoreGraphics.Layout.LayoutRectangle(CoreGraphics.Layout.LayoutRectangle.Preset.FillParent);
+            form.Host.RootWidget.Add(editor);
+            editor.DataContext = new Titler();
             Application.Run(form);
         }
     }

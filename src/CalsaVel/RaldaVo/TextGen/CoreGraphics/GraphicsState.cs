@@ -14,6 +14,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
         private readonly Stack<CompositingMode> compositing = new Stack<CompositingMode>();
         private readonly Stack<SmoothingMode> smoothing = new Stack<SmoothingMode>();
         private readonly Stack<Region> clips = new Stack<Region>();
+        private readonly Stack<Matrix> transforms = new Stack<Matrix>();
 
         public GraphicsState(Graphics graphics)
         {
@@ -40,6 +41,51 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
             graphics.TranslateTransform(origin.X - old.X, origin.Y - old.Y);
             Origin = origin;
             return old;
+        }
+
+        /// <summary>
+        /// The graphics' transform, to multiply further matrices into.
+        /// </summary>
+        public class TransformState
+        {
+            private readonly Graphics graphics;
+
+            internal TransformState(Graphics graphics)
+            {
+                this.graphics = graphics;
+            }
+
+            /// <summary>
+            /// Makes later drawing go through matrix first, then through the current transform.
+            /// </summary>
+            public void Multiply(Matrix2D matrix)
+            {
+                using (Matrix m = matrix.CreateStandardMatrix())
+                {
+                    graphics.MultiplyTransform(m, MatrixOrder.Prepend);
+                }
+            }
+        }
+
+        public TransformState Matrix
+        {
+            get { return new TransformState(graphics); }
+        }
+
+        /// <summary>
+        /// Saves the transform, so what is multiplied into it afterwards is undone by
+        /// <see cref="PopMatrix"/>.
+        /// </summary>
+        public void PushMatrix()
+        {
+            transforms.Push(graphics.Transform);
+        }
+
+        public void PopMatrix()
+        {
+            Matrix m = transforms.Pop();
+            graphics.Transform = m;
+            m.Dispose();
         }
 
         public void PushCompositingMode(CompositingMode mode)

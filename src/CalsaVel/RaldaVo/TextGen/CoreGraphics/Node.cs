@@ -17,6 +17,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
         Box = 2,
         World = 8,
         Inverse = 16,
+        SimulCast = Local | Box | World | Inverse,
     }
 
     /// <summary>
@@ -43,8 +44,61 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
             public const uint Local = (uint)(CoordinateSpace.Local | CoordinateSpace.Inverse);
         }
 
+        /// <summary>
+        /// Content maps a point of this node into the other node's space; Client maps a point of
+        /// the other's space (the host's client area when there is no other) into this node's.
+        /// </summary>
+        public static class LocalDimension
+        {
+            public const uint Content = (uint)CoordinateSpace.Local;
+            public const uint Client = (uint)(CoordinateSpace.Local | CoordinateSpace.Inverse);
+        }
+
+        /// <summary>
+        /// FromLocalToBoxTransPadding maps a point of this node into the other's space;
+        /// FromLocalToBubbleWorld maps a point of the other's space into this node's.
+        /// </summary>
+        public static class ConversionMode
+        {
+            public const uint FromLocalToBoxTransPadding = (uint)CoordinateSpace.Local;
+            public const uint FromLocalToBubbleWorld = (uint)(CoordinateSpace.Local | CoordinateSpace.Inverse);
+        }
+
+        public static class ConvertMode
+        {
+            public const uint Ancestor = (uint)CoordinateSpace.Local;
+        }
+
+        public static class MapFlags
+        {
+            public const uint Parent = (uint)CoordinateSpace.Local;
+        }
+
+        /// <summary>
+        /// Client maps a point of the other node's space into this node's.
+        /// </summary>
+        public static class RectSpace
+        {
+            public const uint Client = (uint)(CoordinateSpace.Local | CoordinateSpace.Inverse);
+        }
+
+        /// <summary>
+        /// This maps a point of this node into the other's space; adding Content turns it round.
+        /// </summary>
+        public static class CoordSpace
+        {
+            public const uint This = (uint)CoordinateSpace.Local;
+            public const uint Content = (uint)CoordinateSpace.Inverse;
+        }
+
+        public static class Space
+        {
+            public const uint Local = (uint)CoordinateSpace.Local;
+        }
+
         public delegate void DrawHandler(GraphicsState gs);
         public delegate void HostChangedHandler();
+        public delegate bool NodeHandler(Node node, params object[] args);
 
         public event HostChangedHandler HostChanged;
 
@@ -102,6 +156,80 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
         public virtual PointF WorldOrigin
         {
             get { return parent != null ? parent.WorldOrigin : PointF.Empty; }
+        }
+
+        /// <summary>
+        /// How many ancestors the node has.
+        /// </summary>
+        public int Depth
+        {
+            get { return parent != null ? parent.Depth + 1 : 0; }
+        }
+
+        /// <summary>
+        /// The name a viewer of the tree shows: the id, or the type's name when there is none.
+        /// </summary>
+        public virtual string DisplayName
+        {
+            get { return id.Length > 0 ? id : GetType().Name; }
+        }
+
+        /// <summary>
+        /// The object an editor of this node edits: the node itself.
+        /// </summary>
+        public virtual object PrimaryObject
+        {
+            get { return this; }
+        }
+
+        /// <summary>
+        /// The node's bounds in its own local space.
+        /// </summary>
+        public virtual RectangleF BoundingBox
+        {
+            get { return RectangleF.Empty; }
+        }
+
+        /// <summary>
+        /// Visits the node and its descendants, each before its children (after them when
+        /// childrenFirst is set), skipping hidden subtrees when visibleOnly is set, until the handler
+        /// returns false. Returns false when the walk was stopped.
+        /// </summary>
+        public bool Traverse(NodeHandler handler, bool childrenFirst, bool visibleOnly, params object[] args)
+        {
+            if (visibleOnly && !visible)
+            {
+                return true;
+            }
+            if (!childrenFirst && !handler(this, args))
+            {
+                return false;
+            }
+            foreach (Node child in children.ToArray())
+            {
+                if (!child.Traverse(handler, childrenFirst, visibleOnly, args))
+                {
+                    return false;
+                }
+            }
+            return !childrenFirst || handler(this, args);
+        }
+
+        /// <summary>
+        /// Drawing order among siblings; <see cref="Resort"/> applies it.
+        /// </summary>
+        public int ZOrder { get; set; }
+
+        /// <summary>
+        /// Orders the children by ZOrder, keeping the order of equal ones.
+        /// </summary>
+        public void Resort()
+        {
+            List<Node> sorted = new List<Node>(children);
+            sorted.Sort((a, b) => a.ZOrder != b.ZOrder ? a.ZOrder.CompareTo(b.ZOrder) : children.IndexOf(a).CompareTo(children.IndexOf(b)));
+            children.Clear();
+            children.AddRange(sorted);
+            Invalidate();
         }
 
         public void Add(Node node)
@@ -199,6 +327,14 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
             return null;
         }
 
+        /// <summary>
+        /// The node itself when it is of the type, or else its nearest ancestor that is.
+        /// </summary>
+        public Node GetContainerOfType(Type type)
+        {
+            return type.IsInstanceOfType(this) ? this : GetParentOfType(type);
+        }
+
         public bool IsDescendantOf(Node ancestor)
         {
             for (Node node = parent; node != null; node = node.parent)
@@ -223,10 +359,26 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
             return null;
         }
 
+        /// <summary>
+        /// Redraws the part of the host under a rectangle of this node's local space.
+        /// </summary>
+        public void Invalidate(RectangleF rect)
+        {
+            Control control = Host as Control;
+            CoreUI.WidgetHost host = control as CoreUI.WidgetHost;
+            if (control != null && (host == null || host.InvalidationsEnabled))
+            {
+                rect.Offset(WorldOrigin);
+                rect.Inflate(1, 1);
+                control.Invalidate(Rectangle.Round(rect));
+            }
+        }
+
         public void Invalidate()
         {
             Control control = Host as Control;
-            if (control != null)
+            CoreUI.WidgetHost host = control as CoreUI.WidgetHost;
+            if (control != null && (host == null || host.InvalidationsEnabled))
             {
                 control.Invalidate();
             }

@@ -32,6 +32,20 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         public delegate void ReadProtectionChangeHandler(bool readprotect);
         public delegate void LeaveModalHandler(Widget widget);
         public delegate bool HittestHandler(float x, float y);
+        public delegate void BeginDragHandlerEx(Node hit, bool rightDrag);
+        public delegate void ClickHandlerEx(Node hit, MouseState ms);
+        public delegate void MouseMoveHandler(Node hit, float x, float y);
+        public delegate void ContainedKeyHandler(Widget focus, KeyEventArgs e);
+        public delegate void DragDropQueryHandler(IDataObject data, PointF ptf, ref bool accept);
+        public delegate void DragDropHandler(IDataObject data, PointF ptf);
+        public delegate void DragDropLeaveHandler();
+        public delegate void MouseDownHook(Widget widget, Node hit, bool right);
+        public delegate void MouseUpHook();
+        public delegate void ImeCompositionStartHandler();
+        public delegate void ImeCompositionChangeHandler(string composition, byte[] attributes, int cursor);
+        public delegate void ImeCompositionEndHandler(string result);
+        public delegate void ImeCandidateWindowHandler(out PointF ptf);
+        public delegate void CloseHandler();
         public delegate void PlacementChangeHandler(Rectangle rect);
 
         public event MouseEnterHandler MouseEnter;
@@ -57,6 +71,42 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         /// </summary>
         public event HittestHandler Hittest;
         public event PlacementChangeHandler PlacementChanged;
+        public event BeginDragHandlerEx BeginDragEx;
+        public event ClickHandlerEx ClickEx;
+
+        /// <summary>
+        /// The pointer moved over the widget, at a point of its local space.
+        /// </summary>
+        public event MouseMoveHandler MouseMove;
+
+        /// <summary>
+        /// A widget inside this one had a key pressed that it did not handle.
+        /// </summary>
+        public event ContainedKeyHandler KeyDownContained;
+
+        /// <summary>
+        /// Asked whether the widget takes the dragged data at a point; the others follow for a
+        /// widget that said yes.
+        /// </summary>
+        public event DragDropQueryHandler DragDropQuery;
+        public event DragDropHandler DragDropEnter;
+        public event DragDropHandler DragDropOver;
+        public event DragDropHandler DragDropDrop;
+        public event DragDropLeaveHandler DragDropLeave;
+
+        /// <summary>
+        /// Any mouse press or release in any host.
+        /// </summary>
+        public static event MouseDownHook GlobalMouseDownHook;
+        public static event MouseUpHook GlobalMouseUpHook;
+
+        /// <summary>
+        /// Input-method compositions; under X11 no input method sends them.
+        /// </summary>
+        public event ImeCompositionStartHandler ImeCompositionStart;
+        public event ImeCompositionChangeHandler ImeCompositionChange;
+        public event ImeCompositionEndHandler ImeCompositionEnd;
+        public event ImeCandidateWindowHandler ImeGetCandidateWindowPosition;
 
         /// <summary>
         /// Pointer position in the receiving widget's local space, with the buttons held.
@@ -309,6 +359,137 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         }
 
         /// <summary>
+        /// Places the widget at a point of its parent, keeping its size.
+        /// </summary>
+        public void Pin(float x, float y)
+        {
+            LayoutRectangle cr = Box.ContentRectangle;
+            SizeF size = Dimensions;
+            cr.Left = new LayoutValue(x);
+            cr.Top = new LayoutValue(y);
+            cr.Right = null;
+            cr.Bottom = null;
+            cr.Width = new LayoutValue(size.Width);
+            cr.Height = new LayoutValue(size.Height);
+            ApplyLayoutChange();
+        }
+
+        /// <summary>
+        /// Where <see cref="Pin"/> put the widget.
+        /// </summary>
+        public PointF PinnedPosition
+        {
+            get
+            {
+                LayoutRectangle cr = Box.ContentRectangle;
+                return new PointF(cr.Left != null ? (float)cr.Left.Value : 0, cr.Top != null ? (float)cr.Top.Value : 0);
+            }
+        }
+
+        /// <summary>
+        /// Gives the widget a width and the height of what it holds.
+        /// </summary>
+        public void Autosize(float width)
+        {
+            Resize(width, float.PositiveInfinity);
+        }
+
+        /// <summary>
+        /// Lays the widget out at a size; at once when immediate is set, else at the next paint.
+        /// </summary>
+        public void GenerateLayout(float width, float height, bool immediate)
+        {
+            if (immediate)
+            {
+                Resize(width, height);
+            }
+            else
+            {
+                Box.ContentRectangle.Width = new LayoutValue(width);
+                Box.ContentRectangle.Height = new LayoutValue(height);
+                InvalidateLayout();
+            }
+        }
+
+        /// <summary>
+        /// Has the host lay its widgets out again before the next paint.
+        /// </summary>
+        public void InvalidateLayout()
+        {
+            Invalidate();
+        }
+
+        /// <summary>
+        /// The widget at the top of the tree this widget is in.
+        /// </summary>
+        public Widget Root
+        {
+            get
+            {
+                Widget root = this;
+                for (Node node = Parent; node != null; node = node.Parent)
+                {
+                    if (node is Widget)
+                    {
+                        root = (Widget)node;
+                    }
+                }
+                return root;
+            }
+        }
+
+        /// <summary>
+        /// Scrolls the nearest auto-scrolling node above node so that node is in view.
+        /// </summary>
+        public void ScrollToShow(Node node)
+        {
+            for (Node n = node.Parent; n != null; n = n.Parent)
+            {
+                CanvasNode canvas = n as CanvasNode;
+                if (canvas != null && canvas.AutoScroll)
+                {
+                    canvas.ScrollContentToShow(node);
+                    return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Scrolls scroller so that node (the top when null) is in view, laying it out first when
+        /// relayout is set.
+        /// </summary>
+        public void ScrollToShow(CanvasNode scroller, Node node, bool relayout)
+        {
+            if (relayout)
+            {
+                scroller.ApplyLayoutChange();
+            }
+            scroller.ScrollContentToShow(node);
+        }
+
+        /// <summary>
+        /// Keeps scroller's content where it is now and stops it scrolling, until AutoScroll is set.
+        /// </summary>
+        public void FreezeAutoScroll(CanvasNode scroller)
+        {
+            scroller.AutoScroll = false;
+            Node bar = scroller.FindChildById("scrollbar", false);
+            if (bar != null)
+            {
+                bar.Visible = false;
+            }
+        }
+
+        /// <summary>
+        /// Whether a drag that starts on subhit goes to the widget above this one, with this widget
+        /// as the hit; false keeps it here.
+        /// </summary>
+        public virtual bool PromoteDrag(Node subhit)
+        {
+            return false;
+        }
+
+        /// <summary>
         /// Handles the wheel over the widget, ptf in local space; false passes it to the widget above.
         /// </summary>
         public virtual bool OnMouseWheel(CanvasNode hit, int delta, PointF ptf)
@@ -351,6 +532,40 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             {
                 skin.ApplyTags(activeTags);
             }
+        }
+
+        /// <summary>
+        /// Switches the tags on or off; parts of the skin that the change shows fade in over seconds.
+        /// </summary>
+        public void ToggleActivationTags(string tags, bool on, double seconds)
+        {
+            List<Node> hidden = new List<Node>();
+            if (skin != null && on && seconds > 0)
+            {
+                skin.Traverse(delegate (Node node, object[] args)
+                {
+                    if (!node.Visible)
+                    {
+                        hidden.Add(node);
+                    }
+                    return true;
+                }, false, false);
+            }
+            ToggleActivationTags(tags, on);
+            WidgetHost host = WidgetHost;
+            foreach (Node node in hidden)
+            {
+                CanvasNode canvas = node as CanvasNode;
+                if (canvas != null && canvas.Visible && host != null)
+                {
+                    host.FadeIn(canvas, seconds);
+                }
+            }
+        }
+
+        public bool IsTagActive(string tag)
+        {
+            return activeTags.Contains(tag);
         }
 
         /// <summary>
@@ -411,7 +626,11 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             {
                 return null;
             }
-            Node subnode = DeepestSkinNode(skin, world) ?? this;
+            Node subnode = DeepestSkinNode(skin, world) ?? (WorldRectangle.Contains(world) ? this : null);
+            if (subnode == null)
+            {
+                return null;
+            }
             if (Subhittest != null)
             {
                 return Subhittest(subnode, dragDropTest);
@@ -421,7 +640,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 
         private static Node DeepestSkinNode(Node node, PointF world)
         {
-            if (node == null || !node.Visible)
+            CanvasNode canvas = node as CanvasNode;
+            if (node == null || !node.Visible || (canvas != null && (!canvas.TagsActive() || (canvas.AutoScroll && !canvas.WorldRectangle.Contains(world)))))
             {
                 return null;
             }
@@ -436,7 +656,6 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                     }
                 }
             }
-            CanvasNode canvas = node as CanvasNode;
             if (canvas != null && canvas.HitTarget && !(canvas is Skin) && canvas.WorldRectangle.Contains(world))
             {
                 return canvas;
@@ -563,6 +782,79 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             if (EndDrag != null)
             {
                 EndDrag(cancel);
+            }
+        }
+
+        internal void RaiseBeginDragEx(Node hit, bool right)
+        {
+            if (BeginDragEx != null)
+            {
+                BeginDragEx(hit, right);
+            }
+        }
+
+        internal void RaiseClickEx(Node hit, MouseState ms)
+        {
+            if (ClickEx != null)
+            {
+                ClickEx(hit, ms);
+            }
+        }
+
+        internal void RaiseMouseMove(Node hit, PointF local)
+        {
+            if (MouseMove != null)
+            {
+                MouseMove(hit, local.X, local.Y);
+            }
+        }
+
+        internal void RaiseKeyDownContained(Widget focus, KeyEventArgs e)
+        {
+            if (KeyDownContained != null)
+            {
+                KeyDownContained(focus, e);
+            }
+        }
+
+        internal static void RaiseGlobalMouse(Widget widget, Node hit, bool right, bool down)
+        {
+            if (down && GlobalMouseDownHook != null)
+            {
+                GlobalMouseDownHook(widget, hit, right);
+            }
+            else if (!down && GlobalMouseUpHook != null)
+            {
+                GlobalMouseUpHook();
+            }
+        }
+
+        /// <summary>
+        /// Asks the widget whether it takes the data at a point of its local space.
+        /// </summary>
+        internal bool QueryDrop(IDataObject data, PointF local)
+        {
+            bool accept = false;
+            if (DragDropQuery != null)
+            {
+                DragDropQuery(data, local, ref accept);
+            }
+            return accept;
+        }
+
+        internal void RaiseDragDrop(int step, IDataObject data, PointF local)
+        {
+            DragDropHandler handler = step == 0 ? DragDropEnter : step == 1 ? DragDropOver : DragDropDrop;
+            if (step == 3)
+            {
+                if (DragDropLeave != null)
+                {
+                    DragDropLeave();
+                }
+            }
+            else if (handler != null)
+            {
+                handler(data, local);
             }
         }
 

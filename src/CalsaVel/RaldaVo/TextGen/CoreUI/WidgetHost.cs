@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Timers;
 using System.Windows.Forms;
 
 using CalsaVel.RaldaVo.TextGen.CoreGraphics;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary;
+using CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary;
+using CalsaVel.RaldaVo.TextGen.CorePrimitives;
 
 namespace CalsaVel.RaldaVo.TextGen.CoreUI
 {
@@ -34,12 +37,37 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         private bool dragging;
         private bool doubleClick;
         private Widget lastClickWidget;
+        private Widget dropTarget;
+        private Editor captureEditor;
+        private CaptureMoveHandler captureMove;
+        private CaptureEventHandler captureEvent;
+        private bool overlayDisabled;
+        private string dragFeedback;
+        private Point dragFeedbackPoint;
+        private readonly System.Timers.Timer animationClock;
+        private readonly DateTime created = DateTime.Now;
+        private readonly List<byte[]> undoSteps = new List<byte[]>();
+        private int undoIndex = -1;
         private Point lastClickPoint;
         private DateTime lastClickTime;
+
+        public delegate void ClosingHandler();
+        public delegate void CaptureMoveHandler(PointF ptf);
+        public delegate bool CaptureEventHandler(MouseEventArgs me, KeyEventArgs ke, PointF ptf);
+
+        /// <summary>
+        /// Raised when the form holding the host is about to close.
+        /// </summary>
+        public event ClosingHandler Closing;
 
         public WidgetHost(StyleSheet styleSheet)
         {
             this.styleSheet = styleSheet;
+            CanvasNode.CreateScrollBar = delegate { return new ScrollBar(); };
+            AllowDrop = true;
+            InvalidationsEnabled = true;
+            AnimationTimeline = new Timeline();
+            animationClock = GetManagedTimer(30, true, false, delegate { AnimationTimeline.UpdateTime(AnimationTime, false); });
             SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.Selectable | ControlStyles.ResizeRedraw, true);
             BackColor = Color.FromArgb(235, 235, 235);
             RootWidget = new Widget();
@@ -48,6 +76,192 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         public StyleSheet StyleSheet
         {
             get { return styleSheet; }
+        }
+
+        /// <summary>
+        /// The timeline of the UI's own animations (fades, blinking, slides), run on the clock of
+        /// <see cref="AnimationTime"/>.
+        /// </summary>
+        public Timeline AnimationTimeline { get; private set; }
+
+        /// <summary>
+        /// Seconds since the host was made.
+        /// </summary>
+        public double AnimationTime
+        {
+            get { return (DateTime.Now - created).TotalSeconds; }
+        }
+
+        /// <summary>
+        /// Fades a node in from transparent over seconds.
+        /// </summary>
+        public void FadeIn(CanvasNode node, double seconds)
+        {
+            node.AddEffect("Opacity", null);
+            node.Effects["Opacity"].Value = 0;
+            Timeline.ValueRow row = (Timeline.ValueRow)AnimationTimeline.AddRow(node, "Effects.[\"Opacity\"].Value", true, false);
+            row.Initialize("fade-in", null, new Block(AnimationTime, seconds, 1, new LinearRamp(1), Block.CombineMode.Join), true, true, node.InvalidationDelegate);
+        }
+
+        /// <summary>
+        /// The pointer's position in the client area.
+        /// </summary>
+        public PointF MouseClientPosition
+        {
+            get { return PointToClient(Cursor.Position); }
+        }
+
+        /// <summary>
+        /// Whether a widget holds the mouse: a button is down on it, or capture mode is on.
+        /// </summary>
+        public bool HasCapture
+        {
+            get { return pressed != null || captureEditor != null; }
+        }
+
+        public bool PerformingDragDrop { get; private set; }
+
+        /// <summary>
+        /// The client point drag deltas are measured from.
+        /// </summary>
+        public Point DragAnchor
+        {
+            get { return pressPoint; }
+        }
+
+        internal bool InvalidationsEnabled { get; private set; }
+
+        /// <summary>
+        /// Stops (or restarts, repainting everything) the redrawing that node changes ask for.
+        /// </summary>
+        public void DisableInvalidations(bool disable)
+        {
+            InvalidationsEnabled = !disable;
+            if (!disable)
+            {
+                Invalidate();
+            }
+        }
+
+        public bool EnableUpdate
+        {
+            set { DisableInvalidations(!value); }
+        }
+
+        /// <summary>
+        /// Hides (or shows again) what the host draws over the widgets: the name of data dragged
+        /// over it.
+        /// </summary>
+        public void DisableOverlay(bool disable)
+        {
+            overlayDisabled = disable;
+            Invalidate();
+        }
+
+        /// <summary>
+        /// Draws the widgets into a graphics, as the host paints them.
+        /// </summary>
+        public void Draw(Graphics graphics)
+        {
+            LayoutWidgets();
+            root.Render(new GraphicsState(graphics));
+        }
+
+        /// <summary>
+        /// Sends every pointer move to move, and every press, release and key to events (in the
+        /// editor's local space) until events returns false.
+        /// </summary>
+        public void EnterCaptureMode(Editor editor, CaptureMoveHandler move, CaptureEventHandler events)
+        {
+            captureEditor = editor;
+            captureMove = move;
+            captureEvent = events;
+            Capture = true;
+        }
+
+        private bool Captured(MouseEventArgs me, KeyEventArgs ke, Point location)
+        {
+            if (captureEditor == null)
+            {
+                return false;
+            }
+            PointF local = captureEditor.Convert(location, (uint)(CoordinateSpace.Local | CoordinateSpace.Inverse), null);
+            if (me != null && me.Button == MouseButtons.None)
+            {
+                captureMove(local);
+            }
+            else if (!captureEvent(me, ke, local))
+            {
+                captureEditor = null;
+                Capture = false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Shows the editor's menu for context at the pointer.
+        /// </summary>
+        public void PopContextMenu(Editor editor, object context)
+        {
+            PopContextMenu(editor, editor.Convert(MouseClientPosition, (uint)(CoordinateSpace.Local | CoordinateSpace.Inverse), null), context);
+        }
+
+        /// <summary>
+        /// Shows the editor's menu for context at a point of the editor's local space; the editor
+        /// hears which item was chosen, or that the menu closed without a choice.
+        /// </summary>
+        public void PopContextMenu(Editor editor, PointF ptf, object context)
+        {
+            ContextMenu menu = editor.CreateContextMenu(context);
+            if (menu == null)
+            {
+                return;
+            }
+            bool chosen = false;
+            foreach (MenuItem item in menu.MenuItems)
+            {
+                item.Click += delegate (object sender, EventArgs args)
+                {
+                    chosen = true;
+                    editor.OnContextMenuSelect((MenuItem)sender, context);
+                };
+            }
+            menu.Collapse += delegate
+            {
+                BeginInvoke(new MethodInvoker(delegate
+                {
+                    if (!chosen)
+                    {
+                        editor.OnContextMenuDismiss(context);
+                    }
+                }));
+            };
+            menu.Show(this, Point.Round(editor.Convert(ptf, (uint)CoordinateSpace.Local, null)));
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            animationClock.Start();
+        }
+
+        protected override void OnParentChanged(EventArgs e)
+        {
+            base.OnParentChanged(e);
+            Form form = FindForm();
+            if (form != null)
+            {
+                form.FormClosing -= Form_FormClosing;
+                form.FormClosing += Form_FormClosing;
+            }
+        }
+
+        private void Form_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            if (Closing != null)
+            {
+                Closing();
+            }
         }
 
         public Widget RootWidget
@@ -112,6 +326,43 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         /// The widget that takes the focus when a popup gives it back.
         /// </summary>
         public Widget DefaultWidget { get; set; }
+
+        /// <summary>
+        /// Adds an undo step holding the edited object as it is now; later steps that were undone
+        /// are dropped.
+        /// </summary>
+        internal void RecordUndoStep(Stream snapshot)
+        {
+            MemoryStream copy = new MemoryStream();
+            long position = snapshot.CanSeek ? snapshot.Position : 0;
+            if (snapshot.CanSeek)
+            {
+                snapshot.Position = 0;
+            }
+            snapshot.CopyTo(copy);
+            if (snapshot.CanSeek)
+            {
+                snapshot.Position = position;
+            }
+            undoSteps.RemoveRange(undoIndex + 1, undoSteps.Count - undoIndex - 1);
+            undoSteps.Add(copy.ToArray());
+            undoIndex = undoSteps.Count - 1;
+        }
+
+        /// <summary>
+        /// The step before (after, for redo) the current one, which becomes current; null when
+        /// there is none.
+        /// </summary>
+        internal byte[] StepUndo(bool redo)
+        {
+            int index = undoIndex + (redo ? 1 : -1);
+            if (index < 0 || index >= undoSteps.Count)
+            {
+                return null;
+            }
+            undoIndex = index;
+            return undoSteps[index];
+        }
 
         public void RestoreFocus()
         {
@@ -180,6 +431,19 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         }
 
         /// <summary>
+        /// The modifier keys held now; reachable through a widget's WidgetHost property.
+        /// </summary>
+        public new Keys ModifierKeys
+        {
+            get { return System.Windows.Forms.Control.ModifierKeys; }
+        }
+
+        public new MouseButtons MouseButtons
+        {
+            get { return System.Windows.Forms.Control.MouseButtons; }
+        }
+
+        /// <summary>
         /// Moves the point drag deltas are measured from by delta, so the next deltas are counted
         /// from where the pointer is now.
         /// </summary>
@@ -207,12 +471,16 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             {
                 focus.DrawFocusRing(gs);
             }
+            if (dragFeedback != null && !overlayDisabled)
+            {
+                e.Graphics.DrawString(dragFeedback, Font, SystemBrushes.ControlText, dragFeedbackPoint.X + 16, dragFeedbackPoint.Y + 16);
+            }
         }
 
         /// <summary>
         /// The topmost widget under the point that takes the hit, with the node it hit.
         /// </summary>
-        private Widget FindHit(Widget widget, PointF point, out Node hit)
+        private Widget FindHit(Widget widget, PointF point, bool dragDropTest, out Node hit)
         {
             hit = null;
             if (!widget.Visible)
@@ -220,34 +488,28 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 return null;
             }
             List<Widget> inner = new List<Widget>();
-            CollectWidgets(widget, inner);
+            CollectWidgets(widget, inner, point);
             for (int i = inner.Count - 1; i >= 0; i--)
             {
-                Widget found = FindHit(inner[i], point, out hit);
+                Widget found = FindHit(inner[i], point, dragDropTest, out hit);
                 if (found != null)
                 {
                     return found;
                 }
             }
-            if (widget.WorldRectangle.Contains(point))
-            {
-                hit = widget.HitTest(point, false);
-                if (hit != null)
-                {
-                    return widget;
-                }
-            }
-            return null;
+            hit = widget.HitTest(point, dragDropTest);
+            return hit != null ? widget : null;
         }
 
         /// <summary>
         /// The widgets in node's visible subtree that are not inside another widget, in drawing order.
         /// </summary>
-        private static void CollectWidgets(Node node, List<Widget> found)
+        private static void CollectWidgets(Node node, List<Widget> found, PointF point)
         {
             foreach (Node child in node.Children)
             {
-                if (!child.Visible)
+                CanvasNode canvas = child as CanvasNode;
+                if (!child.Visible || (canvas != null && (!canvas.TagsActive() || (canvas.AutoScroll && !canvas.WorldRectangle.Contains(point)))))
                 {
                     continue;
                 }
@@ -258,7 +520,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 }
                 else
                 {
-                    CollectWidgets(child, found);
+                    CollectWidgets(child, found, point);
                 }
             }
         }
@@ -266,27 +528,139 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         private Widget HitAt(Point point, out Node hit)
         {
             LayoutWidgets();
-            return FindHit(modal ?? root, point, out hit);
+            return FindHit(modal ?? root, point, false, out hit);
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
         {
             base.OnMouseMove(e);
+            if (Captured(new MouseEventArgs(MouseButtons.None, 0, e.X, e.Y, 0), null, e.Location))
+            {
+                return;
+            }
             if (pressed != null)
             {
                 Size slop = pressed.DragSlop;
                 if (!dragging && (Math.Abs(e.X - pressPoint.X) > slop.Width || Math.Abs(e.Y - pressPoint.Y) > slop.Height))
                 {
-                    dragging = true;
-                    pressed.RaiseBeginDrag(pressedHit);
+                    StartDrag(e);
                 }
-                if (dragging)
+                if (dragging && pressed != null)
                 {
                     pressed.RaiseDrag(new Point(e.X - pressPoint.X, e.Y - pressPoint.Y), pressed.LocalState(e.Location, e.Button));
                 }
                 return;
             }
             UpdateHover(e.Location);
+            if (hover != null)
+            {
+                hover.RaiseMouseMove(hoverNode, hover.LocalState(e.Location, e.Button).Location);
+            }
+        }
+
+        /// <summary>
+        /// Begins a drag: the widget pressed, or the widget above it that it promotes the drag to,
+        /// gets it; from a drag source the bound data is dragged and dropped instead.
+        /// </summary>
+        private void StartDrag(MouseEventArgs e)
+        {
+            dragging = true;
+            Widget target = pressed;
+            Node hit = pressedHit;
+            while (target.PromoteDrag(hit))
+            {
+                Widget above = target.GetParentOfType(typeof(Widget)) as Widget;
+                if (above == null)
+                {
+                    break;
+                }
+                hit = target;
+                target = above;
+            }
+            pressed = target;
+            pressedHit = hit;
+            if (target.DragSource)
+            {
+                object data = target.DataContext != null ? DataBinding.GetProperty(target.DataContext, target.Binding) : null;
+                pressed = null;
+                dragging = false;
+                if (data != null)
+                {
+                    PerformingDragDrop = true;
+                    dragFeedback = data.ToString();
+                    DoDragDrop(new DataObject(data), DragDropEffects.Copy | DragDropEffects.Move);
+                    PerformingDragDrop = false;
+                    dragFeedback = null;
+                    Invalidate();
+                }
+                return;
+            }
+            target.RaiseBeginDrag(hit);
+            target.RaiseBeginDragEx(hit, e.Button == MouseButtons.Right);
+        }
+
+        protected override void OnDragEnter(DragEventArgs e)
+        {
+            base.OnDragEnter(e);
+            OnDragOver(e);
+        }
+
+        protected override void OnDragOver(DragEventArgs e)
+        {
+            base.OnDragOver(e);
+            Point location = PointToClient(new Point(e.X, e.Y));
+            LayoutWidgets();
+            Node hit;
+            Widget target = null;
+            for (Node node = FindHit(modal ?? root, location, true, out hit); node != null && target == null; node = node.Parent)
+            {
+                Widget widget = node as Widget;
+                if (widget != null && widget.QueryDrop(e.Data, widget.LocalState(location, MouseButtons.None).Location))
+                {
+                    target = widget;
+                }
+            }
+            if (target != dropTarget)
+            {
+                if (dropTarget != null)
+                {
+                    dropTarget.RaiseDragDrop(3, e.Data, PointF.Empty);
+                }
+                dropTarget = target;
+                if (target != null)
+                {
+                    target.RaiseDragDrop(0, e.Data, target.LocalState(location, MouseButtons.None).Location);
+                }
+            }
+            if (target != null)
+            {
+                target.RaiseDragDrop(1, e.Data, target.LocalState(location, MouseButtons.None).Location);
+            }
+            e.Effect = target != null ? (e.AllowedEffect & DragDropEffects.Copy) != 0 ? DragDropEffects.Copy : e.AllowedEffect : DragDropEffects.None;
+            dragFeedbackPoint = location;
+            Invalidate();
+        }
+
+        protected override void OnDragLeave(EventArgs e)
+        {
+            base.OnDragLeave(e);
+            if (dropTarget != null)
+            {
+                dropTarget.RaiseDragDrop(3, null, PointF.Empty);
+                dropTarget = null;
+            }
+        }
+
+        protected override void OnDragDrop(DragEventArgs e)
+        {
+            base.OnDragDrop(e);
+            Widget target = dropTarget;
+            dropTarget = null;
+            if (target != null)
+            {
+                Point location = PointToClient(new Point(e.X, e.Y));
+                target.RaiseDragDrop(2, e.Data, target.LocalState(location, MouseButtons.None).Location);
+            }
         }
 
         /// <summary>
@@ -323,7 +697,12 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             for (Node node = HitAt(e.Location, out hit); node != null; node = node.Parent)
             {
                 Widget widget = node as Widget;
+                CanvasNode canvas = node as CanvasNode;
                 if (widget != null && widget.OnMouseWheel(hit as CanvasNode, e.Delta, widget.LocalState(e.Location, e.Button).Location))
+                {
+                    break;
+                }
+                if (canvas != null && canvas.AutoScroll && ScrollBar.Scroll(canvas, e.Delta))
                 {
                     break;
                 }
@@ -346,6 +725,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             base.OnMouseDown(e);
             Popup.MouseEvent(PointToScreen(e.Location), true);
             base.Focus();
+            if (Captured(e, null, e.Location))
+            {
+                return;
+            }
             UpdateHover(e.Location);
             Node hit;
             Widget widget = HitAt(e.Location, out hit);
@@ -363,6 +746,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             pressedHit = hit;
             pressPoint = e.Location;
             dragging = false;
+            Widget.RaiseGlobalMouse(widget, hit, e.Button == MouseButtons.Right, true);
             widget.RaiseMouseDown(hit, previousFocus, widget.LocalState(e.Location, e.Button));
         }
 
@@ -376,6 +760,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 return;
             }
             pressed = null;
+            Widget.RaiseGlobalMouse(null, null, false, false);
             if (dragging)
             {
                 dragging = false;
@@ -398,48 +783,11 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                         lastClickPoint = e.Location;
                         lastClickTime = DateTime.Now;
                         widget.RaiseClick(hit, right);
-                    }
-                    if (right)
-                    {
-                        ShowContextMenu(widget, hit, e.Location);
+                        widget.RaiseClickEx(hit, widget.LocalState(e.Location, e.Button));
                     }
                 }
             }
             widget.RaiseMouseUp();
-        }
-
-        /// <summary>
-        /// Shows the menu of the nearest editor at or above the widget; the editor hears which item was
-        /// chosen, or that the menu closed without a choice.
-        /// </summary>
-        private void ShowContextMenu(Widget widget, Node hit, Point location)
-        {
-            Editor editor = widget as Editor ?? widget.GetParentOfType(typeof(Editor)) as Editor;
-            ContextMenu menu = editor != null ? editor.CreateContextMenu(hit) : null;
-            if (menu == null)
-            {
-                return;
-            }
-            bool chosen = false;
-            foreach (MenuItem item in menu.MenuItems)
-            {
-                item.Click += delegate (object sender, EventArgs args)
-                {
-                    chosen = true;
-                    editor.OnContextMenuSelect((MenuItem)sender, hit);
-                };
-            }
-            menu.Collapse += delegate
-            {
-                BeginInvoke(new MethodInvoker(delegate
-                {
-                    if (!chosen)
-                    {
-                        editor.OnContextMenuDismiss(hit);
-                    }
-                }));
-            };
-            menu.Show(this, location);
         }
 
         protected override bool IsInputKey(Keys keyData)
@@ -459,12 +807,21 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 e.Handled = true;
                 return;
             }
-            for (Node node = focus; node != null && !e.Handled; node = node.Parent)
+            if (Captured(null, e, Point.Round(MouseClientPosition)))
             {
-                Widget widget = node as Widget;
-                if (widget != null)
+                e.Handled = true;
+                return;
+            }
+            if (focus != null)
+            {
+                focus.RaiseKeyDown(e);
+                for (Node node = focus.Parent; node != null && !e.Handled; node = node.Parent)
                 {
-                    widget.RaiseKeyDown(e);
+                    Widget widget = node as Widget;
+                    if (widget != null)
+                    {
+                        widget.RaiseKeyDownContained(focus, e);
+                    }
                 }
             }
             if (!e.Handled && e.KeyCode == Keys.Tab)

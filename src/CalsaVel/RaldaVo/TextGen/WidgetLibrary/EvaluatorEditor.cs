@@ -1474,7 +1474,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
         private void EvaluatorEditor_EndDeferDrag(TemporalEdit operation, bool cancel)
         {
-            TemporalEditorHelpers.Edit(this, null, operation, cancel ? EditStage.EndCancel : EditStage.EndCommit, 0, 0, 0);
+            TemporalEditorHelpers.Edit(this, null, operation, cancel ? EditStage.EndCancel : EditStage.End, 0, 0, 0);
             // ...uses the EditOperation to make this happen within the class.
         }
 
@@ -1490,7 +1490,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 {
                     // Ending a Move ends the edit first. A cancel replays it to restore the
                     // original points.
-                    TemporalEditorHelpers.Edit(this, null, TemporalEdit.Move, cancel ? EditStage.EndCancel : EditStage.EndCommit, 0, 0, 0);
+                    TemporalEditorHelpers.Edit(this, null, TemporalEdit.Move, cancel ? EditStage.EndCancel : EditStage.End, 0, 0, 0);
 
                     if (DragEnded != null)
                         DragEnded(dragItem.Box.ContentRectangle.Left.Value);

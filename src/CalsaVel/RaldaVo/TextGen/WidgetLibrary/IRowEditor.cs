@@ -325,7 +325,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
 				else
 				{
-					IDataContext display_context = ActiveDataContext;
+					IDataContext display_context = (IDataContext)ActiveDataContext;
 
 					Factory.PopupModalEditor(
 						"",

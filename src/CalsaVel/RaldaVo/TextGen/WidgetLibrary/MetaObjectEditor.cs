@@ -583,7 +583,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                         {
                             if (label.Box.ContentRectangle != null)
                             {
-                                label.Box.ContentRectangle.Width = new Layout.LayoutValue(1f, Layout.LayoutValue.UnitType.Stretch);
+                                label.Box.ContentRectangle.Width = new CoreGraphics.Layout.LayoutValue(1f, CoreGraphics.Layout.LayoutValue.UnitType.Stretch);
                             }
                             DisplayAttribute disp = DataBinding.GetAttribute(editor.DataContext, editor.Binding, typeof(DisplayAttribute)) as DisplayAttribute;
                             if (disp != null && disp.ActivationBinding != string.Empty)

@@ -44,7 +44,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				MenuItem paste = m.MenuItems.Add(Resources.Menus.Paste);
 				// Cut and Copy are disabled when the selection length is zero.
 				if(edit.Selection == 0) cut.Enabled = copy.Enabled = false;
-				paste.Enabled = CanPaste();
+				paste.Enabled = MetaTextDirectEditor_CanPaste();
 
 				m.MenuItems.Add("-");
 				MenuItem vertical = m.MenuItems.Add(Resources.Menus.Vertical);
@@ -64,7 +64,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			if (context is MetaTextDirectEditor.TransformEditor)
 			{
 				if (item.Text == Resources.Menus.Delete)
-					DeleteSelection();
+					MetaTextDirectEditor_DeleteSelection();
 				else if(item.Text == Resources.Menus.ResetTransform)
 				{
 					TransformEditor transformEditor = (TransformEditor)context;
@@ -85,15 +85,15 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				if(item.Text == Resources.Menus.Cut)
 				{
 					// Cut deletes only when the copy succeeded, so a failed copy never loses text.
-					if(Copy()) edit.Delete(true);
+					if(MetaTextDirectEditor_Copy()) edit.Delete(true);
 				}
 				else if(item.Text == Resources.Menus.Copy)
 				{
-					Copy();
+					MetaTextDirectEditor_Copy();
 				}
 				else if(item.Text == Resources.Menus.Paste)
 				{
-					Paste();
+					MetaTextDirectEditor_Paste();
 				}
 				else if(item.Text == Resources.Menus.Symbols)
 				{

@@ -12,6 +12,7 @@ using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary.MetaText;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout;
 using System.Globalization;
+using GraphicsState = CalsaVel.RaldaVo.TextGen.CoreGraphics.GraphicsState;
 
 
 namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary

@@ -10,6 +10,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
   using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary.MetaText;
   using CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout;
   using CalsaVel.RaldaVo.TextGen.CoreUI;
+  using GraphicsState = CalsaVel.RaldaVo.TextGen.CoreGraphics.GraphicsState;
 
   public partial class MetaTextDirectEditor : Editor
   {
@@ -58,7 +59,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
       public void UpdateControlPointLayout()
       {
-        MetaText.BezierPoint point = (MetaText.BezierPoint)AttachedProperty;
+        BezierPoint point = (BezierPoint)AttachedProperty;
 
         if (point != null)
         {

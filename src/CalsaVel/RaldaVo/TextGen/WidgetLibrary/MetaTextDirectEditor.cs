@@ -11,7 +11,7 @@ using CalsaVel.RaldaVo.TextGen.CoreGraphics.GraphicsMatrix;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary.MetaText;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary;
-using CalsaVel.RaldaVo.TextGen.CoreGraphics.Timeline;
+using static CalsaVel.RaldaVo.TextGen.CoreGraphics.Timeline;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.FilterLibrary;
 
 
@@ -109,19 +109,15 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             set { cursorOpacity = value; }
         }
 
-        public delegate void SelectionChangeHandler(string id, bool section);
         public event SelectionChangeHandler SelectionChanged;
 
-        public delegate void TextBlockChangeHandler(MetaTextNode newNode, int index);
         public event TextBlockChangeHandler TextBlockAdded;
         public event TextBlockChangeHandler TextBlockDeleted;
         public event MetaTextNode.EditContext.EditNotifyHandler TextBlockEdited;
 
-        public delegate void TextBlockEditSessionHandler();
         public event TextBlockEditSessionHandler TextBlockEditBegin;
         public event TextBlockEditSessionHandler TextBlockEditEnd;
 
-        public delegate void TransportCommandHandler(GCModel.TransportCommand command);
         public event TransportCommandHandler TransportCommand;
 
         #region "settings"

@@ -36,7 +36,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			{
 				currentEditor = editor;
 				ItemSelected = itemSelected;
-				popup = (CollectionEditor)Factory.PopupModalTypedEditor(name, typeof(CollectionEditor), collection, string.Empty, editor, label, pos, true);
+				popup = (CollectionEditor)Factory.PopupModalTypedEditor(name, typeof(CollectionEditor), collection, string.Empty, editor, label, pos, true, null, null);
 
 				// Rename and delete are wired only on the custom item list; the colour list only
 				// reports selection.

@@ -12,6 +12,7 @@ using System.Globalization;
 using System.Windows.Forms;
 using static CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout.LayoutValue;
 using static CalsaVel.RaldaVo.TextGen.CoreGraphics.Timeline;
+using ScrollBar = CalsaVel.RaldaVo.TextGen.CoreUI.ScrollBar;
 
 namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 {

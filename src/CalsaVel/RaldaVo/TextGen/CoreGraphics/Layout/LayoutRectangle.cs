@@ -15,6 +15,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
             Full = FillParent,
             TOP_LEFT,
             CanvasZero = TOP_LEFT,
+            Percentage100100_RelGrowFlow = FillParent,
+            Match,
         }
 
         public LayoutRectangle()
@@ -23,6 +25,12 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
 
         public LayoutRectangle(Preset preset)
         {
+            if (preset == Preset.Match)
+            {
+                Width = new LayoutValue(1, LayoutValue.UnitType.Ratio);
+                Height = new LayoutValue(1, LayoutValue.UnitType.Ratio);
+                return;
+            }
             Left = new LayoutValue(0);
             Top = new LayoutValue(0);
             if (preset == Preset.FillParent)
@@ -30,6 +38,17 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
                 Right = new LayoutValue(1, LayoutValue.UnitType.Ratio);
                 Bottom = new LayoutValue(1, LayoutValue.UnitType.Ratio);
             }
+        }
+
+        /// <summary>
+        /// A node that flows below its flowed siblings, with a width and a height; a null height
+        /// makes it as high as what it holds.
+        /// </summary>
+        public LayoutRectangle(LayoutValue width, LayoutValue height)
+        {
+            Width = width;
+            Height = height;
+            GrowToContent = height == null;
         }
 
         public LayoutRectangle(LayoutValue top, LayoutValue right, LayoutValue bottom, LayoutValue left)
@@ -60,6 +79,11 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
 
         public LayoutValue Height { get; set; }
 
+        /// <summary>
+        /// Whether the node flows below its flowed siblings and is as high as what it holds.
+        /// </summary>
+        internal bool GrowToContent { get; set; }
+
         public LayoutRectangle Clone()
         {
             LayoutRectangle copy = new LayoutRectangle();
@@ -69,6 +93,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
             copy.Bottom = Copy(Bottom);
             copy.Width = Copy(Width);
             copy.Height = Copy(Height);
+            copy.GrowToContent = GrowToContent;
             return copy;
         }
 

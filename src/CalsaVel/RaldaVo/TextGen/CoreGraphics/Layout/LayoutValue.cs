@@ -9,8 +9,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
     {
         /// <summary>
         /// Callers spell the units several ways; each spelling is an alias of one value. Relative
-        /// lengths are fractions of the parent's extent (1 is all of it); the em, point and world
-        /// units are all the stylesheet's em.
+        /// lengths are fractions of the parent's extent (1 is all of it); the em, point, world and
+        /// scalar units are all the stylesheet's em.
         /// </summary>
         public enum UnitType
         {
@@ -23,11 +23,15 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
             EmLengths = Em,
             Point = Em,
             World = Em,
+            Scalar = Em,
             Ratio = 2,
             RATIO = Ratio,
             Fraction = Ratio,
             Percent = Ratio,
             PERCENT = Ratio,
+            Parent = Ratio,
+            Stretch = Ratio,
+            Wildcard = Ratio,
         }
 
         public LayoutValue()

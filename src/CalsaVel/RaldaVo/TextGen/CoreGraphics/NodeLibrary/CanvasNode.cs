@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout;
 
@@ -13,7 +15,36 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         private LayoutBox box = new LayoutBox();
         private PointF worldOrigin;
         private double opacity = 1;
+        private readonly Dictionary<string, NodeEffect> effects = new Dictionary<string, NodeEffect>();
+        private LayoutPosition bubbleTail;
+        private SizeF laidOutSize;
+
+        /// <summary>
+        /// The top of the line inlined siblings share: where the last node laid out in the same
+        /// parent began.
+        /// </summary>
+        [ThreadStatic]
+        private static float lineTop;
         private bool sized;
+
+        public delegate void DynamicLayoutHandler(CanvasNode canvas, double layoutWidth, double layoutHeight);
+        public delegate void DimensionChangeHandler(CanvasNode canvas);
+        public delegate void ScrollVisibilityChangeHandler(bool visible, double width, LayoutValue.UnitType unit);
+
+        /// <summary>
+        /// Raised during layout, once the node has its size and before its children are placed.
+        /// </summary>
+        public event DynamicLayoutHandler DynamicLayout;
+
+        /// <summary>
+        /// Raised after a layout that changed the node's size.
+        /// </summary>
+        public event DimensionChangeHandler DimensionChanged;
+
+        /// <summary>
+        /// Raised when an auto-scrolling node shows or hides its scroll bar.
+        /// </summary>
+        public event ScrollVisibilityChangeHandler ScrollVisibilityChanged;
 
         public event Node.DrawHandler PreDraw;
         public event Node.DrawHandler Draw;
@@ -41,9 +72,16 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         /// </summary>
         public bool HitTarget { get; set; }
 
+        /// <summary>
+        /// The node's own opacity, times the value of its "Opacity" effect when it has one.
+        /// </summary>
         public double Opacity
         {
-            get { return opacity; }
+            get
+            {
+                NodeEffect effect;
+                return effects.TryGetValue("Opacity", out effect) ? opacity * effect.Value : opacity;
+            }
             set
             {
                 opacity = value;
@@ -51,9 +89,88 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             }
         }
 
+        public Dictionary<string, NodeEffect> Effects
+        {
+            get { return effects; }
+        }
+
+        /// <summary>
+        /// Adds the named effect unless the node has it already.
+        /// </summary>
+        public void AddEffect(string name, object settings)
+        {
+            if (!effects.ContainsKey(name))
+            {
+                effects[name] = new NodeEffect();
+            }
+        }
+
+        /// <summary>
+        /// Activation tags, separated by '.', that the widget holding this node must all have on
+        /// for the node to be drawn and hit; empty for none.
+        /// </summary>
+        public string ActivationTags { get; set; }
+
+        /// <summary>
+        /// Whether the node scrolls its content vertically, with a scroll bar, when it does not fit.
+        /// </summary>
+        public bool AutoScroll { get; set; }
+
+        /// <summary>
+        /// The point, in the node's local space, that a speech-bubble tail of the node points at.
+        /// </summary>
+        public LayoutPosition BubbleTail
+        {
+            get { return bubbleTail; }
+            set
+            {
+                bubbleTail = value;
+                Invalidate();
+            }
+        }
+
+        /// <summary>
+        /// Lays the node out again; for animation rows that move the node.
+        /// </summary>
+        public Action ApplyLayoutChangeDelegate
+        {
+            get { return ApplyLayoutChange; }
+        }
+
+        /// <summary>
+        /// Redraws the node; for animation rows that change how it looks.
+        /// </summary>
+        public Action InvalidationDelegate
+        {
+            get { return Invalidate; }
+        }
+
+        /// <summary>
+        /// The size. Setting it fixes the width and height in pixels and lays the node out again.
+        /// </summary>
         public SizeF Dimensions
         {
             get { return RectangleF.Size; }
+            set
+            {
+                LayoutRectangle cr = box.ContentRectangle;
+                cr.Width = new LayoutValue(value.Width);
+                cr.Height = new LayoutValue(value.Height);
+                cr.Right = null;
+                cr.Bottom = null;
+                ApplyLayoutChange();
+            }
+        }
+
+        /// <summary>
+        /// The outline of the node's rectangle in its local space, with rounded corners where the
+        /// node has them and rounded is set.
+        /// </summary>
+        public virtual GraphicsPath GetPath(bool rounded)
+        {
+            GraphicsPath path = new GraphicsPath();
+            path.AddRectangle(RectangleF);
+            return path;
         }
 
         public override PointF WorldOrigin
@@ -101,6 +218,11 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                 mb = LayoutRectangle.Pixels(m.Bottom, emSize, parent.Height);
                 ml = LayoutRectangle.Pixels(m.Left, emSize, parent.Width);
             }
+            if (cr.GrowToContent)
+            {
+                vflows = true;
+                h = MeasureHeight(parent, emSize, x, w);
+            }
             if (cr.Width == null)
             {
                 w -= ml + mr;
@@ -110,7 +232,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                 h -= mt + mb;
             }
             x = (box.Inlined ? lastRight - parent.Left : x) + ml;
-            y = (vflows && !box.Inlined ? flowTop - parent.Top : y) + mt;
+            y = (box.Inlined && cr.Top == null && cr.Bottom == null ? lineTop - parent.Top : vflows && !box.Inlined ? flowTop - parent.Top : y) + mt;
             w = Limit(w, box.Min != null ? box.Min.Width : null, box.Max != null ? box.Max.Width : null, emSize, parent.Width);
             h = Limit(h, box.Min != null ? box.Min.Height : null, box.Max != null ? box.Max.Height : null, emSize, parent.Height);
             if (vflows && !box.Inlined)
@@ -118,15 +240,156 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                 flowTop = (float)(parent.Top + y + h + mb);
             }
             lastRight = (float)(parent.Left + x + w + mr);
-            sized = cr.Height != null && (cr.Top == null || cr.Bottom == null);
+            float line = (float)(parent.Top + y - mt);
+            sized = (cr.Height != null || cr.GrowToContent) && (cr.Top == null || cr.Bottom == null);
             worldOrigin = new PointF((float)(parent.Left + x), (float)(parent.Top + y));
             RectangleF = new RectangleF(0, 0, (float)Math.Max(0, w), (float)Math.Max(0, h));
+            if (DynamicLayout != null)
+            {
+                DynamicLayout(this, w, h);
+            }
+            if (AutoScroll || ScrollOffset != 0)
+            {
+                LayoutScrolled(emSize);
+            }
+            else
+            {
+                LayoutChildren(this, WorldRectangle, emSize);
+            }
+            if (RectangleF.Size != laidOutSize)
+            {
+                laidOutSize = RectangleF.Size;
+                if (DimensionChanged != null)
+                {
+                    DimensionChanged(this);
+                }
+            }
+            lineTop = line;
+        }
+
+        /// <summary>
+        /// The height of what the node holds when it is laid out at width w.
+        /// </summary>
+        private double MeasureHeight(RectangleF parent, double emSize, double x, double w)
+        {
+            worldOrigin = new PointF((float)(parent.Left + x), parent.Top);
+            RectangleF = new RectangleF(0, 0, (float)w, 0);
             LayoutChildren(this, WorldRectangle, emSize);
+            return ContentBottom() - parent.Top;
+        }
+
+        /// <summary>
+        /// How far the content of a scrolling node is moved up, in pixels.
+        /// </summary>
+        internal float ScrollOffset { get; set; }
+
+        /// <summary>
+        /// The scroll bar of an auto-scrolling node: a child with id "scrollbar", made by the
+        /// UI layer when the content first does not fit.
+        /// </summary>
+        internal static Func<CanvasNode> CreateScrollBar;
+
+        /// <summary>
+        /// The scroll bar's position, 0 at the top and 1 at the bottom of the content.
+        /// </summary>
+        internal interface IScrollPosition
+        {
+            double Position { get; set; }
+        }
+
+        private void LayoutScrolled(double emSize)
+        {
+            CanvasNode bar = FindChildById("scrollbar", false) as CanvasNode;
+            RectangleF rect = WorldRectangle;
+            float width = (float)emSize;
+            bool show = false;
+            if (AutoScroll)
+            {
+                LayoutContent(rect, 0, emSize);
+                float content = ContentBottom() - rect.Top;
+                show = content > rect.Height + 0.5f;
+                if (show)
+                {
+                    rect.Width -= width;
+                    LayoutContent(rect, 0, emSize);
+                    content = ContentBottom() - rect.Top;
+                    if (bar == null)
+                    {
+                        bar = CreateScrollBar();
+                        bar.Id = "scrollbar";
+                        Add(bar);
+                    }
+                }
+                float range = Math.Max(0, content - rect.Height);
+                ScrollOffset = bar != null && show ? (float)(((IScrollPosition)bar).Position * range) : 0;
+            }
+            LayoutContent(rect, ScrollOffset, emSize);
+            if (bar != null)
+            {
+                if (bar.Visible != show && ScrollVisibilityChanged != null)
+                {
+                    ScrollVisibilityChanged(show, 1, LayoutValue.UnitType.Em);
+                }
+                bar.Visible = show;
+                float flow = rect.Top, right = rect.Left;
+                bar.PerformLayout(new RectangleF(rect.Right, rect.Top, width, rect.Height), emSize, ref flow, ref right);
+            }
+        }
+
+        private void LayoutContent(RectangleF rect, float offset, double emSize)
+        {
+            rect.Y -= offset;
+            float flow = rect.Top, right = rect.Left;
+            lineTop = rect.Top;
+            foreach (Node child in Children.ToArray())
+            {
+                CanvasNode canvas = child as CanvasNode;
+                if (canvas != null && canvas.Id != "scrollbar")
+                {
+                    canvas.PerformLayout(rect, emSize, ref flow, ref right);
+                }
+                else if (canvas == null)
+                {
+                    LayoutChildren(child, rect, emSize);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Scrolls this node so that node is in view (or to the top when node is null).
+        /// </summary>
+        internal void ScrollContentToShow(Node node)
+        {
+            CanvasNode bar = FindChildById("scrollbar", false) as CanvasNode;
+            ShapeNode shape = node as ShapeNode;
+            if (bar == null || !bar.Visible)
+            {
+                return;
+            }
+            float range = ContentBottom() + ScrollOffset - WorldOrigin.Y - RectangleF.Height;
+            float offset = 0;
+            if (shape != null && range > 0)
+            {
+                RectangleF r = shape.WorldRectangle;
+                float top = r.Top - WorldOrigin.Y + ScrollOffset;
+                offset = ScrollOffset;
+                if (top < offset)
+                {
+                    offset = top;
+                }
+                else if (top + r.Height > offset + RectangleF.Height)
+                {
+                    offset = top + r.Height - RectangleF.Height;
+                }
+            }
+            ((IScrollPosition)bar).Position = range > 0 ? Math.Max(0, Math.Min(1, offset / range)) : 0;
+            ApplyLayoutChange();
         }
 
         private static void LayoutChildren(Node node, RectangleF rect, double emSize)
         {
             float flow = rect.Top, right = rect.Left;
+            lineTop = rect.Top;
             foreach (Node child in node.Children.ToArray())
             {
                 CanvasNode canvas = child as CanvasNode;
@@ -151,7 +414,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             foreach (Node node in Children)
             {
                 CanvasNode canvas = node as CanvasNode;
-                if (canvas != null && canvas.Visible)
+                if (canvas != null && canvas.Visible && canvas.Id != "scrollbar")
                 {
                     float own = canvas.sized ? canvas.WorldRectangle.Bottom : canvas.WorldOrigin.Y;
                     if (canvas.box.Margin != null && canvas.sized)
@@ -231,9 +494,15 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
 
         public override void Render(GraphicsState gs)
         {
-            if (!Visible)
+            if (!Visible || !TagsActive())
             {
                 return;
+            }
+            bool clip = AutoScroll || ScrollOffset != 0;
+            if (clip)
+            {
+                gs.PushClipRegion();
+                gs.Graphics.SetClip(WorldRectangle, CombineMode.Intersect);
             }
             PointF saved = gs.MoveOrigin(worldOrigin);
             if (PreDraw != null)
@@ -252,6 +521,30 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                 PostDraw(gs);
             }
             gs.MoveOrigin(saved);
+            if (clip)
+            {
+                gs.PopClipRegion();
+            }
+        }
+
+        /// <summary>
+        /// Whether the widget holding this node has all of the node's activation tags on.
+        /// </summary>
+        internal bool TagsActive()
+        {
+            if (string.IsNullOrEmpty(ActivationTags))
+            {
+                return true;
+            }
+            for (Node node = Parent; node != null; node = node.Parent)
+            {
+                CoreUI.Widget widget = node as CoreUI.Widget;
+                if (widget != null)
+                {
+                    return Array.TrueForAll(ActivationTags.Split('.'), widget.IsTagActive);
+                }
+            }
+            return false;
         }
 
         /// <summary>

@@ -9,13 +9,30 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
     /// </summary>
     public class PathNode : CanvasNode
     {
-        private readonly Matrix layoutTransform = new Matrix();
+        private readonly Matrix2D layoutTransform = new Matrix2D();
 
         public GraphicsPath Path { get; set; }
 
-        public Matrix LayoutTransform
+        public Matrix2D LayoutTransform
         {
             get { return layoutTransform; }
+        }
+
+        /// <summary>
+        /// Every other cell of a grid of rows by columns over rect, starting with the top-left one.
+        /// </summary>
+        public static GraphicsPath CreateCheckerPattern(RectangleF rect, int rows, int columns)
+        {
+            GraphicsPath path = new GraphicsPath();
+            float w = rect.Width / System.Math.Max(1, columns), h = rect.Height / System.Math.Max(1, rows);
+            for (int row = 0; row < rows; row++)
+            {
+                for (int column = row % 2; column < columns; column += 2)
+                {
+                    path.AddRectangle(new RectangleF(rect.Left + column * w, rect.Top + row * h, w, h));
+                }
+            }
+            return path;
         }
 
         internal RectangleF ViewBox { get; set; }
@@ -27,7 +44,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                 return;
             }
             using (GraphicsPath path = (GraphicsPath)Path.Clone())
-            using (Matrix matrix = layoutTransform.Clone())
+            using (Matrix matrix = layoutTransform.CreateStandardMatrix())
             {
                 RectangleF rect = RectangleF;
                 if (ViewBox.Width > 0 && ViewBox.Height > 0)

@@ -21,6 +21,11 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
 
         public RectangleF RectangleF { get; set; }
 
+        public override RectangleF BoundingBox
+        {
+            get { return RectangleF; }
+        }
+
         /// <summary>
         /// The rectangle in world space.
         /// </summary>

@@ -195,6 +195,9 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                 case "visible":
                     node.Visible = bool.Parse(value);
                     break;
+                case "autoscroll":
+                    node.AutoScroll = bool.Parse(value);
+                    break;
                 case "hittarget":
                     node.HitTarget = bool.Parse(value);
                     break;

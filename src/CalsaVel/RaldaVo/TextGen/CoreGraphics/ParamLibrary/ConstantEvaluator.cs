@@ -1,0 +1,17 @@
+namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary
+{
+    public class ConstantEvaluator : Evaluator
+    {
+        public double Value { get; set; }
+
+        public override string Description
+        {
+            get { return "Constant"; }
+        }
+
+        public override double Evaluate(double position)
+        {
+            return Value;
+        }
+    }
+}
