@@ -588,7 +588,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 {
                     PerformingDragDrop = true;
                     dragFeedback = data.ToString();
-                    DoDragDrop(new DataObject(data), DragDropEffects.Copy | DragDropEffects.Move);
+                    DoDragDrop(data as IDataObject ?? new DataObject(data), DragDropEffects.Copy | DragDropEffects.Move);
                     PerformingDragDrop = false;
                     dragFeedback = null;
                     Invalidate();

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Globalization;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.FilterLibrary;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary;
+using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary.MetaText;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary;
 using CalsaVel.RaldaVo.TextGen.CorePrimitives;
 
@@ -52,9 +53,14 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
             CollectionPreview.DrawText(gs.Graphics, CollectionPreview.GetArea(preview), node, state.Bounds, Titler.GetEffects(node));
         }
 
+        /// <summary>
+        /// The start of the block's text, or "Title" when it has none.
+        /// </summary>
         protected override string DefaultItemName(MetaTextCollectionItem item)
         {
-            return "Title";
+            MetaTextSource source = item.Effect != null && item.Effect.TextNode != null ? item.Effect.TextNode.TextSource : null;
+            string text = source != null ? source.SubString(0, 24).Replace('\n', ' ').Trim() : string.Empty;
+            return text.Length > 0 ? text : "Title";
         }
 
         private static IEnumerable<MetaTextCollectionItem> CreateBuiltInItems()
