@@ -19,6 +19,9 @@ namespace CalsaVel.RaldaVo.TextGen
             form.ClientSize = new System.Drawing.Size(1024, 700);
             TitlerEditor editor = new TitlerEditor(styleSheet, null);
             editor.Box.ContentRectangle = new CoreGraphics.Layout.LayoutRectangle(CoreGraphics.Layout.LayoutRectangle.Preset.FillParent);
+            TimelineEditor.RulerFormat rulerFormat = new TimelineEditor.RulerFormat();
+            rulerFormat.Formatter = new FrameTimecodeFormatter(30);
+            editor.SetRulerFormat(rulerFormat);
             form.Host.RootWidget.Add(editor);
             editor.DataContext = new Titler();
             Application.Run(form);

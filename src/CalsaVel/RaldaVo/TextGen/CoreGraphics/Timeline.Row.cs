@@ -650,6 +650,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
             /// </summary>
             public class CascadeSettings
             {
+                [Display("Enabled", 0)]
                 public bool Enabled { get; set; }
             }
 

@@ -20,7 +20,9 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
                 return key;
             }
             string text = DisplayStrings.ResourceManager.GetString(key, DisplayStrings.Culture);
-            return text ?? key;
+            // The strings carry menu mnemonics ("&Red"), which no widget underlines: "&" is
+            // dropped and "&&" shown as "&".
+            return text == null ? key : text.Replace("&&", "\0").Replace("&", string.Empty).Replace("\0", "&");
         }
     }
 }

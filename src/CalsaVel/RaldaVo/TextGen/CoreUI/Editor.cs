@@ -106,6 +106,13 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 
         public void NotifyChange(ChangeDetails change)
         {
+            // An edit of a property marked PeerModifier tells the sheet holding this editor to
+            // refresh the property's siblings.
+            if (change != null && change != ChangeDetails.Undefined && Binding.Length > 0 && ActiveDataContext != null
+                && DataBinding.GetAttribute(ActiveDataContext, Binding, typeof(PeerModifierAttribute)) != null)
+            {
+                change.PeerModifier = true;
+            }
             NotifyChange(this, change);
         }
 

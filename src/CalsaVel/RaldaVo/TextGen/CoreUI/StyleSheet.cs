@@ -36,11 +36,18 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 
             internal string Skin { get; set; }
 
+            /// <summary>
+            /// A filter on the id of the context node (the widget that creates the one styled),
+            /// from the rule's "context" attribute; empty matches any context.
+            /// </summary>
+            internal string Context { get; set; }
+
             internal List<KeyValuePair<string, string>> Properties { get; private set; }
 
             public bool IsMatch(Node context, Type type, string id)
             {
-                return Matches(Class, type != null ? type.Name : string.Empty) && Matches(Id, id ?? string.Empty);
+                return Matches(Class, type != null ? type.Name : string.Empty) && Matches(Id, id ?? string.Empty)
+                    && Matches(Context, context != null ? context.Id ?? string.Empty : string.Empty);
             }
 
             private static bool Matches(string filter, string name)
@@ -71,6 +78,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                     if (attribute.Name == "skin")
                     {
                         element.Skin = attribute.Value;
+                    }
+                    else if (attribute.Name == "context")
+                    {
+                        element.Context = attribute.Value;
                     }
                     else if (attribute.Name != "class" && attribute.Name != "id")
                     {

@@ -491,9 +491,18 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 
         /// <summary>
         /// Handles the wheel over the widget, ptf in local space; false passes it to the widget above.
+        /// Here the wheel scrolls the nearest auto-scrolling node from hit up to this widget.
         /// </summary>
         public virtual bool OnMouseWheel(CanvasNode hit, int delta, PointF ptf)
         {
+            for (Node node = hit; node != null && node != this; node = node.Parent)
+            {
+                CanvasNode canvas = node as CanvasNode;
+                if (canvas != null && canvas.AutoScroll && ScrollBar.Scroll(canvas, delta))
+                {
+                    return true;
+                }
+            }
             return false;
         }
 

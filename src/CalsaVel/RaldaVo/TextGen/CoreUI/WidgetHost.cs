@@ -315,12 +315,27 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             {
                 Widget old = modal;
                 modal = value;
+                if (old == null && value != null)
+                {
+                    focusBeforeModal = focus;
+                }
                 if (old != null && old != value)
                 {
                     old.RaiseLeaveModal();
                 }
+                if (value == null && focusBeforeModal != null)
+                {
+                    // The widget that had the focus when the modal widget came gets it back.
+                    if (focusBeforeModal.Host == this)
+                    {
+                        Focus = focusBeforeModal;
+                    }
+                    focusBeforeModal = null;
+                }
             }
         }
+
+        private Widget focusBeforeModal;
 
         /// <summary>
         /// The widget that takes the focus when a popup gives it back.
@@ -560,7 +575,9 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 
         /// <summary>
         /// Begins a drag: the widget pressed, or the widget above it that it promotes the drag to,
-        /// gets it; from a drag source the bound data is dragged and dropped instead.
+        /// gets it; from a drag source the bound data is dragged and dropped instead. A drag
+        /// promoted through several widgets keeps the pressed widget as its hit (a row label
+        /// nested in another label is still the one dragged).
         /// </summary>
         private void StartDrag(MouseEventArgs e)
         {
@@ -574,7 +591,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 {
                     break;
                 }
-                hit = target;
+                if (target == pressed)
+                {
+                    hit = target;
+                }
                 target = above;
             }
             pressed = target;
@@ -769,7 +789,16 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             else
             {
                 Node hit;
-                if (HitAt(e.Location, out hit) == widget)
+                Widget released = HitAt(e.Location, out hit);
+                if (released != widget && released != null && !doubleClick)
+                {
+                    // The press put another widget under the pointer (such as the handles of the
+                    // block it selected): a second press there completes a double-click.
+                    lastClickWidget = released;
+                    lastClickPoint = e.Location;
+                    lastClickTime = DateTime.Now;
+                }
+                else if (released == widget)
                 {
                     bool right = e.Button == MouseButtons.Right;
                     if (doubleClick)

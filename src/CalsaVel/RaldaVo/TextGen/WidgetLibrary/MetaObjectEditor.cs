@@ -17,6 +17,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         private SizeF sizeSaved;
 		private PointF anchorSaved;
 		private Type datatype;
+		private Type attachedType;
 		private List<Widget> widgets = new List<Widget>();
         private string propertyGroupName = string.Empty;
         private bool showAllProperties = false;
@@ -450,6 +451,14 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
                 CanvasNode clientnode = Skin.FindChildById("client") as CanvasNode;
 
+                // The same data context can hold an object of another type under the binding (a
+                // colour switched from RGB to HSV), whose rows differ.
+                if (attachedObject.GetType() != attachedType)
+                {
+                    attachedType = attachedObject.GetType();
+                    typechange = true;
+                }
+
                 // The resolved page can differ from the requested one when the requested page does
                 // not exist. The name is corrected and a full rebuild is forced, so the widgets
                 // always match the page being shown.
@@ -491,6 +500,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                         StyleSheet.CreateWidgets(widgets, clientnode, -1, new StyleSheet.EditorFactory(Factory.GetEditorType)
                              , attachedObject, prop, new Editor.ChangeHandler(ContainedEditor_Changed)
                              , new StyleSheet.PostConstructionCallback(this.PostConstructBind));
+                        CreateAutomationCheck(clientnode, prop);
                     }
                 }
                 else
@@ -520,6 +530,41 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 NotificationEnabled = true;
 			}
 		}
+
+        /// <summary>
+        /// Starts the row of a writeable, inline-edited property with a check "automation_" + its
+        /// name when a QueryCheckState subscription asks for such a check; the subscribers give
+        /// its state and take its clicks.
+        /// </summary>
+        private void CreateAutomationCheck(CanvasNode clientnode, PropertyInfo prop)
+        {
+            string id = "automation_" + prop.Name;
+            Editor editor = clientnode.FindChildById("editor_" + prop.Name) as Editor;
+            if (editor == null || editor.IsMetaEditor || !prop.CanWrite)
+            {
+                return;
+            }
+            bool queried = false;
+            foreach (MetaEventSubscription sub in subscriptions)
+            {
+                queried |= sub.EventType == MetaEventType.QueryCheckState && sub.Element.IsMatch(clientnode, typeof(Check), id);
+            }
+            if (!queried)
+            {
+                return;
+            }
+            // The check takes the row's start, so the widget that started it follows inline,
+            // narrower by the check's width.
+            CanvasNode first = (CanvasNode)(clientnode.FindChildById("label_" + prop.Name) ?? editor);
+            Check check = (Check)StyleSheet.CreateWidget(clientnode, clientnode.Children.IndexOf(first), typeof(Check), null, prop.Name, typeof(bool), true, id, new Editor.ChangeHandler(ContainedEditor_Changed));
+            check.Box.ContentRectangle = new CoreGraphics.Layout.LayoutRectangle();
+            check.Box.ContentRectangle.Width = new CoreGraphics.Layout.LayoutValue(1.4, CoreGraphics.Layout.LayoutValue.UnitType.Em);
+            check.Box.ContentRectangle.Height = first.Box.ContentRectangle.Height;
+            CoreGraphics.Layout.LayoutValue width = first.Box.ContentRectangle.Width;
+            first.Box.ContentRectangle.Width = new CoreGraphics.Layout.LayoutValue(width.Value, width.Type, -1.4, CoreGraphics.Layout.LayoutValue.UnitType.Em);
+            first.Box.Inlined = true;
+            widgets.Add(check);
+        }
 
         protected virtual List<Widget> ContainedWidgetList()
         {

@@ -168,8 +168,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 							TextBlockDeleted(hit.Node, index);
 						}
 
-						// The hit is cleared last because hit.Node is still read above.
+						// The hit is cleared last because hit.Node is still read above; the
+						// toolbar then follows the empty selection.
 						hit.Invalidate(true);
+						UpdateToolbar();
 					}
 				}
 			}

@@ -241,11 +241,11 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         ptEditor.PointClicked += new BezierPointEditor.PointClickHandler(PointEditor_Clicked);
 
         ptEditor.Box.ContentRectangle = new LayoutRectangle();
-        // The point editor's origin sits at the point's position; the -PointEmSize / 2 scalar
-        // offset shifts the box by half its size so it is centred on the point, 0.3 left and up
-        // for a size of 0.6.
-        ptEditor.Box.ContentRectangle.Left = new LayoutValue(0, LayoutValue.UnitType.Ems, -PointEmSize / 2, LayoutValue.UnitType.Scalar);
-        ptEditor.Box.ContentRectangle.Top = new LayoutValue(0, LayoutValue.UnitType.Ems, -PointEmSize / 2, LayoutValue.UnitType.Scalar);
+        // The point editor's origin sits at the point's position, a ratio of the canvas that
+        // DynamicLayout writes; the -PointEmSize / 2 em offset shifts the box by half its size so
+        // it is centred on the point, 0.3 left and up for a size of 0.6.
+        ptEditor.Box.ContentRectangle.Left = new LayoutValue(0, LayoutValue.UnitType.Ratio, -PointEmSize / 2, LayoutValue.UnitType.Scalar);
+        ptEditor.Box.ContentRectangle.Top = new LayoutValue(0, LayoutValue.UnitType.Ratio, -PointEmSize / 2, LayoutValue.UnitType.Scalar);
         ptEditor.Box.ContentRectangle.Width = new LayoutValue(PointEmSize, LayoutValue.UnitType.Scalar);
         ptEditor.Box.ContentRectangle.Height = new LayoutValue(PointEmSize, LayoutValue.UnitType.Scalar);
 

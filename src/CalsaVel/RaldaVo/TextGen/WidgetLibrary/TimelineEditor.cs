@@ -536,6 +536,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     // The snap tolerance is 8 ruler pixels, expressed as a fraction of the whole
                     // timeline. For example, a view length of 0.5 on an 800 px ruler gives 0.005.
                     double epsilon = 8 * view.Length / ruler.Dimensions.Width;
+Console.Error.WriteLine("DBG snap anchor=" + dragAnchor + " delta=" + delta + " pos=" + position + " eps=" + epsilon + " edit=" + edit);
 
                     // When the dragged point comes within tolerance of the play head, delta is
                     // rewritten so the point lands exactly on the cursor.

@@ -99,11 +99,17 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
         }
 
         /// <summary>
-        /// An item holding a copy of gradient.
+        /// An item holding a copy of gradient, as a plain GradientProperty (the gradient of a text
+        /// block is a subclass of it).
         /// </summary>
         public GradientCollectionItem(GradientProperty gradient, string name)
         {
-            Gradient = gradient != null ? gradient.Clone() : null;
+            if (gradient != null)
+            {
+                Gradient = new GradientProperty();
+                Gradient.Enabled = gradient.Enabled;
+                Gradient.Gradient = (ParamLibrary.GradientRow)gradient.Gradient.Clone();
+            }
             Name = name;
         }
 

@@ -83,7 +83,9 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
             Timeline timeline = titler.AnimationTimeline;
             timeline.AddRow(titler, blockPath, false, true);
             Timeline.ValueRow row = (Timeline.ValueRow)timeline.AddRow(titler, blockPath + "." + property, false, true);
-            row.Initialize(null, null, block, true, false);
+            // The row curve the editor gives a new row (one point at the property's value), which
+            // the timeline draws the row by.
+            row.Initialize(null, new CompositeCurve(new ControlValue(), true), block, true, false);
 
             return new MetaTextCollectionItem(node, timeline.FindRow(titler, blockPath, true), name);
         }

@@ -23,8 +23,6 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.FilterLibrary
         /// </summary>
         public const double DefaultDuration = 10;
 
-        private static readonly PropertyInfo effectsProperty = typeof(MetaTextNode).GetProperty("Effects");
-
         private Timeline animationTimeline;
         private List<MetaTextNode> metaTextNodes = new List<MetaTextNode>();
         private UserInterfaceSettings userInterfaceSettings = new UserInterfaceSettings();
@@ -104,8 +102,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.FilterLibrary
         /// </summary>
         internal static IList<StandardFilter> GetEffects(MetaTextNode node)
         {
-            // MetaTextNode does not declare its Effects list yet; it is read by name until it does.
-            return effectsProperty == null ? null : effectsProperty.GetValue(node, null) as IList<StandardFilter>;
+            return node.Effects;
         }
 
         /// <summary>

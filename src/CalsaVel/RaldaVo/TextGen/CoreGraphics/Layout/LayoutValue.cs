@@ -5,6 +5,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
     /// <summary>
     /// A length in one of the layout units, with an optional offset in another unit.
     /// </summary>
+    [System.ComponentModel.TypeConverter(typeof(LayoutValueConverter))]
     public class LayoutValue
     {
         /// <summary>

@@ -25,6 +25,13 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         /// </summary>
         [ThreadStatic]
         private static float lineTop;
+
+        /// <summary>
+        /// The share of their widths that the inlined siblings with a minimum width get (below 1
+        /// when together they are wider than their parent).
+        /// </summary>
+        [ThreadStatic]
+        private static double inlineShrink;
         private bool sized;
 
         public delegate void DynamicLayoutHandler(CanvasNode canvas, double layoutWidth, double layoutHeight);
@@ -209,6 +216,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             bool hflows, vflows;
             LayoutRectangle.Resolve(cr.Left, cr.Right, cr.Width, parent.Width, emSize, out x, out w, out hflows);
             LayoutRectangle.Resolve(cr.Top, cr.Bottom, cr.Height, parent.Height, emSize, out y, out h, out vflows);
+            if (Shrinks && inlineShrink > 0)
+            {
+                w *= inlineShrink;
+            }
             LayoutFrame m = box.Margin;
             double mt = 0, mr = 0, mb = 0, ml = 0;
             if (m != null)
@@ -386,15 +397,36 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             ApplyLayoutChange();
         }
 
+        /// <summary>
+        /// An inlined node of a given width with a minimum width: a row of them that is wider than
+        /// its parent narrows to fit, each in proportion, down to its minimum (as a row of tabs).
+        /// </summary>
+        private bool Shrinks
+        {
+            get { return box.Inlined && box.Min != null && box.Min.Width != null && box.ContentRectangle.Width != null && box.ContentRectangle.Left == null && box.ContentRectangle.Right == null; }
+        }
+
         private static void LayoutChildren(Node node, RectangleF rect, double emSize)
         {
             float flow = rect.Top, right = rect.Left;
             lineTop = rect.Top;
+            double shrinkable = 0;
+            foreach (Node child in node.Children)
+            {
+                CanvasNode canvas = child as CanvasNode;
+                if (canvas != null && canvas.Shrinks)
+                {
+                    shrinkable += LayoutRectangle.Pixels(canvas.box.ContentRectangle.Width, emSize, rect.Width);
+                }
+            }
+            double shrink = shrinkable > rect.Width && rect.Width > 0 ? rect.Width / shrinkable : 1;
             foreach (Node child in node.Children.ToArray())
             {
                 CanvasNode canvas = child as CanvasNode;
                 if (canvas != null)
                 {
+                    // Set again for each child, since laying out a child's own children sets it.
+                    inlineShrink = shrink;
                     canvas.PerformLayout(rect, emSize, ref flow, ref right);
                 }
                 else
@@ -499,12 +531,12 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                 return;
             }
             bool clip = AutoScroll || ScrollOffset != 0;
+            PointF saved = gs.MoveOrigin(worldOrigin);
             if (clip)
             {
                 gs.PushClipRegion();
-                gs.Graphics.SetClip(WorldRectangle, CombineMode.Intersect);
+                gs.Graphics.SetClip(RectangleF, CombineMode.Intersect);
             }
-            PointF saved = gs.MoveOrigin(worldOrigin);
             if (PreDraw != null)
             {
                 PreDraw(gs);
@@ -520,11 +552,11 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             {
                 PostDraw(gs);
             }
-            gs.MoveOrigin(saved);
             if (clip)
             {
                 gs.PopClipRegion();
             }
+            gs.MoveOrigin(saved);
         }
 
         /// <summary>

@@ -49,6 +49,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         private double lineSpacingScaler = 1.0;
         private LineAlignmentEnum lineAlignment = LineAlignmentEnum.Left;
         private double cascadingRenderStrength = 1.0;
+        private List<FilterLibrary.StandardFilter> effects = new List<FilterLibrary.StandardFilter>();
 
         public MetaTextNode()
             : this(new MetaTextSource(new MetaTextSpan(string.Empty, new MetaTextSpanProperties())))
@@ -84,6 +85,21 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         [Display("Gradient", 21, ActivationBinding = "Enabled")]
         public MetaTextGradientFill GradientFill { get; set; }
 
+        /// <summary>
+        /// The effects drawn beneath the block's text, in order (the effects palette appends to it).
+        /// </summary>
+        [Display("Effects", 22)]
+        public List<FilterLibrary.StandardFilter> Effects
+        {
+            get { return effects; }
+            set { effects = value ?? new List<FilterLibrary.StandardFilter>(); }
+        }
+
+        public bool ShouldSerializeEffects()
+        {
+            return effects.Count > 0;
+        }
+
         [XmlAttribute]
         [DefaultValue(false)]
         public bool Selected { get; set; }
@@ -112,6 +128,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         [XmlAttribute]
         [DefaultValue(1.0)]
         [Display("Line spacing", 2)]
+        [Number(0.5, 3, 1)]
         public double LineSpacingScaler
         {
             get { return lineSpacingScaler; }

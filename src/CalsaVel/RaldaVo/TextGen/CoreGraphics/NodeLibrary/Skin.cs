@@ -144,6 +144,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                     wanted[key] = t.Value;
                 }
             }
+            bool changed = false;
             foreach (KeyValuePair<KeyValuePair<CanvasNode, string>, string> w in wanted)
             {
                 string last;
@@ -152,9 +153,15 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                 {
                     Apply(w.Key.Key, w.Key.Value, w.Value);
                     applied[w.Key] = w.Value;
+                    changed = true;
                 }
             }
-            Invalidate();
+            // Only a change repaints: a widget may set its tags while being laid out, which
+            // happens on every paint, and an unconditional repaint would never let the host idle.
+            if (changed)
+            {
+                Invalidate();
+            }
         }
 
         public int CountTagMatches(string tag)
@@ -256,7 +263,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         /// "12" or "12px" is in pixels, "1.5em" in ems and "0.5r" a fraction of the parent; an offset
         /// may follow, as in "1r-3" or "1r-1.5em".
         /// </summary>
-        private static LayoutValue ParseValue(string value)
+        internal static LayoutValue ParseValue(string value)
         {
             int split = Math.Max(value.LastIndexOf('-'), value.LastIndexOf('+'));
             if (split > 0)

@@ -87,6 +87,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary.MetaText
 
         [XmlAttribute]
         [Display("Size", 3)]
+        [Number(0.25, 10, 2)]
         public double EmSize
         {
             get { return emSize; }

@@ -1,0 +1,175 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+using CalsaVel.RaldaVo.TextGen.CoreGraphics;
+using CalsaVel.RaldaVo.TextGen.CoreGraphics.FilterLibrary;
+using CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout;
+using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary;
+using CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary;
+using CalsaVel.RaldaVo.TextGen.CoreUI;
+using CalsaVel.RaldaVo.TextGen.WidgetLibrary;
+using Xunit;
+
+namespace CalsaVel.RaldaVo.TextGen.Tests
+{
+    /// <summary>
+    /// The timeline pane of a TitlerEditor opened the way Program opens it, on a document with text
+    /// blocks added by double-clicking the preview.
+    /// </summary>
+    public sealed class TimelineEditorTests : IDisposable
+    {
+        private readonly Drive drive = new Drive();
+        private readonly TitlerEditor editor;
+        private readonly Titler titler = new Titler();
+
+        public TimelineEditorTests()
+        {
+            drive.Form.ClientSize = new Size(1024, 700);
+            editor = new TitlerEditor(drive.Host.StyleSheet, null);
+            TimelineEditor.RulerFormat format = new TimelineEditor.RulerFormat();
+            format.Formatter = new FrameTimecodeFormatter(30);
+            editor.SetRulerFormat(format);
+            editor.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
+            drive.Host.RootWidget.Add(editor);
+            editor.DataContext = titler;
+            drive.Host.LayoutWidgets();
+            Application.DoEvents();
+        }
+
+        public void Dispose()
+        {
+            drive.Dispose();
+        }
+
+        private TimelineEditor Timeline
+        {
+            get { return (TimelineEditor)editor.Skin.FindChildById("timeline", true); }
+        }
+
+        private CanvasNode Part(Widget widget, string id)
+        {
+            drive.Host.LayoutWidgets();
+            return (CanvasNode)widget.Skin.FindChildById(id, true);
+        }
+
+        private void AddTextBlock(float x, float y)
+        {
+            CanvasNode preview = (CanvasNode)editor.Skin.FindChildById("preview", true);
+            drive.Click(preview, x, y);
+            drive.Click(preview, x, y);
+            drive.Key(Keys.Escape);
+        }
+
+        private void Snap(string name)
+        {
+            drive.Host.LayoutWidgets();
+            using (Bitmap bitmap = new Bitmap(1024, 700))
+            {
+                using (Graphics g = Graphics.FromImage(bitmap))
+                {
+                    drive.Host.Draw(g);
+                }
+                System.IO.Directory.CreateDirectory("/tmp/h7/snaps");
+                bitmap.Save("/tmp/h7/snaps/" + name + ".png");
+            }
+        }
+
+        /// <summary>
+        /// Animates a property of the first text block the way the property pane's automation
+        /// check does, and lets the timeline show the new row.
+        /// </summary>
+        private Timeline.Row Animate(string property)
+        {
+            string path = "MetaTextNodes.[0]." + property;
+            Timeline.Row row = titler.AnimationTimeline.AddRow(titler, path, false, true);
+            if (row is Timeline.ValueRow)
+            {
+                ((Timeline.ValueRow)row).Initialize(null, new CompositeCurve(new ControlValue(), true), null, true, false, null);
+            }
+            else
+            {
+                ((Timeline.KeyframeRow)row).Initialize();
+            }
+            Timeline.DataContext = titler.AnimationTimeline;
+            drive.Host.LayoutWidgets();
+            return row;
+        }
+
+        [Fact]
+        public void DoubleClickOnTheCurveAddsAPointAndDraggingMovesIt()
+        {
+            AddTextBlock(300, 150);
+            Timeline.ValueRow opacity = (Timeline.ValueRow)Animate("Opacity");
+            CompositeCurve curve = (CompositeCurve)opacity.BlockContainer.Function;
+            CanvasNode client = Part(Find<EvaluatorEditor>(e => e.DataContext == opacity.BlockContainer), "client");
+            // The value 1 runs along the top of the row.
+            drive.Click(client, client.Dimensions.Width / 2, 1);
+            drive.Click(client, client.Dimensions.Width / 2, 1);
+            Assert.Equal(2, curve.Points.Count);
+            Assert.Equal(0.5, curve.Points[1].Position, 1);
+
+            drive.Drag(client, client.Dimensions.Width / 2, 1, 50, (int)(client.Dimensions.Height / 2));
+            Snap("curve");
+            Assert.True(curve.Points[1].Position > 0.55);
+            Assert.True(curve.Points[1].Value < 0.8);
+        }
+
+        [Fact]
+        public void MuteTogglesTheRowAndDeletingATextBlockRowDeletesTheBlock()
+        {
+            AddTextBlock(300, 150);
+            AddTextBlock(300, 300);
+            Timeline.Row opacity = Animate("Opacity");
+            drive.Click(Part(Find<TimelineEditor.RowLabel>(l => l.DataContext == opacity), "mute"), 4, 4);
+            Assert.True(opacity.Muted);
+
+            Timeline.Row block = titler.AnimationTimeline.FindRow(titler, "MetaTextNodes.[1]", true);
+            drive.Click(Part(Find<TimelineEditor.RowLabel>(l => l.DataContext == block), "delete"), 4, 4);
+            Snap("delete");
+            Assert.Single(titler.MetaTextNodes);
+        }
+
+        [Fact]
+        public void TheTimecodeFormatterLabelsSecondsAndFramesAndReadsThemBack()
+        {
+            FrameTimecodeFormatter formatter = new FrameTimecodeFormatter(30);
+            Assert.Equal("2:15", formatter.Convert(2.5, null, true));
+            Assert.Equal("1:02:00", formatter.Convert(62, null, true));
+            Assert.Equal(2.5, formatter.Convert("2:15", null), 6);
+            formatter.GetRecommendedRulerSpacing(null, 1.2, 50, out double major, out uint minor, out double fps, out bool truncate);
+            Assert.Equal(2, major);
+            Assert.Equal(30, fps);
+        }
+
+        private T Find<T>(Predicate<T> match) where T : Node
+        {
+            T found = null;
+            Walk(Timeline, n => { if (found == null && n is T && match((T)n)) found = (T)n; });
+            Assert.NotNull(found);
+            return found;
+        }
+
+        private static void Walk(Node node, Action<Node> visit)
+        {
+            visit(node);
+            foreach (Node child in node.Children)
+            {
+                Walk(child, visit);
+            }
+        }
+
+        [Fact]
+        public void KeysMoveTheCursorAndTheDocumentTimeFollows()
+        {
+            AddTextBlock(300, 150);
+            CanvasNode scrub = Part(Timeline, "rulerscrub");
+            drive.Click(scrub, scrub.Dimensions.Width / 2, 4);
+            double middle = titler.AnimationTimeline.Time;
+            Assert.Equal(titler.AnimationTimeline.Range / 2, middle, 1);
+            drive.Key(Keys.PageDown);
+            Snap("keys");
+            Assert.True(titler.AnimationTimeline.Time > middle);
+        }
+    }
+}
