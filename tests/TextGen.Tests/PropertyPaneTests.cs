@@ -7,8 +7,10 @@ using CalsaVel.RaldaVo.TextGen.CoreGraphics;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.FilterLibrary;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary;
+using CalsaVel.RaldaVo.TextGen.CorePrimitives;
 using CalsaVel.RaldaVo.TextGen.CoreUI;
 using CalsaVel.RaldaVo.TextGen.WidgetLibrary;
+using Label = CalsaVel.RaldaVo.TextGen.WidgetLibrary.Label;
 using Xunit;
 
 namespace CalsaVel.RaldaVo.TextGen.Tests
@@ -145,6 +147,193 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
 
             drive.Drag(splitter, 100, 2, 0, -40, true);
             Assert.Equal(-60, editor.Preferences.SplitterOffset, 0);
+        }
+    
+
+        [Fact]
+        public void GradientSectionFavoritesOpenThePaletteAndSaveAddsToTheCollection()
+        {
+            SelectNewBlock();
+            Label gradient = Part<Label>(editor.ActivePropertyEditor, "label_GradientFill");
+            drive.Click(Part<Check>(gradient, "label_favorites"), 3, 3);
+            CollectionEditor palette = Assert.IsType<CollectionEditor>(drive.Host.ModalWidget);
+            Assert.Same(GradientCollection.Instance, palette.AttachedProperty);
+            drive.Click(Part<CanvasNode>(palette, "close"), 5, 5);
+
+            int saved = GradientCollection.Instance.CustomItems.Count;
+            drive.Click(Part<Check>(gradient, "label_save"), 3, 3);
+            try
+            {
+                Assert.Equal(saved + 1, GradientCollection.Instance.CustomItems.Count);
+            }
+            finally
+            {
+                drive.Key(Keys.Escape);
+                while (GradientCollection.Instance.CustomItems.Count > saved)
+                {
+                    GradientCollection.Instance.Delete(GradientCollection.Instance.CustomItems.Last());
+                }
+            }
+        }
+
+        [Fact]
+        public void EffectLabelExpandsToTheEffectsProperties()
+        {
+            SelectNewBlock();
+            MetaTextNode block = (MetaTextNode)editor.ActivePropertyEditor.AttachedProperty;
+            block.Effects.Add(new GlowFilter());
+            editor.ActivePropertyEditor.DataContext = editor.ActivePropertyEditor.DataContext;
+            ListEditor effects = Part<ListEditor>(editor.ActivePropertyEditor, "editor_Effects");
+            Assert.Null(Part<Node>(effects, "editor_Opacity"));
+
+            drive.Click(Part<Label>(effects, "item_[0]"), 30, 5);
+            Assert.True(Part<Node>(effects, "editor_Opacity").Visible);
+        }
+
+        [Fact]
+        public void RestoreViewRestoresTheViewTheDocumentKeeps()
+        {
+            titler.UserInterfaceSettings.TimelineView = new Range(0.25, 0.5);
+            titler.UserInterfaceSettings.ViewZoom = 2;
+            titler.UserInterfaceSettings.ViewOffset = PointD.FromXY(1, 2);
+            editor.RestoreView();
+
+            Assert.True(Part<TimelineEditor>(editor, "timeline").View.Equals(new Range(0.25, 0.5), 0.00001));
+            RenderSettings view = Part<MetaTextDirectEditor>(editor, "preview").ViewSettings;
+            Assert.Equal(2, view.Zoom);
+            Assert.Equal(PointD.FromXY(1, 2), view.Offset);
+        }
+
+        [Fact]
+        public void PopupFollowsTheRootsResize()
+        {
+            ColorEditor background = Part<ColorEditor>(editor.ActivePropertyEditor, "editor_BackgroundColor");
+            drive.Click(Part<CanvasNode>(background, "colorPanel"), 3, 3);
+            Widget popup = drive.Host.ModalWidget;
+            float gap = background.Convert(PointF.Empty, 1u, null).X - popup.Convert(PointF.Empty, 1u, null).X;
+
+            drive.Form.ClientSize = new Size(1200, 700);
+            Application.DoEvents();
+            drive.Host.LayoutWidgets();
+            Assert.Equal(gap, background.Convert(PointF.Empty, 1u, null).X - popup.Convert(PointF.Empty, 1u, null).X, 0);
+            Assert.True(popup.Convert(PointF.Empty, 1u, null).X > 600);
+        }
+
+        [Fact]
+        public void PageTabsShowTheRowsOfTheChosenPage()
+        {
+            MetaObjectEditor popup = Factory.PopupModalEditor("t", new TwoPages(), string.Empty, editor.ActivePropertyEditor, null, PointF.Empty, true, null, null);
+            Assert.NotNull(Part<Node>(popup, "editor_Width"));
+            Assert.Null(Part<Node>(popup, "editor_Caption"));
+            CanvasNode tab = Part<CanvasNode>(Part<StringListEditor>(popup, "page_selector"), "check_1");
+            float tabBottom = tab.Convert(new PointF(0, tab.Dimensions.Height), 1u, null).Y;
+            Assert.True(tabBottom <= Part<CanvasNode>(popup, "editor_Width").Convert(PointF.Empty, 1u, null).Y, "rows flow below the tabs");
+
+            drive.Click(tab, 5, 5);
+            Assert.Equal("Text", popup.ActivePropertyPage);
+            Assert.Null(Part<Node>(popup, "editor_Width"));
+            Assert.NotNull(Part<Node>(popup, "editor_Caption"));
+            Assert.NotNull(Part<Node>(popup, "editor_Weight"));
+        }
+
+        [Fact]
+        public void NodeViewListsTheDescendantsAndAClickTogglesTheNodesEditor()
+        {
+            CanvasNode list = new CanvasNode("list", true);
+            list.Box.ContentRectangle = new LayoutRectangle(10, 10, 200, 300);
+            drive.Host.RootWidget.Add(list);
+            NodeView view = new NodeView();
+            view.Box.ContentRectangle = new LayoutRectangle(new LayoutValue(180), new LayoutValue(22));
+            list.Add(view);
+            view.NodeElement = Tree();
+            drive.Host.LayoutWidgets();
+            Assert.Equal(new[] { "a", "a1", "b", "root" }, list.Children.OfType<NodeView>().Select(v => v.Text).OrderBy(t => t));
+
+            NodeView a1 = list.Children.OfType<NodeView>().Single(v => v.Text == "a1");
+            drive.Click(a1, 5, 5);
+            Editor nodeEditor = (Editor)a1.FindChildById("editor_", false);
+            Assert.True(nodeEditor.Visible);
+            Assert.Same(a1.NodeElement, nodeEditor.AttachedProperty);
+            drive.Click(a1, 5, 5);
+            Assert.False(nodeEditor.Visible);
+        }
+
+        [Fact]
+        public void TreeGraphLaysOutTheHierarchyPansByDragAndASymbolClickTogglesItsEditor()
+        {
+            TreeGraph graph = new TreeGraph(Tree(), TreeGraph.ViewMode.HorizontalHierarchy);
+            graph.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
+            drive.Host.RootWidget.Add(graph);
+            drive.Host.LayoutWidgets();
+            while (graph.Tick(50))
+            {
+            }
+            drive.Host.LayoutWidgets();
+            Func<string, Widget> symbol = id => ((Node)graph.FindChildById("client")).Children.OfType<Widget>()
+                .Single(w => w.GetType().Name == "NodeSymbol" && ((Node)w.GetType().GetProperty("NodeSymbolNode").GetValue(w)).Id == id);
+            Func<string, PointF> at = id => symbol(id).Convert(PointF.Empty, 1u, null);
+            Assert.True(at("root").X < at("a").X && at("a").X < at("a1").X);
+            Assert.Equal(at("a").X, at("b").X, 0);
+            Assert.True(Math.Abs(at("a").Y - at("b").Y) > 22);
+
+            PointF before = at("a1");
+            drive.Drag((CanvasNode)graph.FindChildById("client"), 900, 650, -100, -50);
+            Assert.Equal(before.X - 100, at("a1").X, 0);
+            Assert.Equal(before.Y - 50, at("a1").Y, 0);
+
+            drive.Click(symbol("a1"), 5, 5);
+            Editor nodeEditor = (Editor)drive.Host.RootWidget.FindChildById("editor_NodeSymbolNode", false);
+            Assert.True(nodeEditor.Visible);
+            drive.Click(symbol("a1"), 5, 5);
+            Assert.False(nodeEditor.Visible);
+        }
+
+        [Fact]
+        public void SpringEmbedderTicksUntilItSettles()
+        {
+            TreeGraph graph = new TreeGraph(Tree(), TreeGraph.ViewMode.SpringEmbedder);
+            graph.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
+            drive.Host.RootWidget.Add(graph);
+            int ticks = 0;
+            while (graph.Tick(10))
+            {
+                ticks++;
+            }
+            Assert.Equal(30, ticks);
+            Assert.False(graph.Tick(1));
+        }
+
+        private static Node Tree()
+        {
+            ThingNode root = new ThingNode("root");
+            ThingNode a = new ThingNode("a");
+            root.Add(a);
+            root.Add(new ThingNode("b"));
+            a.Add(new ThingNode("a1"));
+            return root;
+        }
+
+        public class ThingNode : CanvasNode
+        {
+            public ThingNode(string id)
+                : base(id, true)
+            {
+            }
+
+            [Display("Size", 0)]
+            public double Size { get; set; }
+        }
+
+        public class TwoPages
+        {
+            [Display("Width", 0, Category = "Shape")]
+            public double Width { get; set; }
+
+            [Display("Caption", 1, Category = "Text")]
+            public string Caption { get; set; } = "hello";
+
+            [Display("Weight", 2, Category = "*")]
+            public double Weight { get; set; }
         }
     }
 }

@@ -70,8 +70,8 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
                 {
                     drive.Host.Draw(g);
                 }
-                System.IO.Directory.CreateDirectory("/tmp/h7/snaps");
-                bitmap.Save("/tmp/h7/snaps/" + name + ".png");
+                System.IO.Directory.CreateDirectory("/tmp/h7b/snaps");
+                bitmap.Save("/tmp/h7b/snaps/" + name + ".png");
             }
         }
 
@@ -140,6 +140,75 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             formatter.GetRecommendedRulerSpacing(null, 1.2, 50, out double major, out uint minor, out double fps, out bool truncate);
             Assert.Equal(2, major);
             Assert.Equal(30, fps);
+        }
+
+        /// <summary>
+        /// Puts a curve block on the opacity row of the first text block, as Add Curve leaves it.
+        /// </summary>
+        private Block AddCurveBlock(double start, double length)
+        {
+            AddTextBlock(300, 150);
+            Timeline.ValueRow opacity = (Timeline.ValueRow)Animate("Opacity");
+            Block block = new Block(start, length, 1, new LinearRamp(0), Block.CombineMode.Join);
+            opacity.BlockContainer.AddBlock(block, true);
+            Timeline.DataContext = titler.AnimationTimeline;
+            drive.Host.LayoutWidgets();
+            return block;
+        }
+
+        [Fact]
+        public void ClickingABlockSelectsItAndDeleteRemovesIt()
+        {
+            Block block = AddCurveBlock(0.4, 0.2);
+            Timeline.ValueRow opacity = (Timeline.ValueRow)titler.AnimationTimeline.FindRow(titler, "MetaTextNodes.[0].Opacity", true);
+            TimelineEditor.BlockEditor editor = Find<TimelineEditor.BlockEditor>(e => e.AttachedProperty == block);
+            drive.Click(editor, editor.Dimensions.Width / 2, editor.Dimensions.Height / 2);
+            Snap("blockselect");
+            Assert.Equal(1, editor.Selection);
+            drive.Key(Keys.Delete);
+            Assert.DoesNotContain(block, opacity.BlockContainer.Children);
+        }
+
+        [Fact]
+        public void ABlockSwitchedFromMultiplyToAddShowsTheAddColour()
+        {
+            Block block = AddCurveBlock(0.4, 0.2);
+            TimelineEditor.BlockEditor editor = Find<TimelineEditor.BlockEditor>(e => e.AttachedProperty == block);
+            CanvasNode body = Part(editor, "body");
+            block.CombineOp = Block.CombineMode.Multiply;
+            editor.DataContext = block;
+            string multiply = body.Style.Fill.Color.ToArgb().ToString();
+            block.CombineOp = Block.CombineMode.Add;
+            editor.DataContext = block;
+            Assert.NotEqual(multiply, body.Style.Fill.Color.ToArgb().ToString());
+            Assert.False(editor.IsTagActive("multiply"));
+        }
+
+        [Fact]
+        public void MaximizeFillsTheRowsPaneAndBackRestoresTheHeight()
+        {
+            AddTextBlock(300, 150);
+            Timeline.Row opacity = Animate("Opacity");
+            TimelineEditor.RowLabel label = Find<TimelineEditor.RowLabel>(l => l.DataContext == opacity);
+            float before = label.Dimensions.Height;
+            drive.Click(Part(label, "maximize"), 4, 4);
+            Snap("maximized");
+            Assert.Equal(Part(Timeline, "middlerows").Dimensions.Height, label.Dimensions.Height, 0);
+            drive.Click(Part(label, "maximize"), 4, 4);
+            drive.Host.LayoutWidgets();
+            Assert.Equal(before, label.Dimensions.Height, 0);
+        }
+
+        [Fact]
+        public void DraggingALabelNestedInItsTextBlockLabelResizesThatRow()
+        {
+            AddTextBlock(300, 150);
+            Timeline.Row opacity = Animate("Opacity");
+            TimelineEditor.RowLabel label = Find<TimelineEditor.RowLabel>(l => l.DataContext == opacity);
+            float before = label.Dimensions.Height;
+            drive.Drag(label, 40, before / 2, 0, 40);
+            drive.Host.LayoutWidgets();
+            Assert.Equal(before + 40, label.Dimensions.Height, 0);
         }
 
         private T Find<T>(Predicate<T> match) where T : Node

@@ -24,6 +24,8 @@ namespace CalsaVel.RaldaVo.TextGen
             editor.SetRulerFormat(rulerFormat);
             form.Host.RootWidget.Add(editor);
             editor.DataContext = new Titler();
+            // The view the document keeps is restored once the panes have their sizes.
+            form.Shown += delegate { editor.RestoreView(); };
             Application.Run(form);
         }
     }

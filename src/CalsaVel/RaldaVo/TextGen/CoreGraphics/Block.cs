@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Xml.Serialization;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary;
+using CalsaVel.RaldaVo.TextGen.CorePrimitives;
 
 namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
 {
@@ -61,6 +62,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
         /// How much of the block's effect is applied: the result is the value underneath moved by
         /// Mix towards the combined value.
         /// </summary>
+        [Display("Mix", 0)]
         public double Mix { get; set; }
 
         public CombineMode CombineOp { get; set; }

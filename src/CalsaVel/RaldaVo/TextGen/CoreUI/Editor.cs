@@ -21,6 +21,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         public event ChangeHandler Changed;
 
         private bool notificationEnabled = true;
+        private bool restoring;
         private readonly List<string> parameterMaskTags = new List<string>();
 
         public Editor()
@@ -158,14 +159,65 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             object restored = SerializerCache.Deserialize(new MemoryStream(step), false, current.GetType());
             if (Binding.Length == 0)
             {
+                restoring = true;
                 DataContext = restored;
+                restoring = false;
             }
             else
             {
                 DataBinding.SetProperty(ActiveDataContext, Binding, restored);
                 OnDataContextChange(false);
             }
+            // The widget that had the focus may have gone with the editors of the old object; the
+            // keys (the next undo) then go to the first widget in this editor that takes the focus.
+            if (host.Focus != null && host.Focus.WidgetHost != host)
+            {
+                host.Focus = FirstTabStop(this) ?? this;
+            }
             NotifyChange(editor, new ChangeDetails(ChangeDetails.CategoryEnum.Structure, false));
+        }
+
+        private static Widget FirstTabStop(CoreGraphics.Node node)
+        {
+            foreach (CoreGraphics.Node child in node.Children)
+            {
+                Widget widget = child as Widget;
+                if (widget != null && widget.TabStop && widget.Visible)
+                {
+                    return widget;
+                }
+                Widget inner = FirstTabStop(child);
+                if (inner != null)
+                {
+                    return inner;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Called as the data context is set: the first object an editor at the top of its host
+        /// is given starts the host's undo history, so that the first change can be undone.
+        /// </summary>
+        internal void RecordInitialUndoStep()
+        {
+            WidgetHost host = WidgetHost;
+            object edited = AttachedProperty;
+            if (restoring || host == null || Parent != host.RootWidget || edited == null || host.HasUndoSteps)
+            {
+                return;
+            }
+            MemoryStream snapshot = new MemoryStream();
+            try
+            {
+                SerializerCache.Serialize(edited, snapshot);
+            }
+            catch (InvalidOperationException)
+            {
+                // An object XML serialization cannot write has no undo history.
+                return;
+            }
+            host.RecordInitialUndoStep(snapshot);
         }
 
         /// <summary>

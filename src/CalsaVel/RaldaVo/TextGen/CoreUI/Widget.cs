@@ -248,6 +248,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 Editor editor = this as Editor;
                 if (editor != null)
                 {
+                    editor.RecordInitialUndoStep();
                     editor.OnDataContextChange(typechange);
                 }
                 Invalidate();

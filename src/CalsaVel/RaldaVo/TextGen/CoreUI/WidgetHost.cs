@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Timers;
 using System.Windows.Forms;
 
@@ -48,6 +49,16 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         private readonly DateTime created = DateTime.Now;
         private readonly List<byte[]> undoSteps = new List<byte[]>();
         private int undoIndex = -1;
+
+        // Counts mouse presses and key presses: steps recorded between two of them are one step.
+        private int inputSerial;
+
+        // The inputSerial of the current step when the step may still be amended, else -1.
+        private int undoSerial = -1;
+
+        // True while the UI's animations run: what they change in the edited object (an edit
+        // fading in or out) belongs to the step of the user action in progress, or to none.
+        private bool animating;
         private Point lastClickPoint;
         private DateTime lastClickTime;
 
@@ -67,7 +78,18 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             AllowDrop = true;
             InvalidationsEnabled = true;
             AnimationTimeline = new Timeline();
-            animationClock = GetManagedTimer(30, true, false, delegate { AnimationTimeline.UpdateTime(AnimationTime, false); });
+            animationClock = GetManagedTimer(30, true, false, delegate
+            {
+                animating = true;
+                try
+                {
+                    AnimationTimeline.UpdateTime(AnimationTime, false);
+                }
+                finally
+                {
+                    animating = false;
+                }
+            });
             SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.Selectable | ControlStyles.ResizeRedraw, true);
             BackColor = Color.FromArgb(235, 235, 235);
             RootWidget = new Widget();
@@ -344,9 +366,49 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 
         /// <summary>
         /// Adds an undo step holding the edited object as it is now; later steps that were undone
-        /// are dropped.
+        /// are dropped. A snapshot equal to the current step adds nothing, and the changes one user
+        /// action makes (a drag, a click with the fades it starts) amend a single step.
         /// </summary>
         internal void RecordUndoStep(Stream snapshot)
+        {
+            byte[] step = ReadSnapshot(snapshot);
+            if (undoIndex >= 0 && undoSteps[undoIndex].SequenceEqual(step))
+            {
+                return;
+            }
+            if (undoIndex >= 0 && undoSerial == inputSerial)
+            {
+                undoSteps[undoIndex] = step;
+                return;
+            }
+            if (animating)
+            {
+                return;
+            }
+            undoSteps.RemoveRange(undoIndex + 1, undoSteps.Count - undoIndex - 1);
+            undoSteps.Add(step);
+            undoIndex = undoSteps.Count - 1;
+            undoSerial = inputSerial;
+        }
+
+        internal bool HasUndoSteps
+        {
+            get { return undoSteps.Count > 0; }
+        }
+
+        /// <summary>
+        /// Starts the undo history with the edited object as it was first attached, the state the
+        /// first undo brings back.
+        /// </summary>
+        internal void RecordInitialUndoStep(Stream snapshot)
+        {
+            undoSteps.Clear();
+            undoSteps.Add(ReadSnapshot(snapshot));
+            undoIndex = 0;
+            undoSerial = -1;
+        }
+
+        private static byte[] ReadSnapshot(Stream snapshot)
         {
             MemoryStream copy = new MemoryStream();
             long position = snapshot.CanSeek ? snapshot.Position : 0;
@@ -359,9 +421,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             {
                 snapshot.Position = position;
             }
-            undoSteps.RemoveRange(undoIndex + 1, undoSteps.Count - undoIndex - 1);
-            undoSteps.Add(copy.ToArray());
-            undoIndex = undoSteps.Count - 1;
+            return copy.ToArray();
         }
 
         /// <summary>
@@ -376,6 +436,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 return null;
             }
             undoIndex = index;
+            undoSerial = -1;
             return undoSteps[index];
         }
 
@@ -743,6 +804,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
+            inputSerial++;
             Popup.MouseEvent(PointToScreen(e.Location), true);
             base.Focus();
             if (Captured(e, null, e.Location))
@@ -827,6 +889,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         protected override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);
+            inputSerial++;
             if (pressed != null && dragging && e.KeyCode == Keys.Escape)
             {
                 Widget widget = pressed;

@@ -487,6 +487,8 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                             choices.AddListItem(page.Name);
                         }
                         choices.Id = "page_selector";
+                        // A row of its own above the property rows, which flow below it.
+                        choices.Box.ContentRectangle = new CoreGraphics.Layout.LayoutRectangle(new CoreGraphics.Layout.LayoutValue(1, CoreGraphics.Layout.LayoutValue.UnitType.Ratio), new CoreGraphics.Layout.LayoutValue(1.75, CoreGraphics.Layout.LayoutValue.UnitType.Em));
                         choices.Binding = "ActivePropertyPage";
                         clientnode.Add(choices);
                         choices.DataContext = this;

@@ -105,13 +105,12 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 		{
 			if(string.Empty == binding || Binding == binding)
 			{
-				// Assumes a "textedit" child exists; with numeric entry off this lookup returns no
-				// control.
+				// With numeric entry off there is no "textedit" child to compare with, and the
+				// trackbar is synchronised every time.
 				TextEdit tedit = (TextEdit)FindChildById("textedit");
 				double oldval = (double)GetAttachedProperty(typeof(double));
-				double newval = ParseValue(tedit.Text);
 
-				if(Macro.IsOutsideEpsilon(oldval, newval))
+				if(tedit == null || Macro.IsOutsideEpsilon(oldval, ParseValue(tedit.Text)))
 				{
 					SynchronizeDisplay((double)GetAttachedProperty(typeof(double)), null);
 					Update(false);

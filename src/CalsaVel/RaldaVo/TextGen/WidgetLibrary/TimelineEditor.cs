@@ -76,6 +76,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             FocusChanged += new FocusHandler(TimelineEditor_FocusChanged);
             KeyPress += new KeyPressHandler(TimelineEditor_KeyPress);
             KeyDown += new KeyHandler(TimelineEditor_KeyDown);
+            KeyDownContained += new ContainedKeyHandler(TimelineEditor_KeyDownContained);
             TabStop = true;
             // The play state needs a WidgetHost timer, so it is created in the HostChanged handler
             // rather than here.
@@ -264,6 +265,19 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         private void TimelineEditor_KeyDown(KeyEventArgs e)
         {
             HandleKeyDown(e, false);
+        }
+
+        /// <summary>
+        /// A clicked block, curve point or keyframe keeps the focus, so Delete and Escape reach the
+        /// timeline from inside it; the titler would forward them as outside keys, which ignore both.
+        /// </summary>
+        private void TimelineEditor_KeyDownContained(Widget focus, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Delete || e.KeyCode == Keys.Escape)
+            {
+                HandleKeyDown(e, false);
+                e.Handled = true;
+            }
         }
 
         /// <summary>
@@ -536,7 +550,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     // The snap tolerance is 8 ruler pixels, expressed as a fraction of the whole
                     // timeline. For example, a view length of 0.5 on an 800 px ruler gives 0.005.
                     double epsilon = 8 * view.Length / ruler.Dimensions.Width;
-Console.Error.WriteLine("DBG snap anchor=" + dragAnchor + " delta=" + delta + " pos=" + position + " eps=" + epsilon + " edit=" + edit);
 
                     // When the dragged point comes within tolerance of the play head, delta is
                     // rewritten so the point lands exactly on the cursor.
@@ -1157,6 +1170,7 @@ Console.Error.WriteLine("DBG snap anchor=" + dragAnchor + " delta=" + delta + " 
 
         private void TimelineEditor_BeginDrag(Node hit)
         {
+            dragItem = DragItem.None;
             // Pressing the scrub strip drags the cursor as well, anchored at the cursor's current
             // ratio position.
             if (hit.Id == "cursor" || hit.Id == "rulerscrub")
@@ -1174,7 +1188,7 @@ Console.Error.WriteLine("DBG snap anchor=" + dragAnchor + " delta=" + delta + " 
                 dragAnchor = view.Start;
             }
             else
-            if (hit is RowLabel)
+            if (hit is RowLabel && ((RowLabel)hit).Box.ContentRectangle.Height != null) // only parameter rows have a height to drag
             {
                 dragItem = DragItem.RowSplitter;
                 dragNode = (CanvasNode)hit;
@@ -2013,6 +2027,7 @@ Console.Error.WriteLine("DBG snap anchor=" + dragAnchor + " delta=" + delta + " 
             private Block dragDropBlock;
             private double dropPosition;
             private int selection;
+            private object pressChangedHit; // the item whose selection the last press changed
             private bool deferDrag;
             /// <summary>
             /// During a right-button drag, the ghost offset in fractions of the editor width. It is
@@ -2178,7 +2193,7 @@ Console.Error.WriteLine("DBG snap anchor=" + dragAnchor + " delta=" + delta + " 
                 if (block != null)
                 {
                     // update tags: a string search and replace to convert the combine mode into tags
-                    string tags = "add.join.mulitply.offset.";
+                    string tags = "add.join.multiply.offset.";
                     string tag = string.Empty;
                     switch (block.CombineOp)
                     {
@@ -2597,7 +2612,8 @@ Console.Error.WriteLine("DBG snap anchor=" + dragAnchor + " delta=" + delta + " 
             /// Click rule: on press, the hit item is selected, and with Ctrl it toggles when at
             /// most one item is selected. Without Ctrl, a press on a new item clears the others,
             /// and a press on empty space clears everything. On release without Ctrl, a single
-            /// selection is cleared; with Ctrl and several selected, the hit item toggles.
+            /// selection is cleared; with Ctrl and several selected, the hit item toggles. The release
+            /// of a press that already changed the hit item's selection changes nothing more.
             /// </summary>
             private int DetermineMouseSelectionState(object obj, object objHit, int selectedItems, int selectionState, bool newSelection, bool extend, bool mouseUp)
             {
@@ -2714,6 +2730,12 @@ Console.Error.WriteLine("DBG snap anchor=" + dragAnchor + " delta=" + delta + " 
                     EvaluatorEditor.PointEditor editHit = edit.HittestPoints(position);
                     BlockEditor blockHit = editHit == null ? HittestBlocks(position) : null;
                     object objHit = editHit != null ? (object)editHit : (object)blockHit;
+                    if (mouseUp && objHit != null && objHit == pressChangedHit)
+                    {
+                        pressChangedHit = null;
+                        return;
+                    }
+                    int hitSelection = editHit != null ? editHit.Selection : blockHit != null ? blockHit.Selection : 0;
 
                     bool newSelection = false;
                     int selectedItems = prevEditSelectedItems + prevBlockSelectedItems;
@@ -2761,6 +2783,9 @@ Console.Error.WriteLine("DBG snap anchor=" + dragAnchor + " delta=" + delta + " 
                                 selector, objHit, selectedItems, selector.selection, newSelection, extend, mouseUp);
                         }
                     }
+
+                    int hitSelectionAfter = editHit != null ? editHit.Selection : blockHit != null ? blockHit.Selection : 0;
+                    pressChangedHit = !mouseUp && hitSelectionAfter != hitSelection ? objHit : null;
                 }
             }
 

@@ -145,7 +145,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary {
 
 			switch (e.KeyCode) {
 				case Keys.Y:
-					if (PrepareForUndoRedo()) 
+					if (e.Control && PrepareForUndoRedo()) 
 						base.RequestUndoRedo(this, true);
 					break;
 				case Keys.Z:

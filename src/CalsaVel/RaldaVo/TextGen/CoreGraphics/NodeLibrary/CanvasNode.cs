@@ -185,8 +185,17 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             get { return worldOrigin; }
         }
 
+        /// <summary>
+        /// Removes the child with the id, or every child for "." (TreeGraph clears its canvas so).
+        /// </summary>
         public bool Remove(string childId)
         {
+            if (childId == ".")
+            {
+                bool any = Children.Count > 0;
+                RemoveAll();
+                return any;
+            }
             Node node = FindChildById(childId, false);
             return node != null && Remove(node);
         }
