@@ -3279,7 +3279,8 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
             private void BlockEditor_DragDropQuery(System.Windows.Forms.IDataObject data, PointF ptf, ref bool allow)
             {
-                if (data.GetDataPresent(typeof(BlockCollectionItem)))
+                // Only a root block takes a dropped curve; its child blocks pass the drop up to it.
+                if (DropTarget && data.GetDataPresent(typeof(BlockCollectionItem)))
                 {
                     allow = true;
                 }

@@ -2,6 +2,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary
 {
     public class ConstantEvaluator : Evaluator
     {
+        [CorePrimitives.Display("Value", 0)]
         public double Value { get; set; }
 
         public override string Description

@@ -14,6 +14,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary
             Target = target;
         }
 
+        [CorePrimitives.Display("Target", 0)]
         public double Target { get; set; }
 
         public override string Description

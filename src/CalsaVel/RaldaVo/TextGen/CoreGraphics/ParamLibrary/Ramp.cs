@@ -21,6 +21,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary
             RampShape = shape;
         }
 
+        [CorePrimitives.Display("Target", 0)]
         public double Target { get; set; }
 
         public Shape RampShape { get; set; }

@@ -15,8 +15,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary
             Start = start;
         }
 
+        [CorePrimitives.Display("Start", 0)]
         public double Start { get; set; }
 
+        [CorePrimitives.Display("Target", 1)]
         public double Target { get; set; }
 
         public override string Description
