@@ -737,6 +737,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             base.OnDragDrop(e);
             Widget target = dropTarget;
             dropTarget = null;
+            dragFeedback = null;
+            Invalidate();
             if (target != null)
             {
                 Point location = PointToClient(new Point(e.X, e.Y));
