@@ -58,6 +58,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary
             }
         }
 
+        /// <summary>
+        /// Whether the first keyframe stays at the start of the row; the row's property popup edits it.
+        /// </summary>
+        [CorePrimitives.Display("Lock first key", 0)]
         public bool LockFirstPointAtOrigin { get; set; }
 
         public virtual bool IsEquivalent(object a, object b)
