@@ -37,10 +37,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Environment.SetEnvironmentVariable("TEXTGEN_CONFIG_DIR", folder);
             drive = new Drive();
             drive.Form.ClientSize = new Size(1024, 700);
-            editor = new TitlerEditor(drive.Host.StyleSheet, null);
-            editor.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
-            drive.Host.RootWidget.Add(editor);
-            editor.DataContext = titler;
+            editor = Program.OpenTitler(drive.Host, titler);
             drive.Host.LayoutWidgets();
             Application.DoEvents();
         }

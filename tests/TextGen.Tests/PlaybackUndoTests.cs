@@ -27,13 +27,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         public PlaybackUndoTests()
         {
             drive.Form.ClientSize = new Size(1024, 700);
-            editor = new TitlerEditor(drive.Host.StyleSheet, null);
-            TimelineEditor.RulerFormat format = new TimelineEditor.RulerFormat();
-            format.Formatter = new FrameTimecodeFormatter(30);
-            editor.SetRulerFormat(format);
-            editor.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
-            drive.Host.RootWidget.Add(editor);
-            editor.DataContext = new Titler();
+            editor = Program.OpenTitler(drive.Host, new Titler());
             drive.Host.LayoutWidgets();
             Application.DoEvents();
         }

@@ -30,13 +30,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         public TextBlockTests()
         {
             drive.Form.ClientSize = new Size(1024, 700);
-            TitlerEditor editor = new TitlerEditor(drive.Host.StyleSheet, null);
-            TimelineEditor.RulerFormat format = new TimelineEditor.RulerFormat();
-            format.Formatter = new FrameTimecodeFormatter(30);
-            editor.SetRulerFormat(format);
-            editor.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
-            drive.Host.RootWidget.Add(editor);
-            editor.DataContext = titler;
+            TitlerEditor editor = Program.OpenTitler(drive.Host, titler);
             drive.Host.LayoutWidgets();
             Application.DoEvents();
             preview = (MetaTextDirectEditor)editor.Skin.FindChildById("preview", true);

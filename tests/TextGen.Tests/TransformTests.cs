@@ -32,13 +32,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         public TransformTests()
         {
             drive.Form.ClientSize = new Size(1024, 700);
-            editor = new TitlerEditor(drive.Host.StyleSheet, null);
-            TimelineEditor.RulerFormat format = new TimelineEditor.RulerFormat();
-            format.Formatter = new FrameTimecodeFormatter(30);
-            editor.SetRulerFormat(format);
-            editor.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
-            drive.Host.RootWidget.Add(editor);
-            editor.DataContext = titler;
+            editor = Program.OpenTitler(drive.Host, titler);
             drive.Host.LayoutWidgets();
             Application.DoEvents();
             preview = (MetaTextDirectEditor)editor.Skin.FindChildById("preview", true);

@@ -17,16 +17,25 @@ namespace CalsaVel.RaldaVo.TextGen
             WidgetHostForm form = new WidgetHostForm(styleSheet);
             form.Text = "TextGen";
             form.ClientSize = new System.Drawing.Size(1024, 700);
-            TitlerEditor editor = new TitlerEditor(styleSheet, null);
+            TitlerEditor editor = OpenTitler(form.Host, new Titler());
+            // The view the document keeps is restored once the panes have their sizes.
+            form.Shown += delegate { editor.RestoreView(); };
+            Application.Run(form);
+        }
+
+        /// <summary>
+        /// Fills the host with a titler editor, its ruler in frame timecode, on the document.
+        /// </summary>
+        public static TitlerEditor OpenTitler(WidgetHost host, Titler titler)
+        {
+            TitlerEditor editor = new TitlerEditor(host.StyleSheet, null);
             editor.Box.ContentRectangle = new CoreGraphics.Layout.LayoutRectangle(CoreGraphics.Layout.LayoutRectangle.Preset.FillParent);
             TimelineEditor.RulerFormat rulerFormat = new TimelineEditor.RulerFormat();
             rulerFormat.Formatter = new FrameTimecodeFormatter(30);
             editor.SetRulerFormat(rulerFormat);
-            form.Host.RootWidget.Add(editor);
-            editor.DataContext = new Titler();
-            // The view the document keeps is restored once the panes have their sizes.
-            form.Shown += delegate { editor.RestoreView(); };
-            Application.Run(form);
+            host.RootWidget.Add(editor);
+            editor.DataContext = titler;
+            return editor;
         }
     }
 }
