@@ -234,6 +234,21 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void UndoBringsBackNoBlockDimmedByAnEdit()
+        {
+            AddTextBlock();
+            drive.Click(Preview, 380, 290);
+            drive.Click(Preview, 380, 290);
+            Wait(400);
+            Type("Beta");
+            drive.Key(Keys.Escape);
+            Wait(400);
+            drive.Key(Keys.Z | Keys.Control);
+            Wait(400);
+            Assert.All(Document.MetaTextNodes, node => Assert.Equal(1.0, node.OpacityAux));
+        }
+
+        [Fact]
         public void TheFirstUndoBringsBackTheDocumentAsAttached()
         {
             AddTextBlock();

@@ -161,6 +161,18 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Pump(0.4);
             Assert.Equal(0.25, titler.MetaTextNodes[1].OpacityAux, 2);
             Assert.Equal(1.0, titler.MetaTextNodes[0].OpacityAux, 2);
+            AssertCaretBlinks();
+
+            Key(Keys.Escape);
+            Pump(0.3);
+            Assert.False(Editing);
+            Assert.Equal(1.0, titler.MetaTextNodes[1].OpacityAux, 2);
+            drive.Click((CanvasNode)preview.Skin.FindChildById("edit", true), 5, 5);
+            Assert.True(Editing);
+        }
+
+        private void AssertCaretBlinks()
+        {
             double[] caret = new double[12];
             for (int i = 0; i < caret.Length; i++)
             {
@@ -169,13 +181,24 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             }
             Assert.Contains(caret, o => o > 0.8);
             Assert.Contains(caret, o => o < 0.2);
+        }
 
-            Key(Keys.Escape);
-            Pump(0.3);
-            Assert.False(Editing);
-            Assert.Equal(1.0, titler.MetaTextNodes[1].OpacityAux, 2);
-            drive.Click((CanvasNode)preview.Skin.FindChildById("edit", true), 5, 5);
-            Assert.True(Editing);
+        [Fact]
+        public void TheCaretBlinksWhenEditingBeginsOnTheEmptyPreview()
+        {
+            DoubleClick(250, 120);
+            Pump(0.4);
+            AssertCaretBlinks();
+        }
+
+        [Fact]
+        public void TabTypesItsSpacesThoughTheKeyboardGivesItNoCharacter()
+        {
+            DoubleClick(100, 100);
+            Type("a");
+            Key(Keys.Tab);
+            Type("b");
+            Assert.Equal("a     b", Text(0));
         }
 
         [Fact]
@@ -281,6 +304,20 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Assert.Single(titler.MetaTextNodes);
             Assert.Equal("keep", Text(0));
             Assert.Null(titler.AnimationTimeline.FindRow(titler, "MetaTextNodes.[1]", true));
+        }
+
+        [Fact]
+        public void AfterAnEmptiedNewBlockGoesTheEditButtonIsOffAndEscapeIsSafe()
+        {
+            DoubleClick(250, 120);
+            Key(Keys.Back);
+            Key(Keys.Escape);
+            Assert.Empty(titler.MetaTextNodes);
+            Check edit = (Check)preview.Skin.FindChildById("edit", true);
+            Assert.True(edit.ReadProtect);
+            drive.Click(edit, 5, 5);
+            Assert.False(Editing);
+            Key(Keys.Escape);
         }
 
         [Fact]

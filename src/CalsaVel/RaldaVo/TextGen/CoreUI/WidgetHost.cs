@@ -918,15 +918,28 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                     }
                 }
             }
-            if (!e.Handled && e.KeyCode == Keys.Tab)
+            if (e.KeyCode == Keys.Tab)
             {
-                bool wrapped;
-                Widget next = GetNextWidget(!e.Shift, out wrapped);
-                if (next != null)
+                // Mono's X11 keyboard gives Tab its character only while an input method is open, so
+                // the host types it into the widget that took the key and drops the one that may
+                // follow; a Tab that moves the focus types nothing.
+                if (e.Handled)
                 {
-                    Focus = next;
+                    if (!e.Control && !e.Alt)
+                    {
+                        OnKeyPress(new KeyPressEventArgs('\t'));
+                    }
                 }
-                e.Handled = true;
+                else
+                {
+                    bool wrapped;
+                    Widget next = GetNextWidget(!e.Shift, out wrapped);
+                    if (next != null)
+                    {
+                        Focus = next;
+                    }
+                }
+                e.SuppressKeyPress = true;
             }
         }
 

@@ -219,6 +219,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             ViewSettingsChanged(this);
             UpdateSpanProperties();
 
+            // A press on the preview may have given it the focus already; the caret blink that a
+            // focus change starts is then started here.
+            if (WidgetHost.Focus == this)
+                MetaTextDirectEditor_FocusChanged(this, true);
             WidgetHost.Focus = this;
             CoreUI.ImeManager.Instance.BeginInput(this);
 
@@ -244,12 +248,14 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 List<MetaTextNode> nodeList = AttachedNodes;
                 int index = nodeList.IndexOf(edit.Node);
 
-                // IndexOf gives -1 if the node is no longer in the list, and RemoveAt(-1) would
-                // then throw.
                 nodeList.RemoveAt(index);
                 if (TextBlockDeleted != null)
                     TextBlockDeleted(edit.Node, index);
 
+                // Nothing may point at the removed node any more; the toolbar follows the cleared hit.
+                if (hit.Node == edit.Node)
+                    hit.Invalidate(true);
+                UpdateToolbar();
                 NotifyChange(ChangeDetails.Undefined);
             }
 

@@ -175,10 +175,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
 
         /// <summary>
         /// A second opacity factor that the editor animates (dimming the other blocks while one is
-        /// edited); drawing uses Opacity * OpacityAux.
+        /// edited); drawing uses Opacity * OpacityAux. It is view state, so it is not written with
+        /// the document and undo snapshots do not hold it.
         /// </summary>
-        [XmlAttribute]
-        [DefaultValue(1.0)]
+        [XmlIgnore]
         public double OpacityAux { get; set; }
 
         [XmlIgnore]
