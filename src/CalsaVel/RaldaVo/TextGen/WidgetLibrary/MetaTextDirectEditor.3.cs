@@ -259,6 +259,11 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			// never act on stale nodes.
 			Factory.DismissPopupEditor(this);
 			if (edit != null) EndInput();
+			// A document put back by undo or redo holds the dimming of the edit it was taken in;
+			// outside editing no block is dimmed.
+			else if (AttachedNodes != null)
+				foreach (NL.MetaTextNode node in AttachedNodes)
+					node.OpacityAux = 1.0;
 
 			UpdateSubNodeMatrices();
 

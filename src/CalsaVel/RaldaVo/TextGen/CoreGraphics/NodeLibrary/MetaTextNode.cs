@@ -175,10 +175,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
 
         /// <summary>
         /// A second opacity factor that the editor animates (dimming the other blocks while one is
-        /// edited); drawing uses Opacity * OpacityAux. It is view state, so it is not written with
-        /// the document and undo snapshots do not hold it.
+        /// edited); drawing uses Opacity * OpacityAux.
         /// </summary>
-        [XmlIgnore]
+        [XmlAttribute]
+        [DefaultValue(1.0)]
         public double OpacityAux { get; set; }
 
         [XmlIgnore]
