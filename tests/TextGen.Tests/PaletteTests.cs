@@ -99,19 +99,49 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             }
         }
 
+        private TimelineEditor DropOnTimeline(MetaTextCollectionItem item, float y)
+        {
+            TimelineEditor timeline = Part<TimelineEditor>(editor, "timeline");
+            Point at = drive.Host.PointToScreen(Point.Round(timeline.Convert(new PointF(200, y), 1u, null)));
+            Drive.Call(drive.Host, "OnDragOver", new DragEventArgs(item, 0, at.X, at.Y, DragDropEffects.Copy, DragDropEffects.None));
+            Drive.Call(drive.Host, "OnDragDrop", new DragEventArgs(item, 0, at.X, at.Y, DragDropEffects.Copy, DragDropEffects.Copy));
+            return timeline;
+        }
+
         [Fact]
         public void DroppingATextEffectOnTheTimelineInsertsItsBlockAndRows()
         {
-            TimelineEditor timeline = Part<TimelineEditor>(editor, "timeline");
             MetaTextCollectionItem item = MetaTextCollection.Instance.Items[0];
-            Point at = drive.Host.PointToScreen(Point.Round(timeline.Convert(new PointF(200, 100), 1u, null)));
-            Drive.Call(drive.Host, "OnDragOver", new DragEventArgs(item, 0, at.X, at.Y, DragDropEffects.Copy, DragDropEffects.None));
-            Drive.Call(drive.Host, "OnDragDrop", new DragEventArgs(item, 0, at.X, at.Y, DragDropEffects.Copy, DragDropEffects.Copy));
+            DropOnTimeline(item, 100);
 
             Assert.Single(titler.MetaTextNodes);
             Timeline.Row row = titler.AnimationTimeline.FindRow(titler, "MetaTextNodes.[0].Opacity", true);
             Assert.NotNull(row);
             Assert.NotSame(item.Effect.TextNode, titler.MetaTextNodes[0]);
+        }
+
+        [Fact]
+        public void AFadeInDroppedAtTimeZeroFadesItsBlockIn()
+        {
+            TimelineEditor timeline = DropOnTimeline(MetaTextCollection.Instance.Items[0], 100);
+            timeline.SetCursorPosition(1);
+            Assert.InRange(titler.MetaTextNodes[0].Opacity, 0.2, 0.8);
+            timeline.SetCursorPosition(5);
+            Assert.Equal(1, titler.MetaTextNodes[0].Opacity);
+        }
+
+        [Fact]
+        public void ASecondDroppedEffectLeavesTheFirstOnesSlideAlone()
+        {
+            TimelineEditor timeline = Part<TimelineEditor>(editor, "timeline");
+            timeline.SetCursorPosition(5);
+            DropOnTimeline(MetaTextCollection.Instance.Items[2], 100);
+            timeline.SetCursorPosition(0);
+            DropOnTimeline(MetaTextCollection.Instance.Items[0], 150);
+            Assert.Equal(-12, titler.MetaTextNodes[0].EdTransform.Offset.X, 6);
+            timeline.SetCursorPosition(5);
+            Assert.Equal(0, titler.MetaTextNodes[0].EdTransform.Offset.X, 6);
+            Assert.Equal(1, titler.MetaTextNodes[1].Opacity);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Reflection;
 using System.Xml.Serialization;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary;
@@ -18,6 +19,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
             private Block blockContainer;
             private Range nominalRange = new Range(0, 1);
             private Delegate changedCallback;
+            private double written = double.NaN;
 
             public ValueRow()
             {
@@ -132,8 +134,9 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
             }
 
             /// <summary>
-            /// Reads InitialValue from the property. A row curve whose first point is locked at the
-            /// origin gets that value as its first point's value.
+            /// Reads InitialValue from the property, unless the property still holds the value this
+            /// row last wrote to it (an animated value, not the property's own). A row curve whose
+            /// first point is locked at the origin gets InitialValue as its first point's value.
             /// </summary>
             public void InitializeValue()
             {
@@ -147,7 +150,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
                 {
                     return;
                 }
-                InitialValue = (double)value;
+                if ((double)value != written)
+                {
+                    InitialValue = (double)value;
+                }
 
                 IEditableCurve curve = blockContainer.Function as IEditableCurve;
                 if (curve != null && curve.LockFirstPointAtOrigin && curve.PointCount > 0)
@@ -234,7 +240,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
                     return false;
                 }
                 bool changed;
-                DataBinding.SetProperty(context, Binding, value, out changed);
+                object held = DataBinding.SetProperty(context, Binding, value, out changed);
+                written = held is IConvertible ? Convert.ToDouble(held, CultureInfo.InvariantCulture) : double.NaN;
                 if (changed && changedCallback != null)
                 {
                     InvokeChanged();
