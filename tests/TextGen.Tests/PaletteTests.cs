@@ -145,6 +145,23 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void AnItemRenamedInAPopupShowsItsNewNameInTheDockedPalette()
+        {
+            editor.ActivePalette = GradientCollection.Instance.Description;
+            CollectionEditor palette = (CollectionEditor)Part<Node>(editor, "palette_" + GradientCollection.Instance.Description);
+            GradientCollectionItem item = GradientCollection.Instance.Save(new GradientCollectionItem(new MetaTextNode().GradientFill, "Warm"), null, false, null);
+            try
+            {
+                GradientCollection.Instance.Rename(item, "Cool");
+                Assert.Equal("Cool", Assert.Single(Items(palette, true)).Text);
+            }
+            finally
+            {
+                GradientCollection.Instance.CustomItems.Remove(item);
+            }
+        }
+
+        [Fact]
         public void FavoritesAppendAnEffectAndApplyAGradientToTheSelectedBlock()
         {
             drive.Click(Part<Check>(editor, "addtext"), 5, 5);

@@ -368,8 +368,8 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
         /// <summary>
         /// An empty binding means the list itself may have changed. When the list instance and its
-        /// items are unchanged, only the nested editors are refreshed. This keeps the existing
-        /// labels, focus and expanded editors.
+        /// items are unchanged, only the labels' texts (an item may have been renamed) and the
+        /// nested editors are refreshed. This keeps the existing labels, focus and expanded editors.
         /// </summary>
         public override bool ExternalUpdate(string binding)
         {
@@ -391,6 +391,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                             {
                                 break;
                             }
+                            labels[i].Text = obj.ToString();
                             changes++;
                         }
                         if (changes == items.Count)
