@@ -116,6 +116,18 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Application.DoEvents();
         }
 
+        /// <summary>
+        /// Holds the given modifiers, as Mono's X11 keyboard state reports them to Control.ModifierKeys.
+        /// </summary>
+        public static void Modifiers(Keys modifiers)
+        {
+            Type x11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+            object keyboard = x11.GetField("Keyboard", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(null);
+            byte[] state = (byte[])keyboard.GetType().GetField("key_state_table", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(keyboard);
+            state[0x10] = (byte)((modifiers & Keys.Shift) != 0 ? 0x80 : 0);
+            state[0x11] = (byte)((modifiers & Keys.Control) != 0 ? 0x80 : 0);
+        }
+
         public static void Call(Control control, string method, EventArgs args)
         {
             control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { args.GetType() }, null)

@@ -100,6 +100,33 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void CtrlDragMovesTheSafeAreaByATenthAndTheProgramStillAnswers()
+        {
+            Trackbar trackbar = (Trackbar)Part<NumericEditor>(editor.ActivePropertyEditor, "editor_SafeArea").FindChildById("trackbar");
+            int moves = 0;
+            drive.Host.MouseMove += delegate
+            {
+                // The user lets go if the program goes on moving the pointer by itself.
+                if (++moves == 100)
+                    Drive.Call(drive.Host, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+            };
+            Point at = Point.Round(Part<CanvasNode>(trackbar, "thumb").Convert(new PointF(4, 5), 1u, null));
+            Drive.Modifiers(Keys.Control);
+            Drive.Call(drive.Host, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, at.X, at.Y, 0));
+            for (int i = 0; i < 4; i++)
+            {
+                Drive.Call(drive.Host, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, at.X + 10, at.Y, 0));
+                Application.DoEvents();
+                at = Point.Round(drive.Host.MouseClientPosition);
+            }
+            Drive.Call(drive.Host, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, at.X, at.Y, 0));
+            Drive.Modifiers(Keys.None);
+
+            Assert.True(moves < 100, moves.ToString());
+            Assert.Equal(0.1 + 0.25 * 40 / 10 / Part<CanvasNode>(trackbar, "track").Dimensions.Width, editor.Preferences.SafeArea, 4);
+        }
+
+        [Fact]
         public void DismissPopupEditorClosesOnlyItsOwnPopup()
         {
             bool closed = false;

@@ -38,7 +38,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
 
         public void Dispose()
         {
-            Modifiers(Keys.None);
+            Drive.Modifiers(Keys.None);
             drive.Dispose();
         }
 
@@ -86,18 +86,9 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         /// </summary>
         private void Key(Keys key, Keys modifiers = Keys.None)
         {
-            Modifiers(modifiers);
+            Drive.Modifiers(modifiers);
             drive.Key(key | modifiers);
-            Modifiers(Keys.None);
-        }
-
-        private static void Modifiers(Keys modifiers)
-        {
-            Type x11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
-            object keyboard = x11.GetField("Keyboard", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(null);
-            byte[] state = (byte[])keyboard.GetType().GetField("key_state_table", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(keyboard);
-            state[0x10] = (byte)((modifiers & Keys.Shift) != 0 ? 0x80 : 0);
-            state[0x11] = (byte)((modifiers & Keys.Control) != 0 ? 0x80 : 0);
+            Drive.Modifiers(Keys.None);
         }
 
         private void Pump(double seconds)

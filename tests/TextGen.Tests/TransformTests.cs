@@ -43,7 +43,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
 
         public void Dispose()
         {
-            Modifiers(Keys.None);
+            Drive.Modifiers(Keys.None);
             drive.Dispose();
         }
 
@@ -65,20 +65,9 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
 
         private void Key(Keys key, Keys modifiers = Keys.None)
         {
-            Modifiers(modifiers);
+            Drive.Modifiers(modifiers);
             drive.Key(key | modifiers);
-            Modifiers(Keys.None);
-        }
-
-        /// <summary>
-        /// Sets the modifiers Mono's X11 keyboard state reports to Control.ModifierKeys.
-        /// </summary>
-        private static void Modifiers(Keys modifiers)
-        {
-            Type x11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
-            object keyboard = x11.GetField("Keyboard", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(null);
-            byte[] state = (byte[])keyboard.GetType().GetField("key_state_table", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(keyboard);
-            state[0x10] = (byte)((modifiers & Keys.Shift) != 0 ? 0x80 : 0);
+            Drive.Modifiers(Keys.None);
         }
 
         /// <summary>
@@ -98,9 +87,9 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         private void ShiftClick(PointF p)
         {
             Thread.Sleep(SystemInformation.DoubleClickTime + 50);
-            Modifiers(Keys.Shift);
+            Drive.Modifiers(Keys.Shift);
             drive.Click(preview, p.X, p.Y);
-            Modifiers(Keys.None);
+            Drive.Modifiers(Keys.None);
         }
 
         private List<T> OnScreen<T>() where T : Editor
@@ -227,9 +216,9 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Assert.Equal(Node(1).EdTransform.Scale.X, Node(1).EdTransform.Scale.Y, 6);
             Assert.True(Node(1).EdTransform.Scale.X > 1.1);
 
-            Modifiers(Keys.Shift);
+            Drive.Modifiers(Keys.Shift);
             Grab("bottomright", 0, 30);
-            Modifiers(Keys.None);
+            Drive.Modifiers(Keys.None);
             Assert.True(Node(1).EdTransform.Scale.Y > Node(1).EdTransform.Scale.X + 0.1);
         }
 

@@ -529,12 +529,18 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         }
 
         /// <summary>
-        /// Puts the pointer at a point in world space and measures drag deltas from there.
+        /// Puts the pointer at a point in world space and measures drag deltas from there. Under
+        /// X11 setting the pointer posts a mouse move even where it stays, so a pointer already
+        /// there is left alone: that move would reset the anchor again without end.
         /// </summary>
         public void ResetMouseAnchor(Point point)
         {
             pressPoint = point;
-            Cursor.Position = PointToScreen(point);
+            Point screen = PointToScreen(point);
+            if (Cursor.Position != screen)
+            {
+                Cursor.Position = screen;
+            }
         }
 
         protected override void OnPaint(PaintEventArgs e)
