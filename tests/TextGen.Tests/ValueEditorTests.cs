@@ -86,6 +86,26 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void ComboOpenedByKeyboardClosesOnOneOutsideClick()
+        {
+            using (Drive drive = new Drive())
+            {
+                Combo combo = drive.Add(new Combo(), 10, 22);
+                combo.Add("one");
+                combo.Add("two");
+                string log = string.Empty;
+                combo.Dismissed += (cancelled, selected) => log += cancelled ? "cancelled" : "picked";
+
+                drive.Key(Keys.Tab);
+                drive.Key(Keys.Space);
+                Assert.Equal(2, Application.OpenForms.OfType<WidgetHostForm>().Count());
+                drive.Click(drive.Host.RootWidget, 300, 250);
+                Assert.Single(Application.OpenForms.OfType<WidgetHostForm>());
+                Assert.Equal("cancelled", log);
+            }
+        }
+
+        [Fact]
         public void EnumEditorShowsDisplayNamesAndWritesThePick()
         {
             using (Drive drive = new Drive())

@@ -14,11 +14,11 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         public delegate void DismissHandler(object sender, Form popupForm, bool external);
 
         private static Popup open;
-        private static bool releaseSinceOpen;
 
         private readonly Form form;
         private readonly DismissHandler dismissed;
         private bool external;
+        private bool armed;
 
         public Popup(Form form, DismissHandler dismissed)
         {
@@ -63,10 +63,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 open.Dismiss();
             }
             open = this;
-            releaseSinceOpen = false;
             form.Show();
             form.Bounds = new Rectangle(location, size);
             form.Activate();
+            form.BeginInvoke(new MethodInvoker(delegate { armed = true; }));
         }
 
         private void Dismiss()
@@ -80,20 +80,13 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 
         /// <summary>
         /// Tells the open popup of a mouse press or release at a screen point. A press outside the
-        /// popup dismisses it; the release of the press that opened it is not counted, so a caller
-        /// reports that click here (down and up) to have it discarded.
+        /// popup dismisses it, however the popup was opened; presses told before the message loop
+        /// runs again belong to the input that opened it, so a caller reports that click here
+        /// (down and up) to have it discarded.
         /// </summary>
         public static void MouseEvent(Point screen, bool down)
         {
-            if (open == null)
-            {
-                return;
-            }
-            if (!down)
-            {
-                releaseSinceOpen = true;
-            }
-            else if (releaseSinceOpen && !open.form.Bounds.Contains(screen))
+            if (open != null && down && open.armed && !open.form.Bounds.Contains(screen))
             {
                 open.Dismiss();
             }
