@@ -110,6 +110,21 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void OutsideClickCommitsTheTypedText()
+        {
+            using (Drive drive = new Drive())
+            {
+                TextEdit edit = drive.Add(new TextEdit(), 10, 22);
+                edit.Text = "start";
+                drive.Click(edit, 20, 10);
+                OpenEditForm().TextBox.Text = "four";
+                drive.Click(drive.Host.RootWidget, 300, 250);
+                Assert.Empty(Application.OpenForms.OfType<EditForm>());
+                Assert.Equal("four", edit.Text);
+            }
+        }
+
+        [Fact]
         public void StringEditorWritesConvertedValueAndShowsStoredOne()
         {
             using (Drive drive = new Drive())

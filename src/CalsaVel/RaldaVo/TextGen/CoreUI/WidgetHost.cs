@@ -813,8 +813,11 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         {
             base.OnMouseDown(e);
             inputSerial++;
-            Popup.MouseEvent(PointToScreen(e.Location), true);
+            // The press takes the focus before an open popup hears of it, so a popup closed by a
+            // press outside it has first lost the focus, as on any focus loss (an edit box keeps
+            // what was typed).
             base.Focus();
+            Popup.MouseEvent(PointToScreen(e.Location), true);
             if (Captured(e, null, e.Location))
             {
                 return;
