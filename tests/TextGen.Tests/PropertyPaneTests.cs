@@ -127,6 +127,20 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void UnknownColourNameIsRefusedAndTheFieldShowsTheHeldColour()
+        {
+            TextEdit field = Part<TextEdit>(Part<ColorEditor>(editor.ActivePropertyEditor, "editor_BackgroundColor"), "stringeditor");
+            drive.Click(field, 20, 10);
+            EditForm form = Application.OpenForms.OfType<EditForm>().Single();
+            form.TextBox.Text = "zzz";
+            Drive.Call(form.TextBox, "OnKeyDown", new KeyEventArgs(Keys.Enter));
+            Application.DoEvents();
+
+            Assert.Equal(Color.Black.ToArgb(), editor.Preferences.BackgroundColor.Color.ToArgb());
+            Assert.Equal("#FF000000", field.Text);
+        }
+
+        [Fact]
         public void DismissPopupEditorClosesOnlyItsOwnPopup()
         {
             bool closed = false;

@@ -84,7 +84,20 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
                 return before;
             }
 
-            last.Write(converted);
+            try
+            {
+                last.Write(converted);
+            }
+            catch (TargetInvocationException e)
+            {
+                // A setter that refuses the value as badly formed (an unknown colour name) has a
+                // value that cannot be converted.
+                if (!(e.InnerException is FormatException))
+                {
+                    throw;
+                }
+                return before;
+            }
 
             // The write went into a boxed copy when the owner is a struct: store that copy back
             // into its own owner, and so on up while the owners are structs.
