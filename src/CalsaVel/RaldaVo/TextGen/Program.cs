@@ -24,7 +24,8 @@ namespace CalsaVel.RaldaVo.TextGen
         }
 
         /// <summary>
-        /// Fills the host with a titler editor, its ruler in frame timecode, on the document.
+        /// Fills the host with a titler editor, its ruler in frame timecode and its frame 16:9
+        /// (1920x1080, square pixels), on the document.
         /// </summary>
         public static TitlerEditor OpenTitler(WidgetHost host, Titler titler)
         {
@@ -33,6 +34,7 @@ namespace CalsaVel.RaldaVo.TextGen
             TimelineEditor.RulerFormat rulerFormat = new TimelineEditor.RulerFormat();
             rulerFormat.Formatter = new FrameTimecodeFormatter(30);
             editor.SetRulerFormat(rulerFormat);
+            editor.SetDisplayAspect(1920, 1080, 1.0);
             host.RootWidget.Add(editor);
             editor.DataContext = titler;
             return editor;
