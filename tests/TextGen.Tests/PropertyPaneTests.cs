@@ -171,6 +171,16 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void SectionCheckShowsInTheSectionsEnabledRow()
+        {
+            SelectNewBlock();
+            Label gradient = Part<Label>(editor.ActivePropertyEditor, "label_GradientFill");
+            drive.Click(Part<Check>(gradient, "label_check"), 3, 3);
+            Editor section = Part<Editor>(editor.ActivePropertyEditor, "editor_GradientFill");
+            Assert.True(Part<Check>(section, "editor_Enabled").Enabled);
+        }
+
+        [Fact]
         public void EffectLabelExpandsToTheEffectsProperties()
         {
             SelectNewBlock();

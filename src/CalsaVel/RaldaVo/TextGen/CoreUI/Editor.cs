@@ -119,10 +119,15 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 
         /// <summary>
         /// Raises Changed for a change made by editor (this one when null), unless notification is
-        /// off.
+        /// off. A DisplayOnly change says editor's value was set from outside it (a section's
+        /// enable check): editor first shows it anew.
         /// </summary>
         public void NotifyChange(Editor editor, ChangeDetails change)
         {
+            if (editor != null && editor != this && change != null && change.Category == ChangeDetails.CategoryEnum.DisplayOnly)
+            {
+                editor.ExternalUpdate(string.Empty);
+            }
             if (Changed != null && NotificationEnabled)
             {
                 Changed(editor ?? this, change);
