@@ -181,6 +181,20 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void CollapsedSectionGivesItsSpaceToTheSectionsBelow()
+        {
+            SelectNewBlock();
+            Label gradient = Part<Label>(editor.ActivePropertyEditor, "label_GradientFill");
+            Label effects = Part<Label>(editor.ActivePropertyEditor, "label_Effects");
+            float top = effects.WorldRectangle.Top;
+
+            drive.Click(gradient, 60, 5);
+            Assert.Equal(gradient.WorldRectangle.Bottom, effects.WorldRectangle.Top, 0);
+            drive.Key(Keys.Space);
+            Assert.Equal(top, effects.WorldRectangle.Top, 0);
+        }
+
+        [Fact]
         public void EffectLabelExpandsToTheEffectsProperties()
         {
             SelectNewBlock();

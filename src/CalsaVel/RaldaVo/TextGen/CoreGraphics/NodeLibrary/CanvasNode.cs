@@ -214,8 +214,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
 
         /// <summary>
         /// Places this node in the parent's world rectangle, then its children in its own. Margins lie
-        /// outside the node. A node with only a height goes below the ones flowed before it (flowTop);
-        /// an inlined node goes right of its previous sibling (lastRight).
+        /// outside the node. A node with only a height goes below the visible ones flowed before it
+        /// (flowTop); an inlined node goes right of its previous visible sibling (lastRight).
         /// </summary>
         public virtual void PerformLayout(RectangleF parent, double emSize, ref float flowTop, ref float lastRight)
         {
@@ -255,11 +255,15 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             y = (box.Inlined && cr.Top == null && cr.Bottom == null ? lineTop - parent.Top : vflows && !box.Inlined ? flowTop - parent.Top : y) + mt;
             w = Limit(w, box.Min != null ? box.Min.Width : null, box.Max != null ? box.Max.Width : null, emSize, parent.Width);
             h = Limit(h, box.Min != null ? box.Min.Height : null, box.Max != null ? box.Max.Height : null, emSize, parent.Height);
-            if (vflows && !box.Inlined)
+            // A hidden node (a collapsed section's rows) takes no room in the flow.
+            if (vflows && !box.Inlined && Visible)
             {
                 flowTop = (float)(parent.Top + y + h + mb);
             }
-            lastRight = (float)(parent.Left + x + w + mr);
+            if (Visible)
+            {
+                lastRight = (float)(parent.Left + x + w + mr);
+            }
             float line = (float)(parent.Top + y - mt);
             sized = (cr.Height != null || cr.GrowToContent) && (cr.Top == null || cr.Bottom == null);
             worldOrigin = new PointF((float)(parent.Left + x), (float)(parent.Top + y));
