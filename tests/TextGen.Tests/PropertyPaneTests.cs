@@ -100,6 +100,20 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void ColourPopupNumberFieldsShowTheWholeValue()
+        {
+            ColorEditor background = Part<ColorEditor>(editor.ActivePropertyEditor, "editor_BackgroundColor");
+            drive.Click(Part<CanvasNode>(background, "colorPanel"), 3, 3);
+            Node alpha = Part<NumericEditor>(drive.Host.ModalWidget, "editor_Alpha").FindChildById("textedit");
+            TextNode text = Part<TextNode>(alpha, "text");
+            Assert.Equal("100.00", text.Text);
+            using (Graphics g = drive.Form.CreateGraphics())
+            {
+                Assert.True(g.MeasureString(text.Text, text.Font).Width <= text.RectangleF.Width, text.RectangleF.Width.ToString());
+            }
+        }
+
+        [Fact]
         public void DismissPopupEditorClosesOnlyItsOwnPopup()
         {
             bool closed = false;
