@@ -194,6 +194,22 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void ScrolledRowsStayOutOfTheLabelColumn()
+        {
+            AddTextBlock(300, 150);
+            CanvasNode rows = Part(Timeline, "middlerows");
+            drive.Click(rows, 400, rows.Dimensions.Height - 10);
+            for (int i = 0; i < 11; i++)
+            {
+                drive.Key(Keys.Up);
+            }
+            drive.Key(Keys.End);
+            Timeline.Row block = titler.AnimationTimeline.FindRow(titler, "MetaTextNodes.[0]", true);
+            drive.Click(Part(Find<TimelineEditor.RowLabel>(l => l.DataContext == block), "mute"), 4, 4);
+            Assert.True(block.Muted);
+        }
+
+        [Fact]
         public void DraggingALabelNestedInItsTextBlockLabelResizesThatRow()
         {
             AddTextBlock(300, 150);

@@ -651,7 +651,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         private static Node DeepestSkinNode(Node node, PointF world)
         {
             CanvasNode canvas = node as CanvasNode;
-            if (node == null || !node.Visible || (canvas != null && (!canvas.TagsActive() || (canvas.AutoScroll && !canvas.WorldRectangle.Contains(world)))))
+            if (node == null || !node.Visible || (canvas != null && (!canvas.TagsActive() || canvas.ClipsOut(world))))
             {
                 return null;
             }

@@ -585,7 +585,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             foreach (Node child in node.Children)
             {
                 CanvasNode canvas = child as CanvasNode;
-                if (!child.Visible || (canvas != null && (!canvas.TagsActive() || (canvas.AutoScroll && !canvas.WorldRectangle.Contains(point)))))
+                if (!child.Visible || (canvas != null && (!canvas.TagsActive() || canvas.ClipsOut(point))))
                 {
                     continue;
                 }

@@ -124,6 +124,22 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         public bool AutoScroll { get; set; }
 
         /// <summary>
+        /// Whether what lies left or right of the node is neither drawn nor hit (a time area whose
+        /// content scrolls sideways beyond it); content below it is kept, as rows run on below.
+        /// </summary>
+        public bool ClipSides { get; set; }
+
+        /// <summary>
+        /// Whether a point in world space lies outside what the node shows: outside an
+        /// auto-scrolling node, or left or right of one that clips its sides.
+        /// </summary>
+        internal bool ClipsOut(PointF world)
+        {
+            RectangleF r = WorldRectangle;
+            return (AutoScroll && !r.Contains(world)) || (ClipSides && (world.X < r.Left || world.X >= r.Right));
+        }
+
+        /// <summary>
         /// The point, in the node's local space, that a speech-bubble tail of the node points at.
         /// </summary>
         public LayoutPosition BubbleTail
@@ -545,10 +561,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             }
             bool clip = AutoScroll || ScrollOffset != 0;
             PointF saved = gs.MoveOrigin(worldOrigin);
-            if (clip)
+            if (clip || ClipSides)
             {
                 gs.PushClipRegion();
-                gs.Graphics.SetClip(RectangleF, CombineMode.Intersect);
+                gs.Graphics.SetClip(clip ? RectangleF : new RectangleF(0, -ushort.MaxValue, RectangleF.Width, 2 * ushort.MaxValue), CombineMode.Intersect);
             }
             if (PreDraw != null)
             {
@@ -565,7 +581,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             {
                 PostDraw(gs);
             }
-            if (clip)
+            if (clip || ClipSides)
             {
                 gs.PopClipRegion();
             }
