@@ -210,6 +210,17 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void ScrubClickMovesTheCursorWhileARowIsMaximized()
+        {
+            AddTextBlock(300, 150);
+            Timeline.Row opacity = Animate("Opacity");
+            drive.Click(Part(Find<TimelineEditor.RowLabel>(l => l.DataContext == opacity), "maximize"), 4, 4);
+            CanvasNode scrub = Part(Timeline, "rulerscrub");
+            drive.Click(scrub, scrub.Dimensions.Width / 2, 4);
+            Assert.Equal(titler.AnimationTimeline.Range / 2, titler.AnimationTimeline.Time, 1);
+        }
+
+        [Fact]
         public void DraggingALabelNestedInItsTextBlockLabelResizesThatRow()
         {
             AddTextBlock(300, 150);

@@ -130,13 +130,14 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         public bool ClipSides { get; set; }
 
         /// <summary>
-        /// Whether a point in world space lies outside what the node shows: outside an
-        /// auto-scrolling node, or left or right of one that clips its sides.
+        /// Whether a point in world space lies outside what the node shows: outside a scrolling node
+        /// (also one whose scrolling is frozen where it was, as it is drawn clipped too), or left or
+        /// right of one that clips its sides.
         /// </summary>
         internal bool ClipsOut(PointF world)
         {
             RectangleF r = WorldRectangle;
-            return (AutoScroll && !r.Contains(world)) || (ClipSides && (world.X < r.Left || world.X >= r.Right));
+            return ((AutoScroll || ScrollOffset != 0) && !r.Contains(world)) || (ClipSides && (world.X < r.Left || world.X >= r.Right));
         }
 
         /// <summary>
