@@ -321,6 +321,31 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void TreeGraphPansFromTheCurrentViewAndACancelledPanRestoresIt()
+        {
+            TreeGraph graph = new TreeGraph(Tree(), TreeGraph.ViewMode.HorizontalHierarchy);
+            graph.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
+            drive.Host.RootWidget.Add(graph);
+            drive.Host.LayoutWidgets();
+            while (graph.Tick(50))
+            {
+            }
+            CanvasNode client = (CanvasNode)graph.FindChildById("client");
+            Func<PointF> at = () => client.Convert(PointF.Empty, 1u, null);
+            PointF start = at();
+            drive.Drag(client, 900, 650, -100, -50);
+            drive.Drag(client, 900, 650, -100, 0);
+            Assert.Equal(new PointF(start.X - 200, start.Y - 50), at());
+
+            // Escape during a pan, before anything lays the host out again.
+            Point p = Point.Round(client.Convert(new PointF(900, 650), 1u, null));
+            Drive.Call(drive.Host, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
+            Drive.Call(drive.Host, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, p.X, p.Y + 80, 0));
+            Drive.Call(drive.Host, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+            Assert.Equal(new PointF(start.X - 200, start.Y - 50), at());
+        }
+
+        [Fact]
         public void SpringEmbedderTicksUntilItSettles()
         {
             TreeGraph graph = new TreeGraph(Tree(), TreeGraph.ViewMode.SpringEmbedder);

@@ -628,7 +628,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         }
 
         /// <summary>
-        /// The node the pointer hits in this widget, or null when the widget takes no hit there.
+        /// The node the pointer hits in this widget, or null when the widget takes no hit there: the
+        /// deepest node of its skin, or of a node it added itself (a pane it moves), that takes it.
         /// </summary>
         internal Node HitTest(PointF world, bool dragDropTest)
         {
@@ -636,7 +637,15 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             {
                 return null;
             }
-            Node subnode = DeepestSkinNode(skin, world) ?? (WorldRectangle.Contains(world) ? this : null);
+            Node subnode = null;
+            for (int i = Children.Count - 1; i >= 0 && subnode == null; i--)
+            {
+                if (!(Children[i] is Widget))
+                {
+                    subnode = DeepestSkinNode(Children[i], world);
+                }
+            }
+            subnode = subnode ?? (WorldRectangle.Contains(world) ? this : null);
             if (subnode == null)
             {
                 return null;

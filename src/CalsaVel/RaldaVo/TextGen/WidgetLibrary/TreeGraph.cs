@@ -470,6 +470,8 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			TextNode info = new TextNode();
 			info.Style = new ShapeNodeStyle(Color.FromArgb(128, Color.White), Color.Empty, 0);
 			info.Visible = false;
+			// The marker only tells the count; a press on it pans the client below it.
+			info.HitTarget = false;
 			info.Id = "info";
 			client.Add(info);
 		}
@@ -530,12 +532,13 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 		private void TreeGraph_EndDrag(bool cancel)
 		{
 			// A drag that is not cancelled keeps the last position applied by Drag. A cancel
-			// restores dragSave without calling ApplyLayoutChange.
+			// restores dragSave and applies it.
 			if (cancel)
 			{
 				// Cancel the drag by restoring the canvas back to where it started.
 				client.Box.ContentRectangle.Left.Value = dragSave.X;
 				client.Box.ContentRectangle.Top.Value = dragSave.Y;
+				client.ApplyLayoutChange();
 			}
 		}
 
