@@ -141,6 +141,20 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void ColourPopupNumberFieldsShowTheWholeValue()
+        {
+            ColorEditor background = Part<ColorEditor>(editor.ActivePropertyEditor, "editor_BackgroundColor");
+            drive.Click(Part<CanvasNode>(background, "colorPanel"), 3, 3);
+            Node alpha = Part<NumericEditor>(drive.Host.ModalWidget, "editor_Alpha").FindChildById("textedit");
+            TextNode text = Part<TextNode>(alpha, "text");
+            Assert.Equal("100.00", text.Text);
+            using (Graphics g = drive.Form.CreateGraphics())
+            {
+                Assert.True(g.MeasureString(text.Text, text.Font).Width <= text.RectangleF.Width, text.RectangleF.Width.ToString());
+            }
+        }
+
+        [Fact]
         public void DismissPopupEditorClosesOnlyItsOwnPopup()
         {
             bool closed = false;
@@ -209,6 +223,30 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
                     GradientCollection.Instance.Delete(GradientCollection.Instance.CustomItems.Last());
                 }
             }
+        }
+
+        [Fact]
+        public void SectionCheckShowsInTheSectionsEnabledRow()
+        {
+            SelectNewBlock();
+            Label gradient = Part<Label>(editor.ActivePropertyEditor, "label_GradientFill");
+            drive.Click(Part<Check>(gradient, "label_check"), 3, 3);
+            Editor section = Part<Editor>(editor.ActivePropertyEditor, "editor_GradientFill");
+            Assert.True(Part<Check>(section, "editor_Enabled").Enabled);
+        }
+
+        [Fact]
+        public void CollapsedSectionGivesItsSpaceToTheSectionsBelow()
+        {
+            SelectNewBlock();
+            Label gradient = Part<Label>(editor.ActivePropertyEditor, "label_GradientFill");
+            Label effects = Part<Label>(editor.ActivePropertyEditor, "label_Effects");
+            float top = effects.WorldRectangle.Top;
+
+            drive.Click(gradient, 60, 5);
+            Assert.Equal(gradient.WorldRectangle.Bottom, effects.WorldRectangle.Top, 0);
+            drive.Key(Keys.Space);
+            Assert.Equal(top, effects.WorldRectangle.Top, 0);
         }
 
         [Fact]
@@ -321,6 +359,31 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Assert.True(nodeEditor.Visible);
             drive.Click(symbol("a1"), 5, 5);
             Assert.False(nodeEditor.Visible);
+        }
+
+        [Fact]
+        public void TreeGraphPansFromTheCurrentViewAndACancelledPanRestoresIt()
+        {
+            TreeGraph graph = new TreeGraph(Tree(), TreeGraph.ViewMode.HorizontalHierarchy);
+            graph.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
+            drive.Host.RootWidget.Add(graph);
+            drive.Host.LayoutWidgets();
+            while (graph.Tick(50))
+            {
+            }
+            CanvasNode client = (CanvasNode)graph.FindChildById("client");
+            Func<PointF> at = () => client.Convert(PointF.Empty, 1u, null);
+            PointF start = at();
+            drive.Drag(client, 900, 650, -100, -50);
+            drive.Drag(client, 900, 650, -100, 0);
+            Assert.Equal(new PointF(start.X - 200, start.Y - 50), at());
+
+            // Escape during a pan, before anything lays the host out again.
+            Point p = Point.Round(client.Convert(new PointF(900, 650), 1u, null));
+            Drive.Call(drive.Host, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
+            Drive.Call(drive.Host, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, p.X, p.Y + 80, 0));
+            Drive.Call(drive.Host, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+            Assert.Equal(new PointF(start.X - 200, start.Y - 50), at());
         }
 
         [Fact]

@@ -124,6 +124,23 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         public bool AutoScroll { get; set; }
 
         /// <summary>
+        /// Whether what lies left or right of the node is neither drawn nor hit (a time area whose
+        /// content scrolls sideways beyond it); content below it is kept, as rows run on below.
+        /// </summary>
+        public bool ClipSides { get; set; }
+
+        /// <summary>
+        /// Whether a point in world space lies outside what the node shows: outside a scrolling node
+        /// (also one whose scrolling is frozen where it was, as it is drawn clipped too), or left or
+        /// right of one that clips its sides.
+        /// </summary>
+        internal bool ClipsOut(PointF world)
+        {
+            RectangleF r = WorldRectangle;
+            return ((AutoScroll || ScrollOffset != 0) && !r.Contains(world)) || (ClipSides && (world.X < r.Left || world.X >= r.Right));
+        }
+
+        /// <summary>
         /// The point, in the node's local space, that a speech-bubble tail of the node points at.
         /// </summary>
         public LayoutPosition BubbleTail
@@ -214,8 +231,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
 
         /// <summary>
         /// Places this node in the parent's world rectangle, then its children in its own. Margins lie
-        /// outside the node. A node with only a height goes below the ones flowed before it (flowTop);
-        /// an inlined node goes right of its previous sibling (lastRight).
+        /// outside the node. A node with only a height goes below the visible ones flowed before it
+        /// (flowTop); an inlined node goes right of its previous visible sibling (lastRight).
         /// </summary>
         public virtual void PerformLayout(RectangleF parent, double emSize, ref float flowTop, ref float lastRight)
         {
@@ -255,11 +272,15 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             y = (box.Inlined && cr.Top == null && cr.Bottom == null ? lineTop - parent.Top : vflows && !box.Inlined ? flowTop - parent.Top : y) + mt;
             w = Limit(w, box.Min != null ? box.Min.Width : null, box.Max != null ? box.Max.Width : null, emSize, parent.Width);
             h = Limit(h, box.Min != null ? box.Min.Height : null, box.Max != null ? box.Max.Height : null, emSize, parent.Height);
-            if (vflows && !box.Inlined)
+            // A hidden node (a collapsed section's rows) takes no room in the flow.
+            if (vflows && !box.Inlined && Visible)
             {
                 flowTop = (float)(parent.Top + y + h + mb);
             }
-            lastRight = (float)(parent.Left + x + w + mr);
+            if (Visible)
+            {
+                lastRight = (float)(parent.Left + x + w + mr);
+            }
             float line = (float)(parent.Top + y - mt);
             sized = (cr.Height != null || cr.GrowToContent) && (cr.Top == null || cr.Bottom == null);
             worldOrigin = new PointF((float)(parent.Left + x), (float)(parent.Top + y));
@@ -541,10 +562,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             }
             bool clip = AutoScroll || ScrollOffset != 0;
             PointF saved = gs.MoveOrigin(worldOrigin);
-            if (clip)
+            if (clip || ClipSides)
             {
                 gs.PushClipRegion();
-                gs.Graphics.SetClip(RectangleF, CombineMode.Intersect);
+                gs.Graphics.SetClip(clip ? RectangleF : new RectangleF(0, -ushort.MaxValue, RectangleF.Width, 2 * ushort.MaxValue), CombineMode.Intersect);
             }
             if (PreDraw != null)
             {
@@ -561,7 +582,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             {
                 PostDraw(gs);
             }
-            if (clip)
+            if (clip || ClipSides)
             {
                 gs.PopClipRegion();
             }
