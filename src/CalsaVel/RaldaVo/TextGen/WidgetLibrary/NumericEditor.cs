@@ -195,11 +195,11 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
                         CoreGraphics.Layout.LayoutRectangle trackRect = new CoreGraphics.Layout.LayoutRectangle(CoreGraphics.Layout.LayoutRectangle.Preset.CanvasZero);
                         CoreGraphics.Layout.LayoutRectangle textContentRect = new CoreGraphics.Layout.LayoutRectangle(CoreGraphics.Layout.LayoutRectangle.Preset.CanvasZero);
-						double editWidth = 5f;
+						double editWidth = 4f;
 
                         textContentRect.Width = new CoreGraphics.Layout.LayoutValue(editWidth, CoreGraphics.Layout.LayoutValue.UnitType.Point);
-                        // Trackbar takes the full width minus the edit box and the gap, e.g. 5 pt
-                        // edit plus 1.5 pt gap leaves 100% - 6.5 pt.
+                        // Trackbar takes the full width minus the edit box and the gap, e.g. 4 pt
+                        // edit plus 1.5 pt gap leaves 100% - 5.5 pt.
                         trackRect.Width = new CoreGraphics.Layout.LayoutValue(1, CoreGraphics.Layout.LayoutValue.UnitType.Percent, -(editWidth+xGap), CoreGraphics.Layout.LayoutValue.UnitType.Point);
 
 						tedit.Box.ContentRectangle = textContentRect;
