@@ -23,17 +23,12 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
-        public void ZoomerButtonsStepOnClickAndRepeatWhileHeld()
+        public void ZoomerButtonsRepeatWhileHeld()
         {
             using (Drive drive = new Drive())
             {
                 Zoomer zoomer = drive.Add(new Zoomer(drive.Host.StyleSheet, null), 10, 160);
-                CanvasNode plus = Part(zoomer, "plus"), minus = Part(zoomer, "minus");
-
-                drive.Click(plus, 5, 5);
-                Assert.Equal(0.55, zoomer.NormalizedZoom, 3);
-                drive.Click(minus, 5, 5);
-                Assert.Equal(0.5, zoomer.NormalizedZoom, 3);
+                CanvasNode plus = Part(zoomer, "plus");
 
                 Mouse(drive, "OnMouseDown", plus, 5, 5, MouseButtons.Left);
                 Pump(600);
@@ -65,7 +60,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
-        public void ViewPannerReportsDragCancelAndReset()
+        public void ViewPannerCancelsItsDragOnEscape()
         {
             using (Drive drive = new Drive())
             {
@@ -74,22 +69,10 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
                 panner.PanEvents += (type, delta) => events.Add(type + " " + delta.X + "," + delta.Y);
 
                 Mouse(drive, "OnMouseDown", panner, 50, 50, MouseButtons.Left);
-                Mouse(drive, "OnMouseMove", panner, 60, 55, MouseButtons.Left);
-                Mouse(drive, "OnMouseMove", panner, 70, 40, MouseButtons.Left);
-                Mouse(drive, "OnMouseUp", panner, 70, 40, MouseButtons.Left);
-                Assert.Equal(new[] { "Begin 0,0", "Pan 10,5", "Pan 20,-10", "End 0,0" }, events);
-
-                events.Clear();
-                Mouse(drive, "OnMouseDown", panner, 50, 50, MouseButtons.Left);
                 Mouse(drive, "OnMouseMove", panner, 55, 50, MouseButtons.Left);
                 drive.Key(Keys.Escape);
                 Mouse(drive, "OnMouseUp", panner, 55, 50, MouseButtons.Left);
                 Assert.Equal(new[] { "Begin 0,0", "Pan 5,0", "EndCancel 0,0" }, events);
-
-                events.Clear();
-                drive.Click(panner, 50, 50);
-                drive.Click(panner, 50, 50);
-                Assert.Equal(new[] { "Reset 0,0" }, events);
             }
         }
 

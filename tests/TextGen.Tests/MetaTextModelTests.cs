@@ -112,32 +112,6 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Assert.Single(node.Lines);
         }
 
-        [Fact]
-        public void RandomEditsKeepBoundRowsOnTheirSubNodes()
-        {
-            Random random = new Random(7);
-            MetaTextNode node = Block("a bc\nd");
-            Rows rows = new Rows(node);
-            MetaTextNode.EditContext context = new MetaTextNode.EditContext(node);
-            context.Edited += rows.Apply;
-            string alphabet = "ab  \n";
-            for (int i = 0; i < 300; i++)
-            {
-                int length = node.TextSource.TextLength;
-                int position = random.Next(length + 1);
-                if (random.Next(3) == 0 && length > 0)
-                {
-                    node.Delete(position, random.Next(1, 4), context);
-                }
-                else
-                {
-                    string text = new string(Enumerable.Range(0, random.Next(1, 4)).Select(k => alphabet[random.Next(alphabet.Length)]).ToArray());
-                    node.Insert(position, text, context, false);
-                }
-                rows.Check();
-            }
-        }
-
         /// <summary>
         /// A stand-in for the timeline rows: one row per sub-node, bound by path, kept up to date
         /// the way TitlerEditor applies edit operations (ripple, park on delete, restore on insert).

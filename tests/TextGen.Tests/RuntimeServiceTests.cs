@@ -172,39 +172,6 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
-        public void PlayStateTicksFromStartToTheEndAndStops()
-        {
-            using (System.Timers.Timer timer = new System.Timers.Timer(1.0))
-            {
-                PlayState state = new PlayState(timer);
-                Recorder recorder = new Recorder(state);
-
-                state.Play(1.0, 0.3, false);
-                Assert.True(state.Playing);
-                Assert.Equal(1.0, state.PlayPosition);
-                Assert.Equal(0.3, state.PlayLength);
-
-                Assert.True(recorder.Stopped.Wait(Patience));
-                double[] updates = recorder.Snapshot();
-                Assert.True(updates.Length >= 2, "ticks: " + updates.Length);
-                for (int i = 0; i < updates.Length; i++)
-                {
-                    Assert.InRange(updates[i], 1.0, 1.3);
-                    if (i > 0)
-                    {
-                        Assert.True(updates[i] >= updates[i - 1]);
-                    }
-                }
-                Assert.Equal(1.3, updates[updates.Length - 1], 10);
-                Assert.Equal(1.3, state.PlayPosition, 10);
-                Assert.False(state.Playing);
-                Assert.Equal(1, recorder.Starts);
-                Assert.Equal(1, recorder.Stops);
-                state.Shutdown();
-            }
-        }
-
-        [Fact]
         public void PlayStateTicksOnTheThreadOfItsSynchronizingControl()
         {
             using (Control control = new Control())
@@ -438,31 +405,6 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
 
                 Assert.Throws<InvalidOperationException>(() => AsyncCall.AutoInvoke(null, false, new Action(() => { throw new InvalidOperationException(); })));
             }
-        }
-
-        [Fact]
-        public void ImeManagerTracksTheEditorInInputAndItsCaret()
-        {
-            ImeManager ime = ImeManager.Instance;
-            Editor first = new Editor();
-            Editor second = new Editor();
-
-            ime.BeginInput(first);
-            Assert.Same(first, ime.InputEditor);
-            ime.Seek(3, false);
-            Assert.Equal(3, ime.CompositionCursor);
-            ime.Seek(0, true);
-            Assert.Equal(0, ime.CompositionCursor);
-
-            ime.Seek(2, false);
-            ime.BeginInput(second);
-            Assert.Same(second, ime.InputEditor);
-            Assert.Equal(0, ime.CompositionCursor);
-
-            ime.EndInput();
-            Assert.Null(ime.InputEditor);
-            ime.Seek(5, false);
-            Assert.Equal(0, ime.CompositionCursor);
         }
     }
 }

@@ -55,20 +55,6 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             drive.Key(Keys.Escape);
         }
 
-        private void Snap(string name)
-        {
-            drive.Host.LayoutWidgets();
-            using (Bitmap bitmap = new Bitmap(1024, 700))
-            {
-                using (Graphics g = Graphics.FromImage(bitmap))
-                {
-                    drive.Host.Draw(g);
-                }
-                System.IO.Directory.CreateDirectory("/tmp/h7b/snaps");
-                bitmap.Save("/tmp/h7b/snaps/" + name + ".png");
-            }
-        }
-
         /// <summary>
         /// Animates a property of the first text block the way the property pane's automation
         /// check does, and lets the timeline show the new row.
@@ -104,7 +90,6 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Assert.Equal(0.5, curve.Points[1].Position, 1);
 
             drive.Drag(client, client.Dimensions.Width / 2, 1, 50, (int)(client.Dimensions.Height / 2));
-            Snap("curve");
             Assert.True(curve.Points[1].Position > 0.55);
             Assert.True(curve.Points[1].Value < 0.8);
         }
@@ -120,7 +105,6 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
 
             Timeline.Row block = titler.AnimationTimeline.FindRow(titler, "MetaTextNodes.[1]", true);
             drive.Click(Part(Find<TimelineEditor.RowLabel>(l => l.DataContext == block), "delete"), 4, 4);
-            Snap("delete");
             Assert.Single(titler.MetaTextNodes);
         }
 
@@ -157,7 +141,6 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Timeline.ValueRow opacity = (Timeline.ValueRow)titler.AnimationTimeline.FindRow(titler, "MetaTextNodes.[0].Opacity", true);
             TimelineEditor.BlockEditor editor = Find<TimelineEditor.BlockEditor>(e => e.AttachedProperty == block);
             drive.Click(editor, editor.Dimensions.Width / 2, editor.Dimensions.Height / 2);
-            Snap("blockselect");
             Assert.Equal(1, editor.Selection);
             drive.Key(Keys.Delete);
             Assert.DoesNotContain(block, opacity.BlockContainer.Children);
@@ -186,7 +169,6 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             TimelineEditor.RowLabel label = Find<TimelineEditor.RowLabel>(l => l.DataContext == opacity);
             float before = label.Dimensions.Height;
             drive.Click(Part(label, "maximize"), 4, 4);
-            Snap("maximized");
             Assert.Equal(Part(Timeline, "middlerows").Dimensions.Height, label.Dimensions.Height, 0);
             drive.Click(Part(label, "maximize"), 4, 4);
             drive.Host.LayoutWidgets();
@@ -231,7 +213,6 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             double middle = titler.AnimationTimeline.Time;
             Assert.Equal(titler.AnimationTimeline.Range / 2, middle, 1);
             drive.Key(Keys.PageDown);
-            Snap("keys");
             Assert.True(titler.AnimationTimeline.Time > middle);
         }
     }
