@@ -95,6 +95,25 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void DroppingACurveOnARowAddsOneBlock()
+        {
+            AddTextBlock(300, 150);
+            Timeline.ValueRow opacity = (Timeline.ValueRow)Animate("Opacity");
+            TimelineEditor.BlockEditor root = Find<TimelineEditor.BlockEditor>(b => b.DataContext == opacity.BlockContainer);
+            BlockCollectionItem item = BlockCollection.Instance.Items[0];
+            // The block shown on entering lies under the pointer as it moves on.
+            string[] steps = { "OnDragOver", "OnDragOver", "OnDragDrop" };
+            for (int i = 0; i < steps.Length; i++)
+            {
+                drive.Host.LayoutWidgets();
+                Point at = drive.Host.PointToScreen(Point.Round(root.Convert(new PointF(i == 0 ? 100 : 110, 5), 1u, null)));
+                Drive.Call(drive.Host, steps[i], new DragEventArgs(item, 0, at.X, at.Y, DragDropEffects.Copy, DragDropEffects.Copy));
+            }
+            drive.Click(root, 160, 5);
+            Assert.Single(opacity.BlockContainer.Children);
+        }
+
+        [Fact]
         public void MuteTogglesTheRowAndDeletingATextBlockRowDeletesTheBlock()
         {
             AddTextBlock(300, 150);

@@ -840,12 +840,14 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         }
 
         /// <summary>
-        /// Asks the widget whether it takes the data at a point of its local space.
+        /// Asks the widget whether it takes the data at a point of its local space. An editor that
+        /// is not a drop target takes none, and the drop goes on to the widgets above it.
         /// </summary>
         internal bool QueryDrop(IDataObject data, PointF local)
         {
             bool accept = false;
-            if (DragDropQuery != null)
+            Editor editor = this as Editor;
+            if (DragDropQuery != null && (editor == null || editor.DropTarget))
             {
                 DragDropQuery(data, local, ref accept);
             }

@@ -3279,8 +3279,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
             private void BlockEditor_DragDropQuery(System.Windows.Forms.IDataObject data, PointF ptf, ref bool allow)
             {
-                // Only a root block takes a dropped curve; its child blocks pass the drop up to it.
-                if (DropTarget && data.GetDataPresent(typeof(BlockCollectionItem)))
+                if (data.GetDataPresent(typeof(BlockCollectionItem)))
                 {
                     allow = true;
                 }
