@@ -1130,7 +1130,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary {
 				else if (dragItem.Id == "vsplitter") {
 					CanvasNode rightPane	= (CanvasNode)Skin.FindChildById("propertypane");
 					rightPane.Box.ContentRectangle.Width.Offset = dragAnchor0;
-					((CanvasNode)Skin.FindChildById("propertycolumn")).Box.ContentRectangle.Width.Offset = dragAnchor1;
 					rightPane.ApplyLayoutChange();
 				}
 			}
@@ -1188,9 +1187,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary {
 					double allowedOffset = GetAllowedOffset(rightPane.Box, client.Dimensions.Width, dragAnchor0 + ptDelta.X, true);
 
 					rightPane.Box.ContentRectangle.Width.Offset = allowedOffset;
-					// The property column hangs off the pane's right edge and fills the rest, so it
-					// narrows by what the pane widens.
-					((CanvasNode)Skin.FindChildById("propertycolumn")).Box.ContentRectangle.Width.Offset = dragAnchor1 - (allowedOffset - dragAnchor0);
 					rightPane.ApplyLayoutChange();
 					rightPane.Update(false);
 				}
@@ -1267,7 +1263,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary {
 
 				CanvasNode rightPane		= (CanvasNode)Skin.FindChildById("propertypane");
 				dragAnchor0					= rightPane.Box.ContentRectangle.Width.Offset;
-				dragAnchor1					= ((CanvasNode)Skin.FindChildById("propertycolumn")).Box.ContentRectangle.Width.Offset;
 			}
 		}
 
