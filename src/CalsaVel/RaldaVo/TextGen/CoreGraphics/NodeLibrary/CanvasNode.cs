@@ -226,7 +226,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             LayoutRectangle.Resolve(cr.Left, cr.Right, cr.Width, parent.Width, emSize, out x, out w, out hflows);
             LayoutRectangle.Resolve(cr.Top, cr.Bottom, cr.Height, parent.Height, emSize, out y, out h, out vflows);
             CanvasNode outer = Parent != null ? Parent.Parent as CanvasNode : null;
-            if (cr.Left != null && cr.Right == null && cr.Width == null && x >= parent.Width && outer != null)
+            if (cr.Left != null && cr.Right == null && cr.Width == null && x > parent.Width && outer != null)
             {
                 // A node that starts past its parent's right edge hangs outside it: it reaches to the
                 // right edge of its parent's parent.
