@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
@@ -34,11 +35,66 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
             }
             else if (control.InvokeRequired)
             {
-                control.Invoke(method, args);
+                InvokeUnlessAbandoned(control, method, args);
             }
             else
             {
                 CallDirectly(method, args);
+            }
+        }
+
+        /// <summary>
+        /// Set on a worker thread whose owner may stop waiting for it (SerialWorkQueue.ShutDown).
+        /// </summary>
+        [ThreadStatic]
+        internal static WaitHandle Abandon;
+
+        /// <summary>
+        /// Waits for the call on the control's thread, or for this thread's Abandon handle: the
+        /// control's thread may itself be waiting for this one to end. An abandoned call never
+        /// runs, and the caller gets an OperationCanceledException.
+        /// </summary>
+        private static void InvokeUnlessAbandoned(Control control, Delegate method, object[] args)
+        {
+            object gate = new object();
+            bool abandoned = false, ran = false;
+            Exception failure = null;
+            IAsyncResult call = control.BeginInvoke(new MethodInvoker(delegate
+            {
+                lock (gate)
+                {
+                    if (!abandoned)
+                    {
+                        ran = true;
+                        try
+                        {
+                            CallDirectly(method, args);
+                        }
+                        catch (Exception e)
+                        {
+                            failure = e;
+                        }
+                    }
+                }
+            }));
+            if (Abandon == null)
+            {
+                control.EndInvoke(call);
+            }
+            else if (WaitHandle.WaitAny(new WaitHandle[] { call.AsyncWaitHandle, Abandon }) != 0)
+            {
+                lock (gate)
+                {
+                    abandoned = !ran;
+                }
+                if (abandoned)
+                {
+                    throw new OperationCanceledException();
+                }
+            }
+            if (failure != null)
+            {
+                ExceptionDispatchInfo.Capture(failure).Throw();
             }
         }
 
