@@ -33,6 +33,10 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
             {
                 control.BeginInvoke(method, args);
             }
+            else if (control.InvokeRequired && Abandon == null)
+            {
+                control.Invoke(method, args);
+            }
             else if (control.InvokeRequired)
             {
                 InvokeUnlessAbandoned(control, method, args);
@@ -77,11 +81,7 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
                     }
                 }
             }));
-            if (Abandon == null)
-            {
-                control.EndInvoke(call);
-            }
-            else if (WaitHandle.WaitAny(new WaitHandle[] { call.AsyncWaitHandle, Abandon }) != 0)
+            if (WaitHandle.WaitAny(new WaitHandle[] { call.AsyncWaitHandle, Abandon }) != 0)
             {
                 lock (gate)
                 {
