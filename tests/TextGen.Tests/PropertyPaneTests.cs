@@ -375,11 +375,12 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Func<PointF> at = () => client.Convert(PointF.Empty, 1u, null);
             PointF start = at();
             drive.Drag(client, 900, 650, -100, -50);
-            drive.Drag(client, 900, 650, -100, 0);
+            // Presses in the strip the first pan uncovered, where the client no longer lies.
+            drive.Drag(graph, 1000, 680, -100, 0);
             Assert.Equal(new PointF(start.X - 200, start.Y - 50), at());
 
             // Escape during a pan, before anything lays the host out again.
-            Point p = Point.Round(client.Convert(new PointF(900, 650), 1u, null));
+            Point p = Point.Round(graph.Convert(new PointF(1000, 680), 1u, null));
             Drive.Call(drive.Host, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
             Drive.Call(drive.Host, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, p.X, p.Y + 80, 0));
             Drive.Call(drive.Host, "OnKeyDown", new KeyEventArgs(Keys.Escape));

@@ -114,6 +114,36 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void ACurveRunningPastItsRangeStaysInsideItsRow()
+        {
+            AddTextBlock(300, 150);
+            Timeline.Row block = titler.AnimationTimeline.FindRow(titler, "MetaTextNodes.[0]", true);
+            CanvasNode label = Find<TimelineEditor.RowLabel>(l => l.DataContext == block);
+            CanvasNode time = Part(Timeline, "timeline");
+            MetaTextCollectionItem slide = MetaTextCollection.Instance.Items.Find(i => i.Name == "Slide in");
+            PointF on = new PointF(time.WorldRectangle.Left + 240, label.WorldRectangle.Top + label.Dimensions.Height / 2);
+            foreach (string step in new[] { "OnDragOver", "OnDragDrop" })
+            {
+                Point at = drive.Host.PointToScreen(Point.Round(on));
+                Drive.Call(drive.Host, step, new DragEventArgs(slide, 0, at.X, at.Y, DragDropEffects.Copy, DragDropEffects.Copy));
+            }
+            drive.Host.LayoutWidgets();
+            CanvasNode offs = Find<TimelineEditor.RowLabel>(l => l.DataContext is Timeline.Row && ((Timeline.Row)l.DataContext).Binding.Contains("EdTransform.Offset"));
+            CanvasNode rows = Part(Timeline, "middlerows");
+
+            Bitmap shot = new Bitmap(drive.Host.Width, drive.Host.Height);
+            drive.Host.DrawToBitmap(shot, new Rectangle(Point.Empty, shot.Size));
+            for (int x = (int)time.WorldRectangle.Left; x < time.WorldRectangle.Right - 20; x++)
+            {
+                for (int y = (int)offs.WorldRectangle.Bottom + 2; y < rows.WorldRectangle.Bottom - 2; y++)
+                {
+                    Color c = shot.GetPixel(x, y);
+                    Assert.False(c.B - c.R > 60, "curve below its row at " + x + "," + y);
+                }
+            }
+        }
+
+        [Fact]
         public void MuteTogglesTheRowAndDeletingATextBlockRowDeletesTheBlock()
         {
             AddTextBlock(300, 150);

@@ -522,7 +522,8 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
 		private void TreeGraph_BeginDrag(Node hit)
 		{
-			if (hit.Id == "client")
+			// A pan moves the client off part of the graph; a press there hits the graph itself.
+			if (hit.Id == "client" || hit == this)
 			{
 				// Grab canvas postion.
 				dragSave = PointD.FromXY(client.Box.ContentRectangle.Left.Value, client.Box.ContentRectangle.Top.Value);

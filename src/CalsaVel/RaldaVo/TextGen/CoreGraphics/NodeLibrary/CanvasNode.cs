@@ -130,14 +130,20 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         public bool ClipSides { get; set; }
 
         /// <summary>
+        /// Whether what lies outside the node is neither drawn nor hit (a timeline row, whose curve
+        /// and points may run past it).
+        /// </summary>
+        public bool Clip { get; set; }
+
+        /// <summary>
         /// Whether a point in world space lies outside what the node shows: outside a scrolling node
-        /// (also one whose scrolling is frozen where it was, as it is drawn clipped too), or left or
-        /// right of one that clips its sides.
+        /// (also one whose scrolling is frozen where it was, as it is drawn clipped too) or one that
+        /// clips, or left or right of one that clips its sides.
         /// </summary>
         internal bool ClipsOut(PointF world)
         {
             RectangleF r = WorldRectangle;
-            return ((AutoScroll || ScrollOffset != 0) && !r.Contains(world)) || (ClipSides && (world.X < r.Left || world.X >= r.Right));
+            return ((AutoScroll || ScrollOffset != 0 || Clip) && !r.Contains(world)) || (ClipSides && (world.X < r.Left || world.X >= r.Right));
         }
 
         /// <summary>
@@ -567,7 +573,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             {
                 return;
             }
-            bool clip = AutoScroll || ScrollOffset != 0;
+            bool clip = AutoScroll || ScrollOffset != 0 || Clip;
             PointF saved = gs.MoveOrigin(worldOrigin);
             if (clip || ClipSides)
             {

@@ -205,6 +205,9 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
                 case "autoscroll":
                     node.AutoScroll = bool.Parse(value);
                     break;
+                case "clip":
+                    node.Clip = bool.Parse(value);
+                    break;
                 case "clipsides":
                     node.ClipSides = bool.Parse(value);
                     break;
