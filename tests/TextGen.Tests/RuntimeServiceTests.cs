@@ -148,40 +148,6 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Assert.Equal(new[] { "waiting1", "waiting2", "late" }, cancelled);
         }
 
-        [Fact]
-        public void WorkQueueShutDownWaitsForTheRunningItemAndAbandonsItsCallToTheUiThread()
-        {
-            using (Control control = new Control())
-            {
-                control.CreateControl();
-                IntPtr handle = control.Handle;
-                SerialWorkQueue queue = new SerialWorkQueue();
-                ManualResetEventSlim calling = new ManualResetEventSlim(false);
-                bool called = false, ended = false;
-                Job work = delegate(string name)
-                {
-                    calling.Set();
-                    try
-                    {
-                        AsyncCall.AutoInvoke(control, false, new Action(() => called = true));
-                    }
-                    finally
-                    {
-                        // What the item does after the call (a blit into the closing window).
-                        Thread.Sleep(100);
-                        ended = true;
-                    }
-                };
-
-                queue.QueueWorkItem("render", true, work, null, "item");
-                Assert.True(calling.Wait(Patience));
-                queue.ShutDown();
-                Assert.True(ended);
-                Application.DoEvents();
-                Assert.False(called);
-            }
-        }
-
         private sealed class Recorder
         {
             public readonly List<double> Updates = new List<double>();

@@ -30,6 +30,9 @@ namespace CalsaVel.RaldaVo.TextGen
         public static TitlerEditor OpenTitler(WidgetHost host, Titler titler)
         {
             TitlerEditor editor = new TitlerEditor(host.StyleSheet, null);
+            // The preview renders on the UI thread: under Mono, System.Drawing lays text out through
+            // pango, which two threads must not use at once, and the UI thread draws text too.
+            editor.AsyncRendering = false;
             editor.Box.ContentRectangle = new CoreGraphics.Layout.LayoutRectangle(CoreGraphics.Layout.LayoutRectangle.Preset.FillParent);
             TimelineEditor.RulerFormat rulerFormat = new TimelineEditor.RulerFormat();
             rulerFormat.Formatter = new FrameTimecodeFormatter(30);

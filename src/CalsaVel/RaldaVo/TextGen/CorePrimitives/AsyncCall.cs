@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
@@ -33,68 +32,13 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
             {
                 control.BeginInvoke(method, args);
             }
-            else if (control.InvokeRequired && Abandon == null)
-            {
-                control.Invoke(method, args);
-            }
             else if (control.InvokeRequired)
             {
-                InvokeUnlessAbandoned(control, method, args);
+                control.Invoke(method, args);
             }
             else
             {
                 CallDirectly(method, args);
-            }
-        }
-
-        /// <summary>
-        /// Set on a worker thread whose owner may stop waiting for it (SerialWorkQueue.ShutDown).
-        /// </summary>
-        [ThreadStatic]
-        internal static WaitHandle Abandon;
-
-        /// <summary>
-        /// Waits for the call on the control's thread, or for this thread's Abandon handle: the
-        /// control's thread may itself be waiting for this one to end. An abandoned call never
-        /// runs, and the caller gets an OperationCanceledException.
-        /// </summary>
-        private static void InvokeUnlessAbandoned(Control control, Delegate method, object[] args)
-        {
-            object gate = new object();
-            bool abandoned = false, ran = false;
-            Exception failure = null;
-            IAsyncResult call = control.BeginInvoke(new MethodInvoker(delegate
-            {
-                lock (gate)
-                {
-                    if (!abandoned)
-                    {
-                        ran = true;
-                        try
-                        {
-                            CallDirectly(method, args);
-                        }
-                        catch (Exception e)
-                        {
-                            failure = e;
-                        }
-                    }
-                }
-            }));
-            if (WaitHandle.WaitAny(new WaitHandle[] { call.AsyncWaitHandle, Abandon }) != 0)
-            {
-                lock (gate)
-                {
-                    abandoned = !ran;
-                }
-                if (abandoned)
-                {
-                    throw new OperationCanceledException();
-                }
-            }
-            if (failure != null)
-            {
-                ExceptionDispatchInfo.Capture(failure).Throw();
             }
         }
 

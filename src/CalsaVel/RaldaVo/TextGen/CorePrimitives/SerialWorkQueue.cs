@@ -34,10 +34,6 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
         private readonly LinkedList<WorkItem> pending = new LinkedList<WorkItem>();
         private Thread thread;
         private bool shutDown;
-        // Longer than any render of a frame takes; a thread held up past it is left to end alone.
-        private const int ShutDownWait = 2000;
-
-        private readonly ManualResetEvent stopped = new ManualResetEvent(false);
 
         public SerialWorkQueue()
         {
@@ -101,35 +97,26 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
         }
 
         /// <summary>
-        /// Drops the waiting items (calling their cancel delegates) and waits for the item the
-        /// thread is running, if any: what that item draws into (a closing window) may go once this
-        /// returns. A call that the item is waiting to make on the calling (UI) thread through
-        /// AsyncCall is abandoned instead. Later items are dropped at once.
+        /// Drops the waiting items (calling their cancel delegates) and lets the thread end once
+        /// the item it is running, if any, returns. It does not wait for that item: the item may
+        /// itself be waiting for the calling (UI) thread. Later items are dropped at once.
         /// </summary>
         public void ShutDown()
         {
             List<WorkItem> dropped;
-            Thread running;
             lock (sync)
             {
                 shutDown = true;
                 dropped = new List<WorkItem>(pending);
                 pending.Clear();
-                running = thread;
-                stopped.Set();
                 Monitor.PulseAll(sync);
             }
 
             CancelAll(dropped);
-            if (running != null && running != Thread.CurrentThread)
-            {
-                running.Join(ShutDownWait);
-            }
         }
 
         private void Run()
         {
-            AsyncCall.Abandon = stopped;
             while (true)
             {
                 WorkItem item;
