@@ -63,7 +63,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         /// <summary>
-        /// Lets timers, the render queue and its calls back to the UI thread run.
+        /// Lets timers and the calls posted to the UI thread run.
         /// </summary>
         private void Wait(int milliseconds)
         {

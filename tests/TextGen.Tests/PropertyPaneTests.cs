@@ -334,13 +334,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         [Fact]
         public void TreeGraphLaysOutTheHierarchyPansByDragAndASymbolClickTogglesItsEditor()
         {
-            TreeGraph graph = new TreeGraph(Tree(), TreeGraph.ViewMode.HorizontalHierarchy);
-            graph.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
-            drive.Host.RootWidget.Add(graph);
-            drive.Host.LayoutWidgets();
-            while (graph.Tick(50))
-            {
-            }
+            TreeGraph graph = SettledHierarchy();
             drive.Host.LayoutWidgets();
             Func<string, Widget> symbol = id => ((Node)graph.FindChildById("client")).Children.OfType<Widget>()
                 .Single(w => w.GetType().Name == "NodeSymbol" && ((Node)w.GetType().GetProperty("NodeSymbolNode").GetValue(w)).Id == id);
@@ -364,13 +358,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         [Fact]
         public void TreeGraphPansFromTheCurrentViewAndACancelledPanRestoresIt()
         {
-            TreeGraph graph = new TreeGraph(Tree(), TreeGraph.ViewMode.HorizontalHierarchy);
-            graph.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
-            drive.Host.RootWidget.Add(graph);
-            drive.Host.LayoutWidgets();
-            while (graph.Tick(50))
-            {
-            }
+            TreeGraph graph = SettledHierarchy();
             CanvasNode client = (CanvasNode)graph.FindChildById("client");
             Func<PointF> at = () => client.Convert(PointF.Empty, 1u, null);
             PointF start = at();
@@ -400,6 +388,21 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             }
             Assert.Equal(30, ticks);
             Assert.False(graph.Tick(1));
+        }
+
+        /// <summary>
+        /// A horizontal hierarchy of Tree() filling the host, ticked until it settles.
+        /// </summary>
+        private TreeGraph SettledHierarchy()
+        {
+            TreeGraph graph = new TreeGraph(Tree(), TreeGraph.ViewMode.HorizontalHierarchy);
+            graph.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
+            drive.Host.RootWidget.Add(graph);
+            drive.Host.LayoutWidgets();
+            while (graph.Tick(50))
+            {
+            }
+            return graph;
         }
 
         private static Node Tree()
