@@ -305,8 +305,8 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			if ((key == Keys.Return)||
 				(key == Keys.Space))
 			{
-				// Uses the same rule as hit testing, but ignores ReadProtect.
-				if (list.Count > 1 || PopulatePopupList != null)
+				// Uses the same rule as hit testing, including ReadProtect.
+				if (!ReadProtect && (list.Count > 1 || PopulatePopupList != null))
 				{
 					Combo_Enter();
 					e.Handled = true;
