@@ -884,7 +884,8 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 //
                 for (int i = 0; i < dragAnchors.Count; ++i)
                 {
-                    DragItem item = dragAnchors[i];
+                    // Walked from the far end toward the drag direction, as in Edit.
+                    DragItem item = dragAnchors[deferDragOffset > 0 ? dragAnchors.Count - 1 - i : i];
                     int    pt = curve.IndexOfPoint(item.Object);
                     // A locked first point is still copied, but it is not moved.
                     bool locked = curve.LockFirstPointAtOrigin && (pt == 0);
@@ -907,15 +908,15 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
                 // Select points - the reload will have cleared the selection state
                 //
-                for (int i = 0; i < curve.PointCount; ++i)
+                foreach (PointEditor editor in points)
                 {
-                    double pos = curve.PointPosition(i);
+                    int pt = curve.IndexOfPoint(editor.DataContext);
                     // New editors are reselected by exact equality of position with the values
-                    // MovePoint or CopyPoint returned. This relies on points[i] lining up with
-                    // curve index i.
-                    if (positions.Contains(pos))
+                    // MovePoint or CopyPoint returned. Each editor is looked up by its own
+                    // curve point.
+                    if (pt >= 0 && positions.Contains(curve.PointPosition(pt)))
                     {
-                        points[i].Selection = 1;
+                        editor.Selection = 1;
                     }
                 }
 
@@ -1127,8 +1128,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
             UpdatePointPosition(editor, position, value);
 
-            // points is kept in the same order as the curve's points, because DeferDragCommit
-            // indexes it by curve point index.
             points.Add(editor);
             editor.LeftControlBinding = leftBinding;
             editor.RightControlBinding = rightBinding;
