@@ -155,9 +155,13 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 {
                     gs.PushSmoothingMode(System.Drawing.Drawing2D.SmoothingMode.AntiAlias);
                     // Maps zero to 0 and the largest count to 1. When Max is at or below the
-                    // square root of Samples, dRange is 0 and heights divide by zero.
+                    // square root of Samples, dRange is 0 and every height is drawn as 0.
                     double dMin = GraphFunction(0);
                     double dRange = GraphFunction(histogram.Max) - dMin;
+                    if (dRange <= 0)
+                    {
+                        dRange = 1;
+                    }
                     // Luma is drawn first as filled bars so the RGB lines stay visible over it.
                     DrawChannelBar(gs, rect, histogram.Luma, dMin, dRange, Color.FromArgb(130, 0, 0, 0));
                     DrawChannelLine(gs, rect, histogram.Red, dMin, dRange, Color.FromArgb(190, 255, 55, 55), 1.5f);
