@@ -335,14 +335,19 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
       public override void OnDataContextChange(bool typechange)
       {
+        CanvasNode client = (CanvasNode)Skin.FindChildById("client");
+
+        foreach (BezierPointEditor ptEditor in points)
+        {
+          client.RemoveChildById(ptEditor.Id);
+        }
+
         points.Clear();
 
         MetaTextPath path = (MetaTextPath)AttachedProperty;
 
         if (path != null)
         {
-          CanvasNode client = (CanvasNode)Skin.FindChildById("client");
-
           for (int i = 0; i < path.Points.Count; ++i)
           {
             BezierPoint bzPt = path.Points[i];
@@ -457,7 +462,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
       {
         MetaTextPath path = (MetaTextPath)AttachedProperty;
 
-        if (path.Enabled)
+        if (path != null && path.Enabled)
         {
           ShapeNodeStyle pathStyle = new CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary.ShapeNodeStyle(Color.Empty, Color.FromArgb(150, 220, 80, 80), 0.04f);
 
