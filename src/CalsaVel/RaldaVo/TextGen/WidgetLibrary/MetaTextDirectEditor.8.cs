@@ -189,7 +189,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     imeStartPosition = Math.Min(cursorPosition + selection, cursorPosition);
 
                 if (this.selection != 0)
+                {
                     Delete(imeStartPosition, Math.Abs(selection), false);
+                    this.selection = 0;
+                }
 
                 // ime still holds the previous composition here, so exactly that many characters
                 // are replaced; on the first call it is empty and this is a pure insert.
@@ -201,9 +204,9 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     MoveCursor(imeStartPosition + cursorOffset, false, true);
 
                 // The stored composition is updated last because Replace above relies on the old
-                // length.
+                // length. It is kept as Insert converted it, so its length is what was inserted.
                 this.imeAttribs = attribs;
-                this.ime = text;
+                this.ime = Node.ConvertToCompatibleText(text);
             }
 
             private int textLength;
