@@ -319,6 +319,8 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             view.Box.ContentRectangle = new LayoutRectangle(new LayoutValue(180), new LayoutValue(22));
             list.Add(view);
             view.NodeElement = Tree();
+            // Set again, the node's entries are not repeated.
+            view.NodeElement = Tree();
             drive.Host.LayoutWidgets();
             Assert.Equal(new[] { "a", "a1", "b", "root" }, list.Children.OfType<NodeView>().Select(v => v.Text).OrderBy(t => t));
 

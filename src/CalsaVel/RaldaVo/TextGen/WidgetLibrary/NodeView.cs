@@ -33,8 +33,14 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 		{
 			get { return nodeElm; }
 			// Child views are added to the widget's parent, not to this widget, so the tree shows
-			// as a flat list of siblings.
-			set { SetNodeElement(value, Parent); }
+			// as a flat list of siblings; the entries of an earlier node go first. A view not yet
+			// added to a parent holds them itself.
+			set
+			{
+				if (Parent != null)
+					((CanvasNode)Parent).RemoveChildSequence("nodeView_");
+				SetNodeElement(value, Parent ?? this);
+			}
 		}
 
 		private void SetNodeElement(Node node, Node parent)
