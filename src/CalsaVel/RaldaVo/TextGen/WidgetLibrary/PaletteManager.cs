@@ -25,7 +25,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			RectangleF rect = label.RectangleF;
 			// Default anchor is one and a half label heights in from the label's right edge at its
 			// vertical centre; a non-empty source point overrides it.
-			PointF pos = new PointF(rect.Width-rect.Height*3f/2f, (rect.Top+rect.Bottom)/2);
+			PointF pos = new PointF(rect.Right-rect.Height*3f/2f, (rect.Top+rect.Bottom)/2);
 
 			if(!source.IsEmpty)
 				pos = source;
