@@ -150,12 +150,16 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         private bool aggressiveUpdate = true;
 
         /// <summary>
-        /// Fails if no data context has created the rangebar yet.
+        /// Not handled while no data context has created the rangebar yet.
         /// </summary>
         public override bool OnMouseWheel(CanvasNode hit, int delta, System.Drawing.PointF ptf)
         {
 
             Rangebar vr = (Rangebar)FindChildById("rangebar");
+            if (vr == null)
+            {
+                return false;
+            }
             return vr.OnMouseWheel(hit, delta, ptf);
         }
 
@@ -225,7 +229,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         private void SynchronizeDisplay(Range val, object sender)
         {
             Rangebar vr = (Rangebar)FindChildById("rangebar");
-            if (vr != null && sender != vr)
+            if (vr != null && sender != vr && val != null)
             {
                 Range temp = NormalizedRange(val);
                 vr.Start = temp.Start;
