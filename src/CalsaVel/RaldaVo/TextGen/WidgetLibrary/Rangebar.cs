@@ -375,8 +375,8 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 		}
 
 		/// <summary>
-		/// A cancelled drag restores the saved values through the fields, so the layout is not
-		/// refreshed here; listeners still get End.
+		/// A cancelled drag restores the saved values through the fields and then refreshes the
+		/// layout; listeners still get End.
 		/// </summary>
 		private void Rangebar_EndDrag(bool cancel)
 		{
@@ -390,6 +390,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 					case "track":
 						start = startSaved;
 						length = lengthSaved;
+						UpdateUI();
 						break;
 					default:
 						break;
