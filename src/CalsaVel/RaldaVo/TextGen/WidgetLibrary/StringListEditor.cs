@@ -94,6 +94,12 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
         private void AddDictionaryEntries(StringListAttribute attrib)
         {
+            if (dictionary != null)
+            {
+                // The list still holds the labels of the previous dictionary.
+                list.Clear();
+                dictionary = null;
+            }
             if (attrib != null && !String.IsNullOrEmpty(attrib.DictionaryBinding))
             {
                 // When a dictionary is found it replaces whatever ClearList and AddListItem put in
@@ -149,7 +155,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     // dictionary of the new type. Otherwise the existing combo is kept and only
                     // its selection is refreshed.
                     if (typechange)
+                    {
                         ((Node)client).RemoveChildById("combo");
+                        ((Node)client).RemoveChildById("tabs");
+                    }
 
                     Combo combo = (Combo)((Node)client).FindChildById("combo");
                     if (combo == null)
@@ -158,6 +167,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
                         combo = new Combo();
                         ((Node)combo).Visible = true;
+                        combo.ReadProtect = ReadProtect;
 
                         // Must run before items are added, so the list holds the dictionary labels
                         // rather than stale entries.
@@ -196,7 +206,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     // Same rebuild rule as the combo branch: a type change forces new tabs with
                     // fresh items.
                     if (typechange)
+                    {
                         ((Node)client).RemoveChildById(tabsId);
+                        ((Node)client).RemoveChildById("combo");
+                    }
 
                     Tabs tabs = (Tabs)((Node)client).FindChildById(tabsId);
                     if (tabs == null)
