@@ -316,7 +316,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         void TextEdit_KeyDown(KeyEventArgs e)
         {
             Keys code = e.KeyCode;
-            if (code == Keys.Enter || code == Keys.Space)
+            if ((code == Keys.Enter || code == Keys.Space) && !(ReadProtect && !Selectable))
             {
                 // Keyboard activation acts as a left click with no hit node.
                 TextEdit_Click(null, false);
