@@ -189,13 +189,15 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         /// <param name="cmd">Command to issue</param>
         public void IssueTransportCommand(TransportCommand cmd)
         {
-            // Transport commands do nothing before a host exists. This method also reads
-            // AttachedTimeline, so a data context must be bound.
+            // Transport commands do nothing before a host exists. Without a bound timeline,
+            // the commands that need its time or range do nothing either.
             if (playState != null)
             {
                 bool wasPlaying = playState.Playing;
 
                 Timeline timeline = AttachedTimeline;
+                if (timeline == null && (cmd == TransportCommand.Play || cmd == TransportCommand.PlayFromStart || cmd == TransportCommand.End))
+                    return;
                 switch (cmd)
                 {
                     case TransportCommand.Play:
@@ -503,7 +505,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         public override bool IsSupportedType(Type type)
         {
             // Compares by full type name instead of by type identity.
-            return type.FullName == GetType().FullName;
+            return type.FullName == typeof(Timeline).FullName;
         }
 
         /// <inheritdoc />
@@ -1291,7 +1293,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     // example, at 6 s on a 10 s timeline, a row covering (0.5, 0.25) gives (0.6 −
                     // 0.5) / 0.25 = 0.4. The result is clamped to [0,1], and muted rows always use
                     // 0.
-                    pos = (time / timeline.Range - relativeRange.Start) / relativeRange.Length;
+                    pos = (time / Range - relativeRange.Start) / relativeRange.Length;
                     pos = Macro.bound(pos, 0, 1);
                 }
 
@@ -1378,6 +1380,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
             // start walk, and iterate through all rows with specific property aspects
             Timeline timeline = AttachedTimeline;
+            if (binding == null || timeline == null)
+            {
+                return false;
+            }
             ReferenceInteger instanceCount = new ReferenceInteger(0);
             // The walk passes the binding, timeline and counter as args, in the order
             // PropertyUpdate unpacks them.
@@ -2493,6 +2499,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 {
                     PointF ptf = Convert(WidgetHost.MouseClientPosition, 27u);
                     WidgetHost.PopContextMenu(this, ptf, null);
+                }
+                else if (deferDrag)
+                {
+                    BlockEditor_EndDeferDrag(TemporalEdit.DeferDrag, true);
                 }
             }
 
@@ -3769,6 +3779,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     if (row.Type == Row.RowType.Group && row.Level == 1)
                     {
                         string id = "range";
+                        client.RemoveChildById(id);
                         RangeEditor r = (RangeEditor)StyleSheet.CreateWidget(client, -1, typeof(RangeEditor), row, "Range",
                                                                              typeof(Range), true, id, new ChangeHandler(ContainedEditor_Changed));
                         r.AggressiveUpdate = false;
