@@ -328,16 +328,16 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 						pwheel /= 10.0;
 					break;
 				case Keys.PageUp:
-					// With a quantum, the page step is 1/quantum divided by 10, e.g. quantum 0.1
-					// gives a step of 1.
+					// With a quantum, the page step is a tenth of the range rounded to a whole
+					// number of quanta, and never less than one quantum.
 					if (quantum > 0)
-						pwheel = -(1.0 / quantum) / 10.0;
+						pwheel = -Math.Max(1.0, Math.Round(0.1 / quantum)) * quantum;
 					else
 						pwheel = -trackWidth / 10.0 / trackWidth;
 					break;
 				case Keys.PageDown:
 					if (quantum > 0)
-						pwheel = (1 / quantum) / 10.0;
+						pwheel = Math.Max(1.0, Math.Round(0.1 / quantum)) * quantum;
 					else
 						pwheel = trackWidth / 10.0 / trackWidth;
 					break;
