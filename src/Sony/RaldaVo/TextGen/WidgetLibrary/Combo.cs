@@ -343,8 +343,8 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
             {
                 case Keys.Enter:
                 case Keys.Space:
-                    // Same condition as the hit test, but ReadProtect is not checked here.
-                    if ((list.Count > 1) || (PopulatePopupList != null))
+                    // Same condition as the hit test.
+                    if ((!ReadProtect) && ((list.Count > 1) || (PopulatePopupList != null)))
                     {
                         Combo_Enter();
                         e.Handled = true;
