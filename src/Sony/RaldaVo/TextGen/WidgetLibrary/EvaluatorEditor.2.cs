@@ -297,8 +297,8 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
             // ---
             public string LeftControlBinding
             {
-                // The getter returns the opposite field from the one the setter writes.
-                get { return this.rightBinding; }  //Notice the pass-throughs!
+                // The getter returns the same field the setter writes.
+                get { return this.leftBinding; }  //Notice the pass-throughs!
                 set 
                 { 
                     this.leftBinding = value;
@@ -308,12 +308,12 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
             // ---
             public string RightControlBinding
             {
-                // The setter writes rightBinding but sets the rightcontrol tag from leftBinding.
-                get { return this.leftBinding; } //Notice the pass-throughs
+                // The setter writes rightBinding and sets the rightcontrol tag from it.
+                get { return this.rightBinding; } //Notice the pass-throughs
                 set 
                 { 
                     this.rightBinding = value; 
-                    ToggleActivationTags("rightcontrol", !string.IsNullOrEmpty(leftBinding));
+                    ToggleActivationTags("rightcontrol", !string.IsNullOrEmpty(rightBinding));
                 }
             }
             // ---
