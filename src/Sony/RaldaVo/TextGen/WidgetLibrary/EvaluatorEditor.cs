@@ -437,8 +437,9 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
                 // Collects the time each point ended up at, so the affected points can be
                 // reselected after the editors are rebuilt.
                 List<double> modifiedScope = new List<double>();
-                foreach (DragItem d in dragAnchors)
+                for (int k = 0; k < dragAnchors.Count; ++k)
                 {
+                    DragItem d = dragAnchors[deferDragOffset > 0 ? dragAnchors.Count - 1 - k : k];
                     int point = ie.IndexOfPoint(d.Object);
 
                     if (copy)
@@ -462,10 +463,16 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
                 for (int i = 0; i < ie.PointCount; ++i)
                 {
                     double tv = ie.PointPosition(i);
-                    // Reselection matches exact double times. It indexes the editors by curve
-                    // index, which assumes one editor per curve point in the same order.
+                    // Reselection matches exact double times. Editors are matched to the curve
+                    // index through their data context.
                     if (modifiedScope.Contains(tv))
-                        points[i].Selection = 1;
+                    {
+                        foreach (PointEditor pe in points)
+                        {
+                            if (ie.IndexOfPoint(pe.DataContext) == i)
+                                pe.Selection = 1;
+                        }
+                    }
                 }
 
                 ApplyLayoutChange();
