@@ -131,9 +131,10 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
 		public override bool ExternalUpdate(string binding)
 		{
 			int count = 0;
-			// An empty binding matches every editor. Any other binding must start with this
-			// editor's Binding, or nothing is updated and false is returned.
-			if ("" == binding || binding.StartsWith(Binding))
+			// An empty binding matches every editor. Any other binding must equal this
+			// editor's Binding or start with it followed by ".", or nothing is updated and
+			// false is returned. An editor with an empty Binding accepts every binding.
+			if ("" == binding || "" == Binding || binding == Binding || binding.StartsWith(Binding + "."))
 			{
 				foreach (Widget w in widgets)
 				{
@@ -151,7 +152,7 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
 							// relative to this editor. For example, Binding "Style" and binding
 							// "Style.Color" give "Color". An empty binding, or one equal to
 							// Binding, is passed down as "" so it updates everything below.
-							string bindingChild = (binding == Binding || "" == binding) ? "" : binding.Remove(0, Binding.Length+1);
+							string bindingChild = (binding == Binding || "" == binding) ? "" : ("" == Binding ? binding : binding.Remove(0, Binding.Length+1));
 							if (editor.ExternalUpdate(bindingChild))
 								count++;
 						}
