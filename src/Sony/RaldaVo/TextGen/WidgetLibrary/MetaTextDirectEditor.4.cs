@@ -433,7 +433,7 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary {
 
 			MetaTextCharacterNode m = NearestCharacterOnLine(transformLine, localXY2.X, out nearSide);
 
-			return m.TextSourceIndex;
+			return m != null ? m.TextSourceIndex : transformLine.TextSourceIndex;
 		}
 
 
