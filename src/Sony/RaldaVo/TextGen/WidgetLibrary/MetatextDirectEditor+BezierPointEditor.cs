@@ -304,6 +304,9 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
 			// Rebuild the child points whenever the data changes
 			public override void OnDataContextChange(bool typechange)
 			{
+				CanvasNode client = (CanvasNode)Skin.FindChildById("client");
+				foreach (BezierPointEditor old in points)
+					client.RemoveChildById(old.Id);
 				points.Clear();
 				MetaTextPath model = (MetaTextPath)AttachedProperty;
 				if (model != null)
@@ -427,7 +430,7 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
 			private void PathEditor_PreDraw(GraphicsState gs)
 			{
 				MetaTextPath path = (MetaTextPath)AttachedProperty;
-				if (path.Enabled)
+				if (path != null && path.Enabled)
 				{
 					ShapeNodeStyle style = new ShapeNodeStyle(Color.Empty, Color.FromArgb(150, 220, 80, 80), 0.04f);
 					using (Pen p = style.CreateStroke(this))
