@@ -169,6 +169,7 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
 				if (selection != 0)
 				{
 					Delete(imeStartPosition, Math.Abs(selection), false);
+					selection = 0;
 				}
 				// Replaces the previous composition string in place: ime still holds the old text
 				// here and is updated only after the replace, so ime.Length is the span to remove.
@@ -179,7 +180,7 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
 				if (cursorPosition != imeStartPosition + cursorOffset)
 					MoveCursor(imeStartPosition + cursorOffset, false, true);
 				imeAttribs = attribs;
-				ime = text;
+				ime = Node.ConvertToCompatibleText(text);
 			}
 			public int TextLength
 			{
