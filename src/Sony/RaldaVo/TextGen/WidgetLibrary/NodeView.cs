@@ -39,8 +39,11 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
             set
             {
                 // Child views are added to this view's parent, so the tree is a flat list of
-                // siblings.
-                SetNodeElement(value, this.Parent);
+                // siblings; the entries of an earlier node go first. Without a parent they are
+                // added to this view.
+                if (this.Parent != null)
+                    ((CanvasNode)this.Parent).RemoveChildSequence("nodeView_");
+                SetNodeElement(value, this.Parent ?? this);
             }
         }
 
