@@ -311,6 +311,7 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
 				case "bar":
 					start = startSaved;
 					length = lengthSaved;
+					UpdateUI();
 					break;
 				}
 			}
