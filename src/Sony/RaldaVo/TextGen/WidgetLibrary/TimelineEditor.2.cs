@@ -320,6 +320,8 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
             }
 
             Timeline tl = AttachedTimeline;
+            if (binding == null || tl == null)
+                return false;
             ReferenceInteger nodes = new ReferenceInteger(0);
             // The extra arguments reach PropertyUpdate as args in this order: binding, timeline,
             // counter.
