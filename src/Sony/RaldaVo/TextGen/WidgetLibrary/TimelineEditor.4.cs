@@ -208,6 +208,10 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
                         PointF pos = Convert(WidgetHost.MouseClientPosition, CoordinateSpace.Screen);
                         WidgetHost.PopContextMenu(this, pos, null);
                     }
+                    else
+                    {
+                        BlockEditor_EndDeferDrag(TemporalEdit.DeferDrag, true);
+                    }
                 }
             }
             /// <summary>
