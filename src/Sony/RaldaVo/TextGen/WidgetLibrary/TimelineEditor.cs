@@ -133,6 +133,8 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
                 bool wasPlaying = playState.Playing;
 
                 Timeline tl = AttachedTimeline;
+                if( tl == null && ( cmd == TransportCommand.Play || cmd == TransportCommand.PlayFromStart || cmd == TransportCommand.End ) )
+                    return;
                 
                 switch( cmd )
                 {
@@ -577,7 +579,7 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
             {
                 object dc = ActiveDataContext;
                 // This is null when no data context is active. Callers such as
-                // IssueTransportCommand use the timeline without checking for null.
+                // IssueTransportCommand skip commands that need the timeline when it is null.
                 return dc != null ? (Timeline)DataBinding.GetProperty( dc, Binding ) : null;
             }
         }
