@@ -635,6 +635,7 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
                         // Only level-1 default rows get a range editor. Other row types and levels
                         // create no sub-editor here.
                         string id = @"range";
+                        container.RemoveChildById(id);
                         RangeEditor newEditor = (RangeEditor)StyleSheet.CreateWidget(container, -1, typeof(RangeEditor), row, @"Range", typeof(CoreGraphics.Range), true, id, new CoreUI.Editor.ChangeHandler(ContainedEditor_Changed));
                         newEditor.AggressiveUpdate = false;
                         editor = newEditor;
