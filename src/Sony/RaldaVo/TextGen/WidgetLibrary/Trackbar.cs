@@ -494,9 +494,9 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
 				// large hops
 				if (quantum > 0.0)
 				{
-					// With a quantum this hop is 1/(10*quantum), e.g. quantum 0.01 gives 10.0,
-					// which the clamp turns into a jump to the end.
-					offset = -1.0 / quantum / 10.0;
+					// With a quantum this hop is a tenth of the range rounded to a whole number of
+					// quanta, and never less than one quantum, e.g. quantum 0.01 gives 0.1.
+					offset = -Math.Max(1.0, Math.Round(0.1 / quantum)) * quantum;
 				}
 				else
 				{
@@ -510,7 +510,7 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
 				// large hops
 				if (quantum > 0.0)
 				{
-					offset = 1.0 / quantum / 10.0;
+					offset = Math.Max(1.0, Math.Round(0.1 / quantum)) * quantum;
 				}
 				else
 				{
