@@ -526,7 +526,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 // real line.
                 MetaTextCharacterNode nearestChar = NearestCharacterOnLine(targetLine, ptf1.X, out nearSide);
 
-                return nearestChar.TextSourceIndex;
+                return nearestChar != null ? nearestChar.TextSourceIndex : targetLine.TextSourceIndex;
             }
         }
 
