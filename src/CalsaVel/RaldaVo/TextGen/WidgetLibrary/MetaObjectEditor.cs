@@ -183,9 +183,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         public override bool ExternalUpdate(string binding)
         {
             int updates = 0;
-            // An empty binding means refresh everything. Otherwise only bindings under this
-            // editor's own binding are passed on to the contained editors.
-            if (binding == string.Empty || binding.StartsWith(this.Binding))
+            // An empty binding means refresh everything. Otherwise only this editor's own binding
+            // and the bindings under it are passed on to the contained editors; an editor with an
+            // empty binding passes every binding on.
+            if (binding == string.Empty || this.Binding == string.Empty || binding == this.Binding || binding.StartsWith(this.Binding + "."))
             {
                 foreach (Widget child in this.widgets)
                 {
@@ -207,7 +208,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                             // the child receives "Font.Size". When the binding equals this
                             // editor's own binding, or is empty, the child receives an empty
                             // binding, which every editor accepts.
-                            string rootBinding = binding == this.Binding || binding == string.Empty ? string.Empty : binding.Remove(0, Binding.Length + 1);
+                            string rootBinding = binding == this.Binding || binding == string.Empty ? string.Empty : (this.Binding == string.Empty ? binding : binding.Remove(0, Binding.Length + 1));
                             if (editor.ExternalUpdate(rootBinding))
                             {
                                 updates++;
