@@ -83,21 +83,21 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         /// Presses at a point of the node, moves by (dx, dy) in steps and releases; Escape before the
         /// release cancels the drag.
         /// </summary>
-        public void Drag(CanvasNode node, float x, float y, int dx, int dy, bool cancel = false)
+        public void Drag(CanvasNode node, float x, float y, int dx, int dy, bool cancel = false, MouseButtons button = MouseButtons.Left)
         {
             Host.LayoutWidgets();
             Point p = Point.Round(node.Convert(new PointF(x, y), 1u, null));
             Call(Host, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, 0));
-            Call(Host, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
+            Call(Host, "OnMouseDown", new MouseEventArgs(button, 1, p.X, p.Y, 0));
             for (int i = 1; i <= 4; i++)
             {
-                Call(Host, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, p.X + dx * i / 4, p.Y + dy * i / 4, 0));
+                Call(Host, "OnMouseMove", new MouseEventArgs(button, 0, p.X + dx * i / 4, p.Y + dy * i / 4, 0));
             }
             if (cancel)
             {
                 Key(Keys.Escape);
             }
-            Call(Host, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, p.X + dx, p.Y + dy, 0));
+            Call(Host, "OnMouseUp", new MouseEventArgs(button, 1, p.X + dx, p.Y + dy, 0));
             Application.DoEvents();
         }
 

@@ -196,6 +196,27 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         }
 
         [Fact]
+        public void ARightButtonBlockDragCancelledWithEscapeLeavesTheNextDragAMove()
+        {
+            Block block = AddCurveBlock(0.4, 0.2);
+            TimelineEditor.BlockEditor editor = Find<TimelineEditor.BlockEditor>(e => e.AttachedProperty == block);
+            float x = editor.Dimensions.Width / 2, y = editor.Dimensions.Height / 2;
+            drive.Drag(editor, x, y, 60, 0, true, MouseButtons.Right);
+            Assert.Equal(0.4, block.Start, 3);
+
+            // A left drag then moves the block itself while it runs, not a ghost.
+            Point p = Point.Round(editor.Convert(new PointF(x, y), 1u, null));
+            Drive.Call(drive.Host, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
+            for (int i = 1; i <= 4; i++)
+            {
+                Drive.Call(drive.Host, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, p.X + 15 * i, p.Y, 0));
+            }
+            Assert.True(block.Start > 0.45);
+            drive.Key(Keys.Escape);
+            Drive.Call(drive.Host, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, p.X + 60, p.Y, 0));
+        }
+
+        [Fact]
         public void ABlockSwitchedFromMultiplyToAddShowsTheAddColour()
         {
             Block block = AddCurveBlock(0.4, 0.2);

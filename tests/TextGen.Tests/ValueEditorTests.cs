@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -162,6 +163,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
                 drive.Key(Keys.Left);
                 Assert.Equal(8.5, doc.Size);
                 drive.Key(Keys.PageDown);
+                Assert.Equal(9.5, doc.Size);
                 drive.Wheel(trackbar, width / 2, 10, 240);
                 Assert.Equal(10, doc.Size);
                 drive.Click(thumb, 4, 4);
@@ -197,6 +199,11 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
                 Assert.Equal(0.3, doc.View.Length, 2);
                 drive.Drag((CanvasNode)bar.Skin.FindChildById("right"), 2, 5, (int)(-width * 0.5), 0);
                 Assert.True(doc.View.Length > 0 && doc.View.Length < 0.05);
+                CanvasNode barNode = (CanvasNode)bar.Skin.FindChildById("bar");
+                PointF shown = barNode.Convert(PointF.Empty, 1u, null);
+                drive.Drag(barNode, 2, 5, (int)(-width * 0.3), 0, true);
+                drive.Host.LayoutWidgets();
+                Assert.Equal(shown, barNode.Convert(PointF.Empty, 1u, null));
 
                 double before = doc.View.Length;
                 drive.Wheel(track, width * 0.5f, 5, -120);
