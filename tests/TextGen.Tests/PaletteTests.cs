@@ -26,7 +26,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
     public sealed class PaletteTests : IDisposable
     {
         private readonly string previousFolder = Environment.GetEnvironmentVariable("TEXTGEN_CONFIG_DIR");
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "h9-" + Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "textgen-palettes-" + Guid.NewGuid().ToString("N"));
         private readonly Drive drive;
         private readonly TitlerEditor editor;
         private readonly Titler titler = new Titler();

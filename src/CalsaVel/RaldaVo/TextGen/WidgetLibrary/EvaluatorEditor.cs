@@ -796,7 +796,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                                 // by the same reduced amount.
                                 ydelta = (value - item.Value) / verticalRange.Length;
 
-                                // All bets are off for vertical lines... (TD20239)
+                                // All bets are off for vertical lines...
                                 //
                                 if (!locked)
                                     delta = adjusted - item.T;
@@ -1427,7 +1427,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                             curve.PointObject(i),
                             curve.ValueBinding, curve.LeftControlBinding, curve.RightControlBinding, curve.LockedTangentBinding);
 
-                        if (LockFirstPoint && i == 0)   // TD16780, tracking decreases
+                        if (LockFirstPoint && i == 0)   // tracking decreases
                             editor.LockValue = true;
                     }
                 }

@@ -1,4 +1,4 @@
-// Named by a using in the widget library; nothing in it is called yet.
+// Named by a using in the widget library; nothing in it is called.
 namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Render
 {
 }
