@@ -164,7 +164,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Assert.Equal("2:15", formatter.Convert(2.5, null, true));
             Assert.Equal("1:02:00", formatter.Convert(62, null, true));
             Assert.Equal(2.5, formatter.Convert("2:15", null), 6);
-            formatter.GetRecommendedRulerSpacing(null, 1.2, 50, out double major, out uint minor, out double fps, out bool truncate);
+            formatter.GetRecommendedRulerSpacing(null, 1.2, 50, out double major, out _, out double fps, out _);
             Assert.Equal(2, major);
             Assert.Equal(30, fps);
         }

@@ -13,8 +13,7 @@ namespace CalsaVel.RaldaVo.TextGen
         public static void Main()
         {
             Application.EnableVisualStyles();
-            StyleSheet styleSheet = new StyleSheet();
-            WidgetHostForm form = new WidgetHostForm(styleSheet);
+            WidgetHostForm form = new WidgetHostForm(new StyleSheet());
             form.Text = "TextGen";
             form.ClientSize = new System.Drawing.Size(1024, 700);
             TitlerEditor editor = OpenTitler(form.Host, new Titler());

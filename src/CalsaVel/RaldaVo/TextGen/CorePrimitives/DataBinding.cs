@@ -50,8 +50,7 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 
         public static object SetProperty(object obj, string path, object value)
         {
-            bool changed;
-            return SetProperty(obj, path, value, out changed);
+            return SetProperty(obj, path, value, out _);
         }
 
         /// <summary>

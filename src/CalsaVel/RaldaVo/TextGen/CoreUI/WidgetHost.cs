@@ -697,9 +697,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             base.OnDragOver(e);
             Point location = PointToClient(new Point(e.X, e.Y));
             LayoutWidgets();
-            Node hit;
             Widget target = null;
-            for (Node node = FindHit(modal ?? root, location, true, out hit); node != null && target == null; node = node.Parent)
+            for (Node node = FindHit(modal ?? root, location, true, out _); node != null && target == null; node = node.Parent)
             {
                 Widget widget = node as Widget;
                 if (widget != null && widget.QueryDrop(e.Data, widget.LocalState(location, MouseButtons.None).Location))
@@ -941,8 +940,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 }
                 else
                 {
-                    bool wrapped;
-                    Widget next = GetNextWidget(!e.Shift, out wrapped);
+                    Widget next = GetNextWidget(!e.Shift, out _);
                     if (next != null)
                     {
                         Focus = next;

@@ -348,7 +348,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     // colour itself, only how it is edited.
                     colorspace = value;
 
-                    IColorValue oldColor = color;
                     IColorValue newColor;
 
                     switch (value)

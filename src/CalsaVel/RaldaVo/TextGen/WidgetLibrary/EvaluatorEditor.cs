@@ -121,7 +121,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     // PromoteDrag passes every other hit up to the parent editor.
                     bool leftMove = dragItem.Id == "leftcontrol";
                     bool locked   = LockedTangents;
-                    CanvasNode other  = (CanvasNode) Skin.FindChildById(leftMove ? "rightcontrol" : "leftcontrol");
 
                     if (leftMove)
                     {
@@ -1156,7 +1155,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                         menu.MenuItems.Add("-");
                         ControlValue.SegmentType type = ((ControlValue)property).Type;
                         Dictionary<object, string> modelist = StyleSheet.CreateEnumDisplayNameDictionary(type);
-                        List<object> radioItems = new List<object>();
                         foreach (KeyValuePair<object, string> idpair in modelist)
                         {
                             MenuItem menuMode = menu.MenuItems.Add(idpair.Value);

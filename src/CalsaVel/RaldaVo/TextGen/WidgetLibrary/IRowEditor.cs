@@ -156,7 +156,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				RemoveExistingKeyframeEditors();
 
 				IList<double> keys = attached.Points.Keys;
-				IList<object> values = attached.Points.Values;
 
 				for (int u = 0; u < keys.Count; u++)
 				{

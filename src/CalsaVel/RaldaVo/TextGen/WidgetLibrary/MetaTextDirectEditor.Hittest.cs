@@ -442,7 +442,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         {
             int result = -1;
             double lineDist = double.MaxValue;
-            Matrix2D lineMatrix = null;
 
             // For each line including virtual lines above and below text.
 
@@ -499,7 +498,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 {
                     result = ln;
                     lineDist = dist;
-                    lineMatrix = m;
                 }
             }
 
@@ -521,9 +519,8 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
                 PointF ptf1 = lineMatrix1.TransformPoint(ptf);
 
-                // The click is mapped into the target line's space again. The matrix kept from the
-                // loop may belong to a virtual line, but the target after clamping is always a
-                // real line.
+                // The click is mapped into the target line's space again; the target after clamping
+                // is always a real line.
                 MetaTextCharacterNode nearestChar = NearestCharacterOnLine(targetLine, ptf1.X, out nearSide);
 
                 return nearestChar != null ? nearestChar.TextSourceIndex : targetLine.TextSourceIndex;

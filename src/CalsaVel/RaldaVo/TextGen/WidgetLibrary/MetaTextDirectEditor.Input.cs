@@ -184,7 +184,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				// edit mode
 				bool shift = (WidgetHost.ModifierKeys & Keys.Shift) != 0;
 				bool ctrl = (WidgetHost.ModifierKeys & Keys.Control) != 0;
-				bool alt = (WidgetHost.ModifierKeys & Keys.Alt) != 0;
 
 				// detect Undo/Redo requesting accelerator keystrokes when running with Polish keyboard
 				bool swedish = false;
@@ -523,10 +522,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			List<MetaTextNode> nodes = AttachedNodes;
 			if (nodes != null)
 			{
-				// retrieve transformation matrix that matches current projection
-
-				var m = settings.CreateRenderingMatrix(true);
-
 				foreach (MetaTextNode child in nodes)
 				{
 					child.UpdateSubNodeMatrices();

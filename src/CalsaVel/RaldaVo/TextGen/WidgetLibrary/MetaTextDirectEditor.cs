@@ -356,7 +356,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         /// </summary>
         private void SlideAnimation(PointD target, double duration)
         {
-            List<MetaTextNode> nodes = AttachedNodes;
             WidgetHost host = WidgetHost;
             double now = host.AnimationTime;
             ValueRow row = (ValueRow)host.AnimationTimeline.AddRow(settings, "OffsetX", true);

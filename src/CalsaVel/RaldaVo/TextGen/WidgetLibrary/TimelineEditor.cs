@@ -3156,7 +3156,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 editor.Visible = true;
 
                 // wrap up editor
-                Editor wrapper = (Editor)uiContext.GetContainerOfType(typeof(Editor));
                 editor.DataContext = block;
                 editor.VerticalRange = vRange;
                 editor.Changed += changeHandler;

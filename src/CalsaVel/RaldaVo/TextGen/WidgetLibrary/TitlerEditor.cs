@@ -349,7 +349,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary {
 
 				if (previewEditor == null) {
 					// Find containers
-					CanvasNode	propertyEditorContainer		= (CanvasNode)Skin.FindChildById("propertypane");
 					CanvasNode	previewContainer			= (CanvasNode)Skin.FindChildById("previewpane");
 					CanvasNode	timelineContainer			= (CanvasNode)Skin.FindChildById("timelinepane");
 					CanvasNode	paletteEditorContainer		= (CanvasNode)Skin.FindChildById("paletteselectorpane");
@@ -729,7 +728,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary {
 			Titler titler = (Titler)AttachedProperty;
 			MetaTextNode newNmt = (MetaTextNode)effect.TextNode.Clone();
 
-			int ixPositionForRenumber = ixPos;
 			// A negative position appends at the end. Otherwise the existing rows are shifted
 			// first to free the index.
 			if (ixPos >= 0)
@@ -1372,7 +1370,6 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary {
 		}
 
 		void Collection_Rename(ICollectionItem item, object sourceObject) {
-			string	associatedPalette			= GetAssociatedPalette(item);
 			itemToRename = item;
 
 			CollectionEditor paletteEditor = null;

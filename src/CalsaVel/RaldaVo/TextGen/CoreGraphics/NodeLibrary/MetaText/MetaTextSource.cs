@@ -117,8 +117,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary.MetaText
         /// </summary>
         internal MetaTextSpan SpanAt(int position)
         {
-            int start;
-            int index = SpanIndexAt(position, out start);
+            int index = SpanIndexAt(position, out _);
             return index >= 0 ? spans[index] : null;
         }
 
