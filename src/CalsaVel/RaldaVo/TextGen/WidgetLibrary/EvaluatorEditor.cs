@@ -894,7 +894,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                         double adjusted = curve.CopyPoint(item.Object, item.T + deferDragOffset, 0, 1);
                         positions.Add(adjusted);
                     }
-                    else if (!curve.LockFirstPointAtOrigin || (pt != 0))
+                    else if (!locked)
                     {
                         double adjusted = curve.MovePoint(item.Object, item.T + deferDragOffset, false, 0, 1);
                         positions.Add(adjusted);
@@ -1117,7 +1117,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             // the empty string.
             string skin = (string.IsNullOrEmpty(leftBinding) && string.IsNullOrEmpty(rightBinding)) ? string.Empty : "#hermitepoint.xml";
             PointEditor editor = new PointEditor(StyleSheet, skin) ;
-            editor.Id                     = GetUniquePointEditorId(canvas);
+            editor.Id                     = id;
             editor.Visible                = true;
             editor.Clicked               += pointEditor_Clicked;
             editor.Pressed               += pointEditor_Pressed;

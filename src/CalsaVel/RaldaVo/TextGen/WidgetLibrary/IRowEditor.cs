@@ -212,7 +212,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
 			KeyframeEditor keyframe = new KeyframeEditor(StyleSheet, skin);
 
-			keyframe.Id = GetUniqueKeyframeEditorId(row);
+			keyframe.Id = id;
 			keyframe.Visible = true;
 
 			keyframe.Clicked += KeyframeEditor_Clicked;

@@ -207,11 +207,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
 			if (hitThumb && ms.LeftButton)
 			{
-				CanvasNode track2 = (CanvasNode)Skin.FindChildById("track");
-				PointF pt = track2.Convert(new Point(ms.X, ms.Y), 27u, this);
+				PointF pt = track.Convert(new Point(ms.X, ms.Y), 27u, this);
 				// Stores how far the grab point lies from the thumb's value, so dragging does not
 				// make the thumb jump under the cursor.
-				this.dragOffset = Position - Macro.bound(pt.X / track2.Dimensions.Width, 0, 1);
+				this.dragOffset = Position - Macro.bound(pt.X / track.Dimensions.Width, 0, 1);
 			}
 		}
 
