@@ -338,7 +338,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         {
             TreeGraph graph = SettledHierarchy();
             drive.Host.LayoutWidgets();
-            Func<string, Widget> symbol = id => ((Node)graph.FindChildById("client")).Children.OfType<Widget>()
+            Func<string, Widget> symbol = id => graph.FindChildById("client").Children.OfType<Widget>()
                 .Single(w => w.GetType().Name == "NodeSymbol" && ((Node)w.GetType().GetProperty("NodeSymbolNode").GetValue(w)).Id == id);
             Func<string, PointF> at = id => symbol(id).Convert(PointF.Empty, 1u, null);
             Assert.True(at("root").X < at("a").X && at("a").X < at("a1").X);

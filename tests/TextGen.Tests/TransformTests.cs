@@ -125,13 +125,13 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         {
             drive.Host.LayoutWidgets();
             CanvasNode handle = Handle(id);
-            return handle.Convert(new PointF((float)handle.Dimensions.Width / 2, (float)handle.Dimensions.Height / 2), 1u, null);
+            return handle.Convert(new PointF(handle.Dimensions.Width / 2, handle.Dimensions.Height / 2), 1u, null);
         }
 
         private void Grab(string id, int dx, int dy, bool cancel = false)
         {
             CanvasNode handle = Handle(id);
-            drive.Drag(handle, (float)handle.Dimensions.Width / 2, (float)handle.Dimensions.Height / 2, dx, dy, cancel);
+            drive.Drag(handle, handle.Dimensions.Width / 2, handle.Dimensions.Height / 2, dx, dy, cancel);
         }
 
         private Check Button(string id)
@@ -326,13 +326,13 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             List<MetaTextDirectEditor.BezierPointEditor> points = Points(path);
             Assert.Equal(2, points.Count);
             PointF end = Drawn(path, Node(0).Path.Points[1].Center);
-            PointF middle = points[1].Convert(new PointF((float)points[1].Dimensions.Width / 2, (float)points[1].Dimensions.Height / 2), 1u, path);
+            PointF middle = points[1].Convert(new PointF(points[1].Dimensions.Width / 2, points[1].Dimensions.Height / 2), 1u, path);
             Near(end, middle);
 
-            drive.Drag(points[1], (float)points[1].Dimensions.Width / 2, (float)points[1].Dimensions.Height / 2, 0, 40);
+            drive.Drag(points[1], points[1].Dimensions.Width / 2, points[1].Dimensions.Height / 2, 0, 40);
             Near(new PointF(end.X, end.Y + 40), Drawn(path, Node(0).Path.Points[1].Center));
             PointF character = Character(0, 4);
-            drive.Drag(points[1], (float)points[1].Dimensions.Width / 2, (float)points[1].Dimensions.Height / 2, 0, 40);
+            drive.Drag(points[1], points[1].Dimensions.Width / 2, points[1].Dimensions.Height / 2, 0, 40);
             Assert.True(Character(0, 4).Y > character.Y + 3, character + " " + Character(0, 4));
 
             PointF mid = Drawn(path, PointOnPath(Node(0).Path, 0.5));
@@ -345,7 +345,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             MetaTextDirectEditor.BezierPointEditor editor = Points(path).Find(p => p.AttachedProperty == inserted);
             CanvasNode handle = (CanvasNode)editor.Skin.FindChildById("rightcontrol");
             PointD left = inserted.Left - inserted.Center;
-            drive.Drag(handle, (float)handle.Dimensions.Width / 2, (float)handle.Dimensions.Height / 2, 0, -30);
+            drive.Drag(handle, handle.Dimensions.Width / 2, handle.Dimensions.Height / 2, 0, -30);
             PointD right = inserted.Right - inserted.Center;
             PointD mirrored = inserted.Left - inserted.Center;
             Assert.Equal(0, right.X * mirrored.Y - right.Y * mirrored.X, 3);

@@ -114,9 +114,9 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				// Any open colour popup is closed first, so it cannot keep editing the previous
 				// context.
 				Factory.DismissPopupEditor(this);
-				CanvasNode numericPanel = (CanvasNode)(((CanvasNode)Skin).
+				CanvasNode numericPanel = (CanvasNode)(Skin.
 					FindChildById("numericPanel"));
-				CanvasNode colorPanel = (CanvasNode)(((CanvasNode)Skin).
+				CanvasNode colorPanel = (CanvasNode)(Skin.
 					FindChildById("colorPanel"));
 
 				if (typechange) // Type changed - rebuild the entry field and checker.
@@ -127,7 +127,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 						string skin = "string_editor";
 						StyleSheet.CreateWidget(numericPanel,
 							-1,
-							typeof(StringEditor), (ColorEditor)this,
+							typeof(StringEditor), this,
 							"_color", typeof(XmlColorFloat), true, skin,
 							new Editor.ChangeHandler(StringChanged));
 					}
@@ -166,7 +166,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			// caused the change is not reloaded.
 			if ((trigger == null)||(trigger == this))
 			{
-				CanvasNode numericPanel = (CanvasNode)(((CanvasNode)Skin).
+				CanvasNode numericPanel = (CanvasNode)(Skin.
 					FindChildById("numericPanel"));
 				if (numericPanel != null)
 				{
@@ -177,7 +177,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			}
 			if ((trigger == null)||(trigger.Id == "string_editor"))
 			{
-				CanvasNode colorPanel = (CanvasNode)(((CanvasNode)Skin).
+				CanvasNode colorPanel = (CanvasNode)(Skin.
 					FindChildById("colorPanel"));
 				if (colorPanel != null)
 				{

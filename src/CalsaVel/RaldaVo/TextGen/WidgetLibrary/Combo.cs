@@ -40,7 +40,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				selected = value;
 				if (selected != null)
 				{
-					TextNode node = (TextNode)(((Node)Skin).FindChildById("text"));
+					TextNode node = (TextNode)(Skin.FindChildById("text"));
 					node.Text = value.ToString();
 				}
 			}
@@ -251,7 +251,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			float maxHeight = (MaxHeight == null) ? float.PositiveInfinity :
 				(float)MaxHeight.GetValue(LayoutValue.UnitType.Pixel, StyleSheet.EmSize, Dimensions.Height);
 
-			TextNode text = (TextNode)(((Node)Skin).FindChildById("text"));
+			TextNode text = (TextNode)(Skin.FindChildById("text"));
 			// The text is hidden while the popup is open and restored in Combo_PopupLeave.
 			text.Visible = false;
 
@@ -275,7 +275,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				NotifyChange(new ChangeDetails(ChangeDetails.CategoryEnum.BindingProperty));
 			}
 
-			TextNode text = (TextNode)(((Node)Skin).FindChildById("text"));
+			TextNode text = (TextNode)(Skin.FindChildById("text"));
 			text.Visible = true;
 
 			if (Dismissed != null)

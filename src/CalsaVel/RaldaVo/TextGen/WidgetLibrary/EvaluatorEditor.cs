@@ -275,7 +275,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
                 // The stroke style comes from the skin's "linestyle" node. If it yields no pen, no
                 // tangent lines are drawn.
-                using (System.Drawing.Pen stroke = ((ShapeNode)linestyle).Style.CreateStroke(linestyle))
+                using (System.Drawing.Pen stroke = linestyle.Style.CreateStroke(linestyle))
                     if (stroke != null)
                     {
                         // Each visible handle is joined by a line to the container's center, which
@@ -1543,7 +1543,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 if (drag.LockValue)
                     return;
 
-                double localx = ((CanvasNode)drag).Box.ContentRectangle.Left.Value;
+                double localx = drag.Box.ContentRectangle.Left.Value;
                 // A right drag starts a deferred time-only move, and only on curves. Y is
                 // constrained.
                 if (rightDrag)

@@ -117,7 +117,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             int hitIndex = 0;
             for (int i = 0; i < labels.Count; i++)
             {
-                PointF subpoint = ((Node)labels[i]).Convert(new PointF(0, 0), Node.ConvertMode.Ancestor, this);
+                PointF subpoint = labels[i].Convert(new PointF(0, 0), Node.ConvertMode.Ancestor, this);
                 if (ptf.Y > subpoint.Y)
                 {
                     hitIndex = i;
@@ -332,7 +332,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     {
                         // The hover shape copies the first label's box so that the append
                         // highlight looks like a list row. With no labels, it fills the strip.
-                        itemHover.Box = ((CanvasNode)labels[0]).Box.Clone();
+                        itemHover.Box = labels[0].Box.Clone();
                     }
                     else
                     {

@@ -436,7 +436,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			if (edit != null)
 			{
 				// edit mode
-				var pf = new PointF((float)ms.XFloat, (float)ms.YFloat);
+				var pf = new PointF(ms.XFloat, ms.YFloat);
 				var h = HittestInternal(pf);
 				bool shift = (WidgetHost.ModifierKeys & Keys.Shift) != 0;
 
@@ -465,7 +465,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			{
 				// see if the hit was the same as currently selected item - since selecting
 				// the same item again would only confuse the widget mess in this case
-				Hit h = HittestInternal(new PointF((float)ms.XFloat, (float)ms.YFloat));
+				Hit h = HittestInternal(new PointF(ms.XFloat, ms.YFloat));
 				// A press on a different node, or any press while nothing is selected, selects at
 				// once. Pressing the selected node again waits for the click instead, and
 				// selectedOnMouseDown makes the click after an early select skip reselection.
@@ -664,7 +664,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 					{
 						bool shift = (WidgetHost.ModifierKeys & Keys.Shift) != 0;
 
-						Hit h = HittestInternal(new PointF((float)ms.XFloat, (float)ms.YFloat));
+						Hit h = HittestInternal(new PointF(ms.XFloat, ms.YFloat));
 
 						if (this.hit.ResolveHit(h, shift))
 						{
@@ -739,7 +739,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			if (edit != null)
 			{
 				// edit mode
-				var pf = new PointF((float)ms.XFloat, (float)ms.YFloat);
+				var pf = new PointF(ms.XFloat, ms.YFloat);
 				var h = HittestInternal(pf);
 				int pos;
 

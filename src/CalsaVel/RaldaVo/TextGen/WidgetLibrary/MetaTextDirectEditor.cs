@@ -145,7 +145,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         {
             WidgetHost host = WidgetHost;
             double now = host.AnimationTime;
-            ValueRow row = (ValueRow)host.AnimationTimeline.AddRow((object)node, "CascadingRenderStrength", true);
+            ValueRow row = (ValueRow)host.AnimationTimeline.AddRow(node, "CascadingRenderStrength", true);
             row.Initialize("fade", null, new Block(now, duration, 1, new Ramp(target, Ramp.Shape.SmoothStep),
                 Block.CombineMode.Initial), true, true, new _invalidate(RenderStrengthChanged));
 
@@ -175,7 +175,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             {
                 if (n != active)
                 {
-                    ValueRow row = (ValueRow)host.AnimationTimeline.AddRow((object)n, "OpacityAux", true);
+                    ValueRow row = (ValueRow)host.AnimationTimeline.AddRow(n, "OpacityAux", true);
                     row.Initialize("fade", null, new Block(now, duration, 1, new Ramp(target, Ramp.Shape.SmoothStep),
                         Block.CombineMode.Initial), true, true);
                 }
@@ -512,7 +512,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     // With a 1-second pulse, the row loops 480 times (about 8 minutes) and then
                     // stops blinking; the +0.1 makes sure the last loop completes.
                     double duration = 0.5 * 480;
-                    ValueRow row = (ValueRow)host.AnimationTimeline.AddRow((object)this, variableName, true);
+                    ValueRow row = (ValueRow)host.AnimationTimeline.AddRow(this, variableName, true);
 
                     row.Initialize("fade", null, new Block(start, duration, 1, new PulseEvaluator()
                     {
@@ -559,7 +559,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 ptf = new PointF(Math.Min(n[0].X, n[1].X), Math.Max(n[0].Y, n[1].Y));
             }
             else
-                ptf = new PointF((float)(Dimensions.Width / 3.0), (float)Dimensions.Height);
+                ptf = new PointF((float)(Dimensions.Width / 3.0), Dimensions.Height);
         }
         private void MetaTextDirectEditor_ImeCompositionChange(string composition, byte[] attribs, int cursor)
         {

@@ -108,7 +108,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 		/// </summary>
 		public static Editor FindMatchingEditor(MetaObjectEditor parent, Label label)
 		{
-			CoreGraphics.NodeLibrary.CanvasNode client = (CoreGraphics.NodeLibrary.CanvasNode)((CoreGraphics.NodeLibrary.Skin)parent.Skin).FindChildById("client");
+			CoreGraphics.NodeLibrary.CanvasNode client = (CoreGraphics.NodeLibrary.CanvasNode)parent.Skin.FindChildById("client");
 
 			if(label.Id.StartsWith("label_"))
 			{

@@ -102,7 +102,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
 			for (int i = 0; i < bitmap.Width; i++)
 			{
-				Color cPixel = bitmap.GetPixel((int)i, (int)iyScanline);
+				Color cPixel = bitmap.GetPixel(i, iyScanline);
 
 				scanline[i] = Color.FromArgb(cPixel.A, ((cPixel.R * cPixel.A) / 255),
 												((cPixel.G * cPixel.A) / 255),

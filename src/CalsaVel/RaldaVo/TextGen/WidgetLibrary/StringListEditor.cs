@@ -63,9 +63,9 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             // with this editor's own binding are handled.
             if (string.IsNullOrEmpty(binding) || binding.StartsWith(Binding))
             {
-                CanvasNode client = (CanvasNode)((Node)Skin).FindChildById("client");
+                CanvasNode client = (CanvasNode)Skin.FindChildById("client");
 
-                Combo combo = (Combo)((Node)client).FindChildById("combo");
+                Combo combo = (Combo)client.FindChildById("combo");
                 if (combo != null)
                 {
                     // The stored value is mapped to its display label before selection, because
@@ -74,7 +74,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     return true;
                 }
 
-                Tabs tabs = (Tabs)((Node)client).FindChildById("tabs");
+                Tabs tabs = (Tabs)client.FindChildById("tabs");
                 if (tabs != null)
                 {
                     tabs.Selected = DisplayFromValue(AttachedProperty.ToString());
@@ -147,7 +147,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             {
                 object value = DataBinding.GetProperty(p, Binding);
                 StringListAttribute attrib = (StringListAttribute)DataBinding.GetAttribute(p, Binding, typeof(StringListAttribute));
-                CanvasNode client = (CanvasNode)((Node)Skin).FindChildById("client");
+                CanvasNode client = (CanvasNode)Skin.FindChildById("client");
 
                 if (attrib == null || attrib.Category == StringListAttribute.StringListCategory.ComboBox)
                 {
@@ -156,17 +156,17 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     // its selection is refreshed.
                     if (typechange)
                     {
-                        ((Node)client).RemoveChildById("combo");
-                        ((Node)client).RemoveChildById("tabs");
+                        client.RemoveChildById("combo");
+                        client.RemoveChildById("tabs");
                     }
 
-                    Combo combo = (Combo)((Node)client).FindChildById("combo");
+                    Combo combo = (Combo)client.FindChildById("combo");
                     if (combo == null)
                     {
                         string comboId = "combo";
 
                         combo = new Combo();
-                        ((Node)combo).Visible = true;
+                        combo.Visible = true;
                         combo.ReadProtect = ReadProtect;
 
                         // Must run before items are added, so the list holds the dictionary labels
@@ -177,14 +177,14 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                         combo.MaxHeight = new LayoutValue(21, LayoutValue.UnitType.World);
 
                         combo.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.Full);
-                        ((Node)combo).Id = comboId;
+                        combo.Id = comboId;
 
                         // The handler is attached before Selected is set, so the first selection
                         // may already fire value_Changed and write back to the property.
                         combo.Changed += new ChangeHandler(value_Changed);
                         // value.ToString() throws if the bound property is currently null.
                         combo.Selected = DisplayFromValue(value.ToString());
-                        ((Node)client).Add(combo);
+                        client.Add(combo);
 
                         // Raised only when a combo is newly built, not when an existing one is
                         // reused.
@@ -207,11 +207,11 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     // fresh items.
                     if (typechange)
                     {
-                        ((Node)client).RemoveChildById(tabsId);
-                        ((Node)client).RemoveChildById("combo");
+                        client.RemoveChildById(tabsId);
+                        client.RemoveChildById("combo");
                     }
 
-                    Tabs tabs = (Tabs)((Node)client).FindChildById(tabsId);
+                    Tabs tabs = (Tabs)client.FindChildById(tabsId);
                     if (tabs == null)
                     {
                         // The stylesheet builds the tabs and wires value_Changed, so unlike the
@@ -285,13 +285,13 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 int previndex = (selected == null) ? -1 : list.IndexOf(selected);
                 int newindex = list.IndexOf(value);
                 selected = value;
-                CanvasNode client = (CanvasNode)((Node)Skin).FindChildById("client");
+                CanvasNode client = (CanvasNode)Skin.FindChildById("client");
                 if (client != null)
                 {
                     // The previous check is cleared before the new one is set, so when both are
                     // the same tab it ends up checked.
-                    Check prev_check = (Check)((Node)client).FindChildById("check_" + previndex.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                    Check new_check = (Check)((Node)client).FindChildById("check_" + newindex.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    Check prev_check = (Check)client.FindChildById("check_" + previndex.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    Check new_check = (Check)client.FindChildById("check_" + newindex.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     if (prev_check != null)
                         prev_check.Enabled = false;
                     if (new_check != null)
@@ -313,7 +313,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
         public void Add(object obj)
         {
-            CanvasNode client = (CanvasNode)((Node)Skin).FindChildById("client");
+            CanvasNode client = (CanvasNode)Skin.FindChildById("client");
             if (client != null)
             {
                 // The id is taken from the count before obj is appended, so the check for the nth
@@ -323,8 +323,8 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 Check check = new Check(StyleSheet, (skinname == String.Empty) ? "#tab.xml" : skinname);
                 // Throws on a null item. FindMatch later matches on this same ToString text.
                 check.Text = obj.ToString();
-                ((Node)check).Id = name;
-                ((Node)check).Visible = true;
+                check.Id = name;
+                check.Visible = true;
                 check.Enabled = false;
 
                 double spacing = 0;

@@ -31,7 +31,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             ReadProtectionChanged += new ReadProtectionChangeHandler(TextEdit_ReadProtectionChanged);
 
             LoadSkin(this, "textedit.xml", "texteditskin");
-            TextNode text = (TextNode)((Node)Skin).FindChildById("text");
+            TextNode text = (TextNode)Skin.FindChildById("text");
             // Stores the skin's initial text colour; the Color property reads the live node and
             // not this field.
             color = text.Style.Fill.Color;
@@ -65,14 +65,14 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         {
             get
             {
-                TextNode text = (TextNode)((Node)Skin).FindChildById("text");
+                TextNode text = (TextNode)Skin.FindChildById("text");
                 return text.Text;
             }
             set
             {
-                TextNode text = (TextNode)((Node)Skin).FindChildById("text");
+                TextNode text = (TextNode)Skin.FindChildById("text");
                 text.Text = value;
-                ((Node)text).Invalidate();
+                text.Invalidate();
             }
         }
 
@@ -80,14 +80,14 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         {
             get
             {
-                TextNode text = (TextNode)((Node)Skin).FindChildById("text");
+                TextNode text = (TextNode)Skin.FindChildById("text");
                 return text.HorizontalAlignment;
             }
             set
             {
-                TextNode text = (TextNode)((Node)Skin).FindChildById("text");
+                TextNode text = (TextNode)Skin.FindChildById("text");
                 text.HorizontalAlignment = value;
-                ((Node)text).Invalidate();
+                text.Invalidate();
             }
         }
 
@@ -95,14 +95,14 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         {
             get
             {
-                TextNode text = (TextNode)((Node)Skin).FindChildById("text");
+                TextNode text = (TextNode)Skin.FindChildById("text");
                 return text.VerticalAlignment;
             }
             set
             {
-                TextNode text = (TextNode)((Node)Skin).FindChildById("text");
+                TextNode text = (TextNode)Skin.FindChildById("text");
                 text.VerticalAlignment = value;
-                ((Node)text).Invalidate();
+                text.Invalidate();
             }
         }
 
@@ -134,14 +134,14 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         {
             get
             {
-                RectangleNode background = (RectangleNode)((Node)Skin).FindChildById("background");
+                RectangleNode background = (RectangleNode)Skin.FindChildById("background");
                 return XmlColor.FromColor(background.Style.Fill.Color);
             }
             set
             {
-                RectangleNode background = (RectangleNode)((Node)Skin).FindChildById("background");
+                RectangleNode background = (RectangleNode)Skin.FindChildById("background");
                 background.Style.Fill = value;
-                ((Node)background).Invalidate();
+                background.Invalidate();
             }
         }
 
@@ -150,14 +150,14 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         {
             get
             {
-                TextNode text = (TextNode)((Node)Skin).FindChildById("text");
+                TextNode text = (TextNode)Skin.FindChildById("text");
                 return XmlColor.FromColor(text.Style.Fill.Color);
             }
             set
             {
-                TextNode text = (TextNode)((Node)Skin).FindChildById("text");
+                TextNode text = (TextNode)Skin.FindChildById("text");
                 text.Style.Fill = value;
-                ((Node)text).Invalidate();
+                text.Invalidate();
             }
         }
 
@@ -204,9 +204,9 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     }
                     else
                     {
-                        TextNode text = (TextNode)((Node)Skin).FindChildById("text");
+                        TextNode text = (TextNode)Skin.FindChildById("text");
                         Node parent = text;
-                        RectangleF rectf = ((ShapeNode)text).RectangleF;
+                        RectangleF rectf = text.RectangleF;
                         EditText(WidgetHost, this, parent, rectf, Text, text.Font, text.HorizontalAlignment, TextEdit_EditResult);
 
                         // Discard clicks on item that triggered popup.

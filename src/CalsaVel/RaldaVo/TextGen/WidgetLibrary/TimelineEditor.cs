@@ -1349,10 +1349,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     object valueSource = DataBinding.GetProperty(row.DataContext, row.Binding);
                     if (valueSource != null)
                     {
-                        object computedValue = IRowHelper.GetValue(value, (double)computedPos);
+                        object computedValue = IRowHelper.GetValue(value, computedPos);
                         if (!value.IsEquivalent(valueSource, computedValue))
                         {
-                            IRowHelper.SetValue(value, valueSource, (double)computedPos);
+                            IRowHelper.SetValue(value, valueSource, computedPos);
                         }
                     }
                 }
@@ -2088,7 +2088,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                         foreach (DragItem dragType in dragAnchors)
                         {
                             Block currentBlock = dragType.Block;
-                            gs.Graphics.DrawRectangle(defDefDragPen, (float)((deferDragOffset + currentBlock.Start) * Dimensions.Width), (float)(0f), (float)(Dimensions.Width * currentBlock.Length), (float)Dimensions.Height);
+                            gs.Graphics.DrawRectangle(defDefDragPen, (float)((deferDragOffset + currentBlock.Start) * Dimensions.Width), 0f, (float)(Dimensions.Width * currentBlock.Length), Dimensions.Height);
                         }
                     }
                 }

@@ -1377,7 +1377,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary {
 				// Find anchor position
 				Widget sourceWidget = sourceObject as Widget;
 
-				RectangleF bounds = ((ShapeNode)sourceWidget).RectangleF;
+				RectangleF bounds = sourceWidget.RectangleF;
 
 				if (item is GradientCollectionItem) {
 

@@ -143,8 +143,8 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         /// </summary>
         public double NormalizedZoom
         {
-            get { return (double)zoom; }
-            set { zoom = (double)value; Invalidate(); }
+            get { return zoom; }
+            set { zoom = value; Invalidate(); }
         }
 
         void Zoomer_MouseDown(Node hit, MouseState ms)
@@ -284,9 +284,9 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                     CanvasNode tickstyle = (CanvasNode)Skin.FindChildById("tickstyle");
                     // Bars below tick get level 1.0, bar tick gets .4 + rtick * .6, and bars above
                     // get .4.
-                    Brush bDim = ((ShapeNode)tickstyle).Style.CreateFillBrush(tickstyle, .4);
-                    Brush bShin = ((ShapeNode)tickstyle).Style.CreateFillBrush(tickstyle, .4 + (rtick * .6));
-                    Brush bName = ((ShapeNode)tickstyle).Style.CreateFillBrush(tickstyle, 1.0);
+                    Brush bDim = tickstyle.Style.CreateFillBrush(tickstyle, .4);
+                    Brush bShin = tickstyle.Style.CreateFillBrush(tickstyle, .4 + (rtick * .6));
+                    Brush bName = tickstyle.Style.CreateFillBrush(tickstyle, 1.0);
                     double voffset = 0.0;
                     for (int i = 0; i < ticks; i++)
                     {
