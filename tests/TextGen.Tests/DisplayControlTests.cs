@@ -215,7 +215,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         /// </summary>
         private static void Mouse(Drive drive, string method, CanvasNode node, float x, float y, MouseButtons buttons)
         {
-            PointF p = node.Convert(new PointF(x, y), 1u, null);
+            PointF p = node.Convert(new PointF(x, y), (uint)CoordinateSpace.Local, null);
             Drive.Call(drive.Host, method, new MouseEventArgs(buttons, method == "OnMouseMove" ? 0 : 1, (int)Math.Round(p.X), (int)Math.Round(p.Y), 0));
         }
 

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 
+using CalsaVel.RaldaVo.TextGen.CoreGraphics;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary;
 using CalsaVel.RaldaVo.TextGen.CoreUI;
 
@@ -31,7 +32,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
 
             public void Click(CanvasNode node, float x, float y)
             {
-                Point p = Point.Round(node.Convert(new PointF(x, y), 1u, null));
+                Point p = Point.Round(node.Convert(new PointF(x, y), (uint)CoordinateSpace.Local, null));
                 MouseEventArgs args = new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0);
                 Call(host, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, 0));
                 Call(host, "OnMouseDown", args);
@@ -71,7 +72,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         public void Click(CanvasNode node, float x, float y, MouseButtons button = MouseButtons.Left)
         {
             Host.LayoutWidgets();
-            PointF p = node.Convert(new PointF(x, y), 1u, null);
+            PointF p = node.Convert(new PointF(x, y), (uint)CoordinateSpace.Local, null);
             MouseEventArgs args = new MouseEventArgs(button, 1, (int)p.X, (int)p.Y, 0);
             Call(Host, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, (int)p.X, (int)p.Y, 0));
             Call(Host, "OnMouseDown", args);
@@ -86,7 +87,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         public void Drag(CanvasNode node, float x, float y, int dx, int dy, bool cancel = false, MouseButtons button = MouseButtons.Left)
         {
             Host.LayoutWidgets();
-            Point p = Point.Round(node.Convert(new PointF(x, y), 1u, null));
+            Point p = Point.Round(node.Convert(new PointF(x, y), (uint)CoordinateSpace.Local, null));
             Call(Host, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, 0));
             Call(Host, "OnMouseDown", new MouseEventArgs(button, 1, p.X, p.Y, 0));
             for (int i = 1; i <= 4; i++)
@@ -104,7 +105,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         public void Wheel(CanvasNode node, float x, float y, int delta)
         {
             Host.LayoutWidgets();
-            Point p = Point.Round(node.Convert(new PointF(x, y), 1u, null));
+            Point p = Point.Round(node.Convert(new PointF(x, y), (uint)CoordinateSpace.Local, null));
             Call(Host, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, 0));
             Call(Host, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, delta));
         }

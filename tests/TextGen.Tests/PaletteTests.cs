@@ -81,7 +81,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             for (int i = 0; i < names.Length; i++)
             {
                 Check tab = Part<Check>(pane, "check_" + i);
-                Assert.True(tab.Convert(new PointF(tab.RectangleF.Right, 0), 1u, null).X <= pane.Convert(new PointF(pane.RectangleF.Right, 0), 1u, null).X + 1);
+                Assert.True(tab.Convert(new PointF(tab.RectangleF.Right, 0), (uint)CoordinateSpace.Local, null).X <= pane.Convert(new PointF(pane.RectangleF.Right, 0), (uint)CoordinateSpace.Local, null).X + 1);
                 drive.Click(tab, 5, 5);
                 Assert.Equal(names[i], editor.ActivePalette);
 
@@ -89,7 +89,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
                 Assert.True(palette.Visible);
                 List<Label> labels = Items(palette, false);
                 Assert.True(labels.Count > 1);
-                float[] tops = labels.Select(l => l.Convert(new PointF(0, 0), 1u, null).Y).ToArray();
+                float[] tops = labels.Select(l => l.Convert(new PointF(0, 0), (uint)CoordinateSpace.Local, null).Y).ToArray();
                 Assert.All(labels, l => Assert.True(l.RectangleF.Height > 10));
                 Assert.True(tops.Zip(tops.Skip(1), (a, b) => b - a).All(step => step >= 10));
 
@@ -102,7 +102,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         private TimelineEditor DropOnTimeline(MetaTextCollectionItem item, float y)
         {
             TimelineEditor timeline = Part<TimelineEditor>(editor, "timeline");
-            Point at = drive.Host.PointToScreen(Point.Round(timeline.Convert(new PointF(200, y), 1u, null)));
+            Point at = drive.Host.PointToScreen(Point.Round(timeline.Convert(new PointF(200, y), (uint)CoordinateSpace.Local, null)));
             Drive.Call(drive.Host, "OnDragOver", new DragEventArgs(item, 0, at.X, at.Y, DragDropEffects.Copy, DragDropEffects.None));
             Drive.Call(drive.Host, "OnDragDrop", new DragEventArgs(item, 0, at.X, at.Y, DragDropEffects.Copy, DragDropEffects.Copy));
             return timeline;

@@ -110,7 +110,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
                 if (++moves == 100)
                     Drive.Call(drive.Host, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
             };
-            Point at = Point.Round(Part<CanvasNode>(trackbar, "thumb").Convert(new PointF(4, 5), 1u, null));
+            Point at = Point.Round(Part<CanvasNode>(trackbar, "thumb").Convert(new PointF(4, 5), (uint)CoordinateSpace.Local, null));
             Drive.Modifiers(Keys.Control);
             Drive.Call(drive.Host, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, at.X, at.Y, 0));
             for (int i = 0; i < 4; i++)
@@ -173,17 +173,17 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         {
             CanvasNode splitter = Part<CanvasNode>(editor, "vsplitter");
             CanvasNode column = Part<CanvasNode>(editor, "propertycolumn");
-            float left = column.Convert(new PointF(0, 0), 1u, null).X;
+            float left = column.Convert(new PointF(0, 0), (uint)CoordinateSpace.Local, null).X;
             float width = column.Dimensions.Width;
 
             drive.Drag(splitter, 2, 100, -80, 0, true);
             drive.Host.LayoutWidgets();
-            Assert.Equal(left, column.Convert(new PointF(0, 0), 1u, null).X);
+            Assert.Equal(left, column.Convert(new PointF(0, 0), (uint)CoordinateSpace.Local, null).X);
             Assert.Equal(width, column.Dimensions.Width);
 
             drive.Drag(splitter, 2, 100, -80, 0);
             drive.Host.LayoutWidgets();
-            Assert.Equal(left - 80, column.Convert(new PointF(0, 0), 1u, null).X, 0);
+            Assert.Equal(left - 80, column.Convert(new PointF(0, 0), (uint)CoordinateSpace.Local, null).X, 0);
             Assert.Equal(width + 80, column.Dimensions.Width, 0);
         }
 
@@ -283,13 +283,13 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             ColorEditor background = Part<ColorEditor>(editor.ActivePropertyEditor, "editor_BackgroundColor");
             drive.Click(Part<CanvasNode>(background, "colorPanel"), 3, 3);
             Widget popup = drive.Host.ModalWidget;
-            float gap = background.Convert(PointF.Empty, 1u, null).X - popup.Convert(PointF.Empty, 1u, null).X;
+            float gap = background.Convert(PointF.Empty, (uint)CoordinateSpace.Local, null).X - popup.Convert(PointF.Empty, (uint)CoordinateSpace.Local, null).X;
 
             drive.Form.ClientSize = new Size(1200, 700);
             Application.DoEvents();
             drive.Host.LayoutWidgets();
-            Assert.Equal(gap, background.Convert(PointF.Empty, 1u, null).X - popup.Convert(PointF.Empty, 1u, null).X, 0);
-            Assert.True(popup.Convert(PointF.Empty, 1u, null).X > 600);
+            Assert.Equal(gap, background.Convert(PointF.Empty, (uint)CoordinateSpace.Local, null).X - popup.Convert(PointF.Empty, (uint)CoordinateSpace.Local, null).X, 0);
+            Assert.True(popup.Convert(PointF.Empty, (uint)CoordinateSpace.Local, null).X > 600);
         }
 
         [Fact]
@@ -299,8 +299,8 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Assert.NotNull(Part<Node>(popup, "editor_Width"));
             Assert.Null(Part<Node>(popup, "editor_Caption"));
             CanvasNode tab = Part<CanvasNode>(Part<StringListEditor>(popup, "page_selector"), "check_1");
-            float tabBottom = tab.Convert(new PointF(0, tab.Dimensions.Height), 1u, null).Y;
-            Assert.True(tabBottom <= Part<CanvasNode>(popup, "editor_Width").Convert(PointF.Empty, 1u, null).Y, "rows flow below the tabs");
+            float tabBottom = tab.Convert(new PointF(0, tab.Dimensions.Height), (uint)CoordinateSpace.Local, null).Y;
+            Assert.True(tabBottom <= Part<CanvasNode>(popup, "editor_Width").Convert(PointF.Empty, (uint)CoordinateSpace.Local, null).Y, "rows flow below the tabs");
 
             drive.Click(tab, 5, 5);
             Assert.Equal("Text", popup.ActivePropertyPage);
@@ -340,7 +340,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             drive.Host.LayoutWidgets();
             Func<string, Widget> symbol = id => graph.FindChildById("client").Children.OfType<Widget>()
                 .Single(w => w.GetType().Name == "NodeSymbol" && ((Node)w.GetType().GetProperty("NodeSymbolNode").GetValue(w)).Id == id);
-            Func<string, PointF> at = id => symbol(id).Convert(PointF.Empty, 1u, null);
+            Func<string, PointF> at = id => symbol(id).Convert(PointF.Empty, (uint)CoordinateSpace.Local, null);
             Assert.True(at("root").X < at("a").X && at("a").X < at("a1").X);
             Assert.Equal(at("a").X, at("b").X, 0);
             Assert.True(Math.Abs(at("a").Y - at("b").Y) > 22);
@@ -362,7 +362,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         {
             TreeGraph graph = SettledHierarchy();
             CanvasNode client = (CanvasNode)graph.FindChildById("client");
-            Func<PointF> at = () => client.Convert(PointF.Empty, 1u, null);
+            Func<PointF> at = () => client.Convert(PointF.Empty, (uint)CoordinateSpace.Local, null);
             PointF start = at();
             drive.Drag(client, 900, 650, -100, -50);
             // Presses in the strip the first pan uncovered, where the client no longer lies.
@@ -370,7 +370,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Assert.Equal(new PointF(start.X - 200, start.Y - 50), at());
 
             // Escape during a pan, before anything lays the host out again.
-            Point p = Point.Round(graph.Convert(new PointF(1000, 680), 1u, null));
+            Point p = Point.Round(graph.Convert(new PointF(1000, 680), (uint)CoordinateSpace.Local, null));
             Drive.Call(drive.Host, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
             Drive.Call(drive.Host, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, p.X, p.Y + 80, 0));
             Drive.Call(drive.Host, "OnKeyDown", new KeyEventArgs(Keys.Escape));

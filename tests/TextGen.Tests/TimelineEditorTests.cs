@@ -106,7 +106,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             for (int i = 0; i < steps.Length; i++)
             {
                 drive.Host.LayoutWidgets();
-                Point at = drive.Host.PointToScreen(Point.Round(root.Convert(new PointF(i == 0 ? 100 : 110, 5), 1u, null)));
+                Point at = drive.Host.PointToScreen(Point.Round(root.Convert(new PointF(i == 0 ? 100 : 110, 5), (uint)CoordinateSpace.Local, null)));
                 Drive.Call(drive.Host, steps[i], new DragEventArgs(item, 0, at.X, at.Y, DragDropEffects.Copy, DragDropEffects.Copy));
             }
             drive.Click(root, 160, 5);
@@ -205,7 +205,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Assert.Equal(0.4, block.Start, 3);
 
             // A left drag then moves the block itself while it runs, not a ghost.
-            Point p = Point.Round(editor.Convert(new PointF(x, y), 1u, null));
+            Point p = Point.Round(editor.Convert(new PointF(x, y), (uint)CoordinateSpace.Local, null));
             Drive.Call(drive.Host, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
             for (int i = 1; i <= 4; i++)
             {

@@ -15,6 +15,7 @@ using CalsaVel.RaldaVo.TextGen.CorePrimitives;
 using CalsaVel.RaldaVo.TextGen.CoreUI;
 using CalsaVel.RaldaVo.TextGen.WidgetLibrary;
 using Xunit;
+using CoordinateSpace = CalsaVel.RaldaVo.TextGen.CoreGraphics.CoordinateSpace;
 
 namespace CalsaVel.RaldaVo.TextGen.Tests
 {
@@ -125,7 +126,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         {
             drive.Host.LayoutWidgets();
             CanvasNode handle = Handle(id);
-            return handle.Convert(new PointF(handle.Dimensions.Width / 2, handle.Dimensions.Height / 2), 1u, null);
+            return handle.Convert(new PointF(handle.Dimensions.Width / 2, handle.Dimensions.Height / 2), (uint)CoordinateSpace.Local, null);
         }
 
         private void Grab(string id, int dx, int dy, bool cancel = false)
@@ -326,7 +327,7 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             List<MetaTextDirectEditor.BezierPointEditor> points = Points(path);
             Assert.Equal(2, points.Count);
             PointF end = Drawn(path, Node(0).Path.Points[1].Center);
-            PointF middle = points[1].Convert(new PointF(points[1].Dimensions.Width / 2, points[1].Dimensions.Height / 2), 1u, path);
+            PointF middle = points[1].Convert(new PointF(points[1].Dimensions.Width / 2, points[1].Dimensions.Height / 2), (uint)CoordinateSpace.Local, path);
             Near(end, middle);
 
             drive.Drag(points[1], points[1].Dimensions.Width / 2, points[1].Dimensions.Height / 2, 0, 40);

@@ -200,10 +200,10 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
                 drive.Drag((CanvasNode)bar.Skin.FindChildById("right"), 2, 5, (int)(-width * 0.5), 0);
                 Assert.True(doc.View.Length > 0 && doc.View.Length < 0.05);
                 CanvasNode barNode = (CanvasNode)bar.Skin.FindChildById("bar");
-                PointF shown = barNode.Convert(PointF.Empty, 1u, null);
+                PointF shown = barNode.Convert(PointF.Empty, (uint)CoordinateSpace.Local, null);
                 drive.Drag(barNode, 2, 5, (int)(-width * 0.3), 0, true);
                 drive.Host.LayoutWidgets();
-                Assert.Equal(shown, barNode.Convert(PointF.Empty, 1u, null));
+                Assert.Equal(shown, barNode.Convert(PointF.Empty, (uint)CoordinateSpace.Local, null));
 
                 double before = doc.View.Length;
                 drive.Wheel(track, width * 0.5f, 5, -120);

@@ -270,10 +270,8 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				set
 				{
 					position = value;
-					// The -0.35 em offset is half of KeyframeEmSize (0.7), which keeps the marker
-					// centred on its position. If one of these changes, the other must change with
-					// it.
-					this.Box.ContentRectangle.Left = new LayoutValue(value, LayoutValue.UnitType.Fraction, -0.35, LayoutValue.UnitType.Em);
+					// The offset of half of KeyframeEmSize keeps the marker centred on its position.
+					this.Box.ContentRectangle.Left = new LayoutValue(value, LayoutValue.UnitType.Fraction, -0.5 * KeyframeEmSize, LayoutValue.UnitType.Em);
 					ApplyLayoutChange();
 				}
 			}

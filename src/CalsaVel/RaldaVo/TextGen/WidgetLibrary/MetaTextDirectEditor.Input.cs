@@ -68,7 +68,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 					matrix.Invert();
 
 					var viewport = (CanvasNode)Skin.FindChildById("viewport");
-					var location = viewport.Convert(pf, 27u, this);
+					var location = viewport.Convert(pf, (uint)CoordinateSpace.SimulCast, this);
 
 					// Y is negated after the transform because text space runs Y the opposite way
 					// to screen space.

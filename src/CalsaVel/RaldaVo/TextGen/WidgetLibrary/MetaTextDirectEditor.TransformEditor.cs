@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics;
 using CalsaVel.RaldaVo.TextGen.CorePrimitives;
 using gne = CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary;
+using CoordinateSpace = CalsaVel.RaldaVo.TextGen.CoreGraphics.CoordinateSpace;
 
 using ui = CalsaVel.RaldaVo.TextGen.CoreUI;
 
@@ -465,7 +466,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                {
                   // rotate drag:
                   System.Drawing.PointF anchorInView = new System.Drawing.PointF(WidgetHost.DragAnchor.X, WidgetHost.DragAnchor.Y);
-                  PointD lastLoc = new PointD(Convert(anchorInView, 27));
+                  PointD lastLoc = new PointD(Convert(anchorInView, (uint)CoordinateSpace.SimulCast));
                   PointD lastDir = new PointD((double)ptDelta.X, (double)ptDelta.Y);
                   PointD centInView = edmtx.GetCenterPosition(referenceBoundingBox, false);
                   centInView = ConcatenatedMatrix(false).TransformPoint(centInView);
@@ -598,10 +599,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                      // An edge handle has one zero component in sdrag. For those, the scale of the
                      // dragged axis is copied to both axes. For corners, the larger magnitude
                      // wins, so the box always grows to cover the pointer.
-                     bool samex = Macro.IsWithinEpsilon(sdrag.X, 0.0, 0.000001) || Macro.IsWithinEpsilon(sdrag.Y, 0.0, 0.000001);
+                     bool samex = Macro.IsWithinEpsilon(sdrag.X, 0.0) || Macro.IsWithinEpsilon(sdrag.Y, 0.0);
                      if (samex)
                      {
-                        sc.X = Macro.IsWithinEpsilon(sdrag.X, 0.0, 0.000001) ? sc.Y : sc.X;
+                        sc.X = Macro.IsWithinEpsilon(sdrag.X, 0.0) ? sc.Y : sc.X;
                      }
                      else
                      {

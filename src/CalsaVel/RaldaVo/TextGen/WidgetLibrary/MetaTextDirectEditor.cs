@@ -151,7 +151,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
             // When fading back to full strength, the on-screen editors are restored either once
             // the row is removed (if LineSpacingScaler is still below 1) or immediately otherwise.
-            if (Macro.IsWithinEpsilon(target, 1, 1e-6))
+            if (Macro.IsWithinEpsilon(target, 1))
             {
                 if (node.LineSpacingScaler < 1)
                     row.RemoveNotify += RenderStrengthRemoved;

@@ -404,7 +404,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             RangeEditor editor = (RangeEditor)Skin.FindChildById("scrollview");
             // The point is converted into the range editor's own coordinates before it is
             // forwarded.
-            return editor.OnMouseWheel(null, delta, editor.Convert(ptf, 27u, this));
+            return editor.OnMouseWheel(null, delta, editor.Convert(ptf, (uint)CoordinateSpace.SimulCast, this));
         }
 
         /// <summary>
@@ -590,7 +590,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 DeselectAll(null);
 
                 CanvasNode scrubber = (CanvasNode)hit;
-                PointF ptf = hit.Convert(new PointF(ms.XFloat, ms.YFloat), 27u, this);
+                PointF ptf = hit.Convert(new PointF(ms.XFloat, ms.YFloat), (uint)CoordinateSpace.SimulCast, this);
                 // ptf.X / width is a fraction of the visible strip, so it is mapped through the
                 // current view into seconds.
                 playState.Seek(NormalizedValueToTime(ptf.X / scrubber.Dimensions.Width), !playState.Playing);
@@ -2497,7 +2497,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             {
                 if (deferDrag && !cancel)
                 {
-                    PointF ptf = Convert(WidgetHost.MouseClientPosition, 27u);
+                    PointF ptf = Convert(WidgetHost.MouseClientPosition, (uint)CoordinateSpace.SimulCast);
                     WidgetHost.PopContextMenu(this, ptf, null);
                 }
                 else if (deferDrag)
@@ -3475,7 +3475,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                             // The click point is kept in editor coordinates so that "Add Curve"
                             // can place the new block where the menu was opened.
                             ptfContextMenuClick = new PointF(WidgetHost.MouseClientPosition.X, WidgetHost.MouseClientPosition.Y);
-                            ptfContextMenuClick = Convert(ptfContextMenuClick, 27u);
+                            ptfContextMenuClick = Convert(ptfContextMenuClick, (uint)CoordinateSpace.SimulCast);
                             WidgetHost.PopContextMenu(this, block);
                         }
                     }

@@ -195,7 +195,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
 			if (hitTrack && ms.LeftButton)
 			{
-				PointF p = track.Convert(new Point(ms.X, ms.Y), 27u, this);
+				PointF p = track.Convert(new Point(ms.X, ms.Y), (uint)CoordinateSpace.SimulCast, this);
 				Position = Macro.bound(p.X / track.Dimensions.Width, 0, 1);
 				if (Changed != null)
 					Changed(this, ChangeDetails.CategoryEnum.TabbedText);
@@ -207,7 +207,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
 			if (hitThumb && ms.LeftButton)
 			{
-				PointF pt = track.Convert(new Point(ms.X, ms.Y), 27u, this);
+				PointF pt = track.Convert(new Point(ms.X, ms.Y), (uint)CoordinateSpace.SimulCast, this);
 				// Stores how far the grab point lies from the thumb's value, so dragging does not
 				// make the thumb jump under the cursor.
 				this.dragOffset = Position - Macro.bound(pt.X / track.Dimensions.Width, 0, 1);
@@ -246,14 +246,14 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				}
 				else
 				{
-					PointF p = track.Convert(new Point(ms.X, ms.Y), 27u, this);
+					PointF p = track.Convert(new Point(ms.X, ms.Y), (uint)CoordinateSpace.SimulCast, this);
                     Position = Macro.bound(p.X / track.Dimensions.Width + dragOffset, 0, 1);
 				}
 				Update(false);
 
 				// Changed is raised only when the value really moved, so drags with no effect send
 				// no update.
-				if (!Macro.IsWithinEpsilon(Position, oldValue, 1e-06) && Changed != null)
+				if (!Macro.IsWithinEpsilon(Position, oldValue) && Changed != null)
 					Changed(this, ChangeDetails.CategoryEnum.TransformState);
 			}
 		}
