@@ -188,9 +188,9 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         {
             Block block = AddCurveBlock(0.4, 0.2);
             Timeline.ValueRow opacity = (Timeline.ValueRow)titler.AnimationTimeline.FindRow(titler, "MetaTextNodes.[0].Opacity", true);
-            TimelineEditor.BlockEditor editor = Find<TimelineEditor.BlockEditor>(e => e.AttachedProperty == block);
-            drive.Click(editor, editor.Dimensions.Width / 2, editor.Dimensions.Height / 2);
-            Assert.Equal(1, editor.Selection);
+            TimelineEditor.BlockEditor blockEditor = Find<TimelineEditor.BlockEditor>(e => e.AttachedProperty == block);
+            drive.Click(blockEditor, blockEditor.Dimensions.Width / 2, blockEditor.Dimensions.Height / 2);
+            Assert.Equal(1, blockEditor.Selection);
             drive.Key(Keys.Delete);
             Assert.DoesNotContain(block, opacity.BlockContainer.Children);
         }
@@ -199,13 +199,13 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         public void ARightButtonBlockDragCancelledWithEscapeLeavesTheNextDragAMove()
         {
             Block block = AddCurveBlock(0.4, 0.2);
-            TimelineEditor.BlockEditor editor = Find<TimelineEditor.BlockEditor>(e => e.AttachedProperty == block);
-            float x = editor.Dimensions.Width / 2, y = editor.Dimensions.Height / 2;
-            drive.Drag(editor, x, y, 60, 0, true, MouseButtons.Right);
+            TimelineEditor.BlockEditor blockEditor = Find<TimelineEditor.BlockEditor>(e => e.AttachedProperty == block);
+            float x = blockEditor.Dimensions.Width / 2, y = blockEditor.Dimensions.Height / 2;
+            drive.Drag(blockEditor, x, y, 60, 0, true, MouseButtons.Right);
             Assert.Equal(0.4, block.Start, 3);
 
             // A left drag then moves the block itself while it runs, not a ghost.
-            Point p = Point.Round(editor.Convert(new PointF(x, y), (uint)CoordinateSpace.Local, null));
+            Point p = Point.Round(blockEditor.Convert(new PointF(x, y), (uint)CoordinateSpace.Local, null));
             Drive.Call(drive.Host, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
             for (int i = 1; i <= 4; i++)
             {
@@ -220,15 +220,15 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
         public void ABlockSwitchedFromMultiplyToAddShowsTheAddColour()
         {
             Block block = AddCurveBlock(0.4, 0.2);
-            TimelineEditor.BlockEditor editor = Find<TimelineEditor.BlockEditor>(e => e.AttachedProperty == block);
-            CanvasNode body = Part(editor, "body");
+            TimelineEditor.BlockEditor blockEditor = Find<TimelineEditor.BlockEditor>(e => e.AttachedProperty == block);
+            CanvasNode body = Part(blockEditor, "body");
             block.CombineOp = Block.CombineMode.Multiply;
-            editor.DataContext = block;
+            blockEditor.DataContext = block;
             string multiply = body.Style.Fill.Color.ToArgb().ToString();
             block.CombineOp = Block.CombineMode.Add;
-            editor.DataContext = block;
+            blockEditor.DataContext = block;
             Assert.NotEqual(multiply, body.Style.Fill.Color.ToArgb().ToString());
-            Assert.False(editor.IsTagActive("multiply"));
+            Assert.False(blockEditor.IsTagActive("multiply"));
         }
 
         [Fact]

@@ -343,8 +343,8 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             BezierPoint inserted = Node(0).Path.Points[1];
             Assert.True(inserted.LockedHandles);
 
-            MetaTextDirectEditor.BezierPointEditor editor = Points(path).Find(p => p.AttachedProperty == inserted);
-            CanvasNode handle = (CanvasNode)editor.Skin.FindChildById("rightcontrol");
+            MetaTextDirectEditor.BezierPointEditor pointEditor = Points(path).Find(p => p.AttachedProperty == inserted);
+            CanvasNode handle = (CanvasNode)pointEditor.Skin.FindChildById("rightcontrol");
             PointD left = inserted.Left - inserted.Center;
             drive.Drag(handle, handle.Dimensions.Width / 2, handle.Dimensions.Height / 2, 0, -30);
             PointD right = inserted.Right - inserted.Center;
@@ -353,10 +353,10 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Assert.True(right.X * mirrored.X + right.Y * mirrored.Y < 0);
             Assert.NotEqual(left, mirrored);
 
-            Menu(path, editor, "Zero Tangents");
+            Menu(path, pointEditor, "Zero Tangents");
             Assert.Equal(inserted.Center, inserted.Left);
             Assert.Equal(inserted.Center, inserted.Right);
-            Menu(path, editor, "Delete");
+            Menu(path, pointEditor, "Delete");
             Assert.Equal(2, Node(0).Path.Points.Count);
             ContextMenu menu = path.CreateContextMenu(Points(path)[0]);
             Assert.False(menu.MenuItems[0].Enabled);

@@ -173,11 +173,11 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				PointF ptf2 = canvas.Convert(ptf, CG.Node.RectSpace.Client, this);
 				double zoomRatio = 0.175;
 				double zoomMax = 80; // Never zoom beyond this point
-				double tmpZoomRatio = Math.Max(canvas.Dimensions.Width, canvas.Dimensions.Height);
+				double largerSide = Math.Max(canvas.Dimensions.Width, canvas.Dimensions.Height);
 				// Caps the larger viewport side times the ratio at zoomMax; e.g. a 1000-wide
 				// canvas gives 0.175*1000 = 175 > 80, so the ratio becomes 0.175*80/175 = 0.08.
 				// Both axes share one ratio, so the aspect is kept.
-				if (zoomRatio * tmpZoomRatio > zoomMax) zoomRatio *= zoomMax / (zoomRatio * tmpZoomRatio);   // Compensate to stay inside spec, maintaining aspect
+				if (zoomRatio * largerSide > zoomMax) zoomRatio *= zoomMax / (zoomRatio * largerSide);   // Compensate to stay inside spec, maintaining aspect
 				// Normalizes the pointer to 0..1 of the canvas, then pulls it toward the origin by
 				// the ratio so the small rectangle stays anchored under the pointer.
 				ptf2.X /= canvas.Dimensions.Width;

@@ -186,10 +186,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				bool ctrl = (WidgetHost.ModifierKeys & Keys.Control) != 0;
 
 				// detect Undo/Redo requesting accelerator keystrokes when running with Polish keyboard
-				bool swedish = false;
+				bool polishAltGrCombo = false;
 				// With the Polish layout (1045), Ctrl+Alt+A and Ctrl+Alt+Z type characters (AltGr
 				// is reported as Ctrl+Alt), so they must not run Select All or Undo below. The
-				// flag and the "swedish" name are only used for this check.
+				// flag is only used for this check.
 				if(e.Control && e.Alt)
 				{
 					if (Keys.A == e.KeyCode || Keys.Z == e.KeyCode)
@@ -199,7 +199,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 						if (1045 == cultureInfo.KeyboardLayoutId)
 						{
 							// this will instead generate control + alt combos
-							swedish = true;
+							polishAltGrCombo = true;
 						}
 					}
 				}
@@ -240,7 +240,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 						break;
 					case Keys.A:
 						// note: Ctrl + alt + 'A' combo is instead done in accelerator above
-						if (ctrl && !swedish)
+						if (ctrl && !polishAltGrCombo)
 						{
 							// Select All: put the cursor at 0, then extend the selection to the
 							// end of the text.
@@ -315,7 +315,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 						break;
 					case Keys.Z:
 						// note: Ctrl + alt + 'Z' combo is instead done in accelerator above
-						if (ctrl && !swedish)
+						if (ctrl && !polishAltGrCombo)
 						{
 							// CTRL + Z -> generate undefined result
 							EndInput();

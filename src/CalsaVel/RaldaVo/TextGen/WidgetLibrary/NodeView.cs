@@ -80,10 +80,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			{
 				if (child is NodeView)
 				{
-					NodeView nv2 = (NodeView)child;
-					nv2.Visible = show;
+					NodeView childView = (NodeView)child;
+					childView.Visible = show;
 					if (recursive)
-						nv2.ShowHideChildren(show, recursive);
+						childView.ShowHideChildren(show, recursive);
 				}
 			}
 		}

@@ -231,32 +231,32 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             Rangebar vr = (Rangebar)FindChildById("rangebar");
             if (vr != null && sender != vr && val != null)
             {
-                Range temp = NormalizedRange(val);
-                vr.Start = temp.Start;
-                vr.Length = temp.Length;
+                Range normalized = NormalizedRange(val);
+                vr.Start = normalized.Start;
+                vr.Length = normalized.Length;
             }
         }
 
         private void SetValue(Range val, object sender, ChangeDetails.CategoryEnum changeType)
         {
             object obj = ActiveDataContext;
-            Range temp = null;
+            Range stored = null;
             bool changed = false;
             if (null != obj && String.Empty != Binding)
             {
-                temp = (Range)DataBinding.SetProperty(obj, Binding, val, out changed);
+                stored = (Range)DataBinding.SetProperty(obj, Binding, val, out changed);
             }
 
             // If the property kept the exact instance, the bar that sent it is left alone;
             // otherwise the property replaced or adjusted the value, or there was no context and
-            // temp is null, and the bar is forced to show the stored result.
-            if (val == temp)
+            // stored is null, and the bar is forced to show the stored result.
+            if (val == stored)
             {
-                SynchronizeDisplay(temp, sender);
+                SynchronizeDisplay(stored, sender);
             }
             else
             {
-                SynchronizeDisplay(temp, null);
+                SynchronizeDisplay(stored, null);
             }
 
             NotifyChange(new ChangeDetails(changeType, changed));

@@ -573,9 +573,9 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
         /// </summary>
         public void UpdateLabelDescriptions()
         {
-            foreach (RowLabel editor in rowLabels)
+            foreach (RowLabel label in rowLabels)
             {
-                editor.UpdateDescription();
+                label.UpdateDescription();
             }
         }
 
@@ -2083,12 +2083,12 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
             {
                 if (deferDrag)
                 {
-                    using (Pen defDefDragPen = new Pen(Color.FromArgb(100, 32, 32, 100), 2))
+                    using (Pen deferredDragPen = new Pen(Color.FromArgb(100, 32, 32, 100), 2))
                     {
-                        foreach (DragItem dragType in dragAnchors)
+                        foreach (DragItem drag in dragAnchors)
                         {
-                            Block currentBlock = dragType.Block;
-                            gs.Graphics.DrawRectangle(defDefDragPen, (float)((deferDragOffset + currentBlock.Start) * Dimensions.Width), 0f, (float)(Dimensions.Width * currentBlock.Length), Dimensions.Height);
+                            Block currentBlock = drag.Block;
+                            gs.Graphics.DrawRectangle(deferredDragPen, (float)((deferDragOffset + currentBlock.Start) * Dimensions.Width), 0f, (float)(Dimensions.Width * currentBlock.Length), Dimensions.Height);
                         }
                     }
                 }
@@ -4411,7 +4411,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                 if (toggle != null)
                 {
                     toggle.RemoveAll();
-                    BooleanEditor bool1 = (BooleanEditor)StyleSheet.CreateWidget(
+                    BooleanEditor expandToggle = (BooleanEditor)StyleSheet.CreateWidget(
                         toggle,
                         -1,
                         typeof(BooleanEditor),
@@ -4421,10 +4421,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
                         true,
                         "expand",
                         new ChangeHandler(RowLabel_Changed));
-                    bool1.TooltipText = CalsaVel.RaldaVo.TextGen.WidgetLibrary.Resources.Tooltips.ExpandCollapse;
+                    expandToggle.TooltipText = CalsaVel.RaldaVo.TextGen.WidgetLibrary.Resources.Tooltips.ExpandCollapse;
 
                     // manage child binding
-                    RowLabel_Changed(bool1, ChangeDetails.Undefined);
+                    RowLabel_Changed(expandToggle, ChangeDetails.Undefined);
                 }
 
                 if (minmax != null)

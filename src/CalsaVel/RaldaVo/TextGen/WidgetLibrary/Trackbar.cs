@@ -142,15 +142,15 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			double trackWidth = track.Dimensions.Width;
 			double pwheel = 0;
 
-			// Despite the name, this flag tests Control, which gives the finer step.
-			bool shift = (WidgetHost.ModifierKeys & Keys.Control) != 0;
+			// Control gives the finer step.
+			bool fineStep = (WidgetHost.ModifierKeys & Keys.Control) != 0;
 
 			if (quantum > 0)
 				pwheel = quantum;
 			else
 				pwheel = 1.0 / trackWidth;
 
-			if (shift)
+			if (fineStep)
 				pwheel /= 10.0;
 
 			if (pwheel != 0)
