@@ -346,7 +346,10 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             MetaTextDirectEditor.BezierPointEditor pointEditor = Points(path).Find(p => p.AttachedProperty == inserted);
             CanvasNode handle = (CanvasNode)pointEditor.Skin.FindChildById("rightcontrol");
             PointD left = inserted.Left - inserted.Center;
+            Editor.ChangeDetails.CategoryEnum last = Editor.ChangeDetails.CategoryEnum.None;
+            pointEditor.Changed += (source, change) => last = change.Category;
             drive.Drag(handle, handle.Dimensions.Width / 2, handle.Dimensions.Height / 2, 0, -30);
+            Assert.Equal(Editor.ChangeDetails.CategoryEnum.ValueChangeCompleted, last);
             PointD right = inserted.Right - inserted.Center;
             PointD mirrored = inserted.Left - inserted.Center;
             Assert.Equal(0, right.X * mirrored.Y - right.Y * mirrored.X, 3);

@@ -540,10 +540,10 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary {
 					// the cloned drag-start values. This must run before bzPtAnchor is cleared
 					// below, because the drag handler does nothing without an anchor.
 					BezierPointEditor_Drag(new System.Drawing.Point(0, 0), null);
-					NotifyChange(new Editor.ChangeDetails(cancel ? 
-						                                  Editor.ChangeDetails.CategoryEnum.ValueChangeCanceled : 
-						                                  Editor.ChangeDetails.CategoryEnum.ValueChangeCompleted));
 				}
+				NotifyChange(new Editor.ChangeDetails(cancel ? 
+					                                  Editor.ChangeDetails.CategoryEnum.ValueChangeCanceled : 
+					                                  Editor.ChangeDetails.CategoryEnum.ValueChangeCompleted));
 				bzPtAnchor = null;
 			}
 

@@ -603,8 +603,8 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
 					// point. This must run before bzPtAnchor is cleared, because Drag does nothing
 					// without it.
 					BezierPointEditor_Drag(new Point(0, 0), null); // restore original Layout
-					NotifyChange(new ChangeDetails(cancel ? ChangeDetails.CategoryEnum.Cancel : ChangeDetails.CategoryEnum.End));
 				}
+				NotifyChange(new ChangeDetails(cancel ? ChangeDetails.CategoryEnum.Cancel : ChangeDetails.CategoryEnum.End));
 				bzPtAnchor = null;
 			}
 

@@ -360,8 +360,8 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
 					// A zero delta translates the dragged point back to the anchor captured at
 					// BeginDrag. This must run before bzPtDrag and bzPtAnchor are cleared below.
 					PathEditor_Drag(new Point(0, 0), null);
-					NotifyChange(new ChangeDetails(cancel ? ChangeDetails.CategoryEnum.Edge : ChangeDetails.CategoryEnum.Structural));
 				}
+				NotifyChange(new ChangeDetails(cancel ? ChangeDetails.CategoryEnum.Edge : ChangeDetails.CategoryEnum.Structural));
 				// Once these are cleared, any further Drag events do nothing until a point editor
 				// starts a new drag.
 				bzPtDrag = null;
