@@ -34,6 +34,9 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             [Number(0, 10, 5, Quantum = 0.5)]
             public double Size { get; set; }
 
+            [Number(0, 10, 5)]
+            public float Weight { get; set; }
+
             public Range View { get; set; }
         }
 
@@ -177,6 +180,13 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
                 Drive.Call(form.TextBox, "OnKeyDown", new KeyEventArgs(Keys.Enter));
                 Assert.Equal(10, doc.Size);
                 Assert.Equal("10.00", entry.Text);
+
+                // A float property takes the number as a float.
+                Widget weight = Create(drive, typeof(NumericEditor), doc, "Weight", typeof(float));
+                weight.Placement = new Rectangle(10, 40, 300, 22);
+                drive.Host.LayoutWidgets();
+                drive.Click((CanvasNode)((Trackbar)weight.FindChildById("trackbar")).Skin.FindChildById("track"), width * 0.9f, 3);
+                Assert.InRange(doc.Weight, 8.5f, 9.5f);
             }
         }
 

@@ -309,7 +309,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 			else
 				throw new Exception("unsupported type");
 
-			return val;
+			return ret;
 		}
 
 		/// <summary>
@@ -344,7 +344,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 				DataBinding.PropertyChain pc = new DataBinding.PropertyChain(dc, Binding);
 				object ourCast = CastedObject(val, pc.LastPropertyType);
 
-				retval = DataBinding.SetProperty(dc, Binding, ourCast, out redo);
+				retval = System.Convert.ToDouble(DataBinding.SetProperty(dc, Binding, ourCast, out redo));
 			}
 
 			// If the property accepted the value as given, the sender keeps its state; if it was
