@@ -331,6 +331,11 @@ namespace CalsaVel.RaldaVo.TextGen.Tests
             Assert.Same(a1.NodeElement, nodeEditor.AttachedProperty);
             drive.Click(a1, 5, 5);
             Assert.False(nodeEditor.Visible);
+
+            view.ShowHideChildren(false, false);
+            Assert.Equal(new[] { "a1", "root" }, list.Children.OfType<NodeView>().Where(v => v.Visible).Select(v => v.Text).OrderBy(t => t));
+            view.ShowHideChildren(false, true);
+            Assert.Equal(new[] { "root" }, list.Children.OfType<NodeView>().Where(v => v.Visible).Select(v => v.Text));
         }
 
         [Fact]

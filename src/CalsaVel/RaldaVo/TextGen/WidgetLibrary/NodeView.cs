@@ -76,9 +76,11 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
 		public void ShowHideChildren(bool show, bool recursive)
 		{
-			foreach (Node child in Children)
+			// The child views stand in the flat list beside this view (see NodeElement); those of
+			// this view show a child of this view's node.
+			foreach (Node child in (Parent ?? this).Children)
 			{
-				if (child is NodeView)
+				if (child is NodeView && nodeElm != null && nodeElm.Children.Contains(((NodeView)child).nodeElm))
 				{
 					NodeView childView = (NodeView)child;
 					childView.Visible = show;

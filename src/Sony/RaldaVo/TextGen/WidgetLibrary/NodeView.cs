@@ -84,15 +84,16 @@ namespace Sony.RaldaVo.TextGen.WidgetLibrary
         }
 
         /// <summary>
-        /// Only direct NodeView children are affected; the counter is never read.
+        /// Only the views of the node's direct children are affected, found in the flat list beside
+        /// this view; the counter is never read.
         /// </summary>
         public void ShowHideChildren(bool show, bool recursive)
         {
             int iChildren = 0;
 
-            foreach (Node node in Children)
+            foreach (Node node in (this.Parent ?? this).Children)
             {
-                if (node is NodeView)
+                if (node is NodeView && nodeElm != null && nodeElm.Children.Contains(((NodeView)node).nodeElm))
                 {
                     NodeView nvc = (NodeView)node;
 
